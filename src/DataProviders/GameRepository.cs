@@ -1182,7 +1182,7 @@ IGameRepository
             .ThenBy(g => g.Id)];
     }
 
-    public async Task<(int Wins, int Losses, int Draws)> GetWinLossDrawForHandAsync(int handId, CancellationToken cancellationToken = default)
+    public async Task<(int wins, int losses, int draws)> GetWinLossDrawForHandAsync(int handId, CancellationToken cancellationToken = default)
     {
         await using var context = GetContext();
 

@@ -78,7 +78,7 @@ internal class TournamentRepository(
         return (await MaterializeWithDistanceAsync(query, searchFrom, cancellationToken)).FirstOrDefault();
     }
 
-    public async Task<(List<TournamentModel> Tournaments, PageInfo PageInfo)> GetTournamentsAsync(
+    public async Task<(List<TournamentModel> tournaments, PageInfo pageInfo)> GetTournamentsAsync(
         TournamentFilter filter,
         PageInfo pageInfo,
         NetTopologySuite.Geometries.Point? searchFrom = null,
@@ -296,7 +296,7 @@ internal class TournamentRepository(
     /// Saves the tournament and, when asked, unconfirms every active non-organizer participant in
     /// the same SaveChanges, so both changes commit or fail together.
     /// </summary>
-    public async Task<(TournamentModel Updated, List<int> ResetPlayerIds)> UpdateTournamentWithConfirmationResetAsync(
+    public async Task<(TournamentModel tournament, List<int> clearedPlayerIds)> UpdateTournamentWithConfirmationResetAsync(
         TournamentModel model, bool resetConfirmations, CancellationToken cancellationToken = default)
     {
         using var context = GetContext();
@@ -502,7 +502,7 @@ internal class TournamentRepository(
     /// TableNumber.
     /// </summary>
     public async Task<TournamentModel?> SetTablesCountAsync(
-        int tournamentId, byte tablesCount, IReadOnlyList<(int MatchId, byte TableNumber)> moves,
+        int tournamentId, byte tablesCount, IReadOnlyList<(int matchId, byte tableNumber)> moves,
         CancellationToken cancellationToken = default)
     {
         using var context = GetContext();

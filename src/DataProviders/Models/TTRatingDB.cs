@@ -2,6 +2,7 @@ using System.Text.Json;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 using NetTopologySuite.Geometries;
+using ALDENO.Tournaments;
 
 namespace ALDENO.DataProviders.Models
 {
@@ -156,6 +157,17 @@ namespace ALDENO.DataProviders.Models
                             c => c == null ? null : JsonSerializer.Deserialize<Dictionary<string, object>>(
                                     JsonSerializer.Serialize(c, (JsonSerializerOptions)null),
                                     (JsonSerializerOptions)null)));
+            });
+
+            // The schema and the plan are stored as JSON text.
+            modelBuilder.Entity<TournamentModel>(entity =>
+            {
+                entity.Property(t => t.Schema).HasConversion(
+                    v => v == null ? null : JsonSerializer.Serialize(v, (JsonSerializerOptions)null),
+                    v => v == null ? null : JsonSerializer.Deserialize<TournamentSchema>(v, (JsonSerializerOptions)null));
+                entity.Property(t => t.Plan).HasConversion(
+                    v => v == null ? null : JsonSerializer.Serialize(v, (JsonSerializerOptions)null),
+                    v => v == null ? null : JsonSerializer.Deserialize<TournamentSchema>(v, (JsonSerializerOptions)null));
             });
 
             // A player can join a given tournament only once.

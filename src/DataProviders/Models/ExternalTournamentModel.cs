@@ -1,0 +1,30 @@
+using System.ComponentModel.DataAnnotations.Schema;
+using ALDENO.Types;
+
+namespace ALDENO.DataProviders.Models;
+
+/// <summary>
+/// A tournament imported from an external rating site.
+/// </summary>
+public class ExternalTournamentModel
+{
+    public int Id { get; set; }
+    public string Link { get; set; } = string.Empty;
+    public string Name { get; set; } = string.Empty;
+    public DateTime OriginalDate { get; set; }
+    public DateTime ImportDate { get; set; }
+    public int ImportedById { get; set; }
+    public PlayerModel? ImportedBy { get; set; }
+    public bool IsFinished { get; set; }
+    public int? ChatId { get; set; }
+    public ChatModel? Chat { get; set; }
+    public int? TelegramMessageId { get; set; }
+    public int? TelegramTopicId { get; set; }
+    public int? RevertedById { get; set; }
+    /// <summary>The ids of the chat message that announced the import.</summary>
+    [NotMapped]
+    public TelegramIds TelegramIds => new(Chat?.TelegramChatId ?? 0, TelegramMessageId, TelegramTopicId);
+    /// <summary>A link to the announcing message.</summary>
+    [NotMapped]
+    public string TelegramPostLink => TelegramIds.ToPostLink();
+}

@@ -1,0 +1,8 @@
+namespace ALDENO.Translations.Models;
+
+/// <summary>
+/// 
+/// </summary>
+public class TranslationBase
+{
+}

@@ -1,0 +1,8 @@
+namespace ALDENO.Types.ApiResponses;
+
+/// <summary>
+/// Period of the dashboard figures.
+/// </summary>
+public enum DashboardPeriodKind
+{
+}

@@ -1,0 +1,8 @@
+namespace ALDENO.Types.ApiResponses;
+
+/// <summary>
+/// 
+/// </summary>
+public class DashboardResult
+{
+}

@@ -1,0 +1,8 @@
+namespace ALDENO.Types;
+
+/// <summary>
+/// Outcome of registering a game.
+/// </summary>
+public enum GameRegistrationStatus
+{
+}

@@ -1,0 +1,8 @@
+namespace ALDENO.Types;
+
+/// <summary>
+/// 
+/// </summary>
+public class LoadDialogData
+{
+}

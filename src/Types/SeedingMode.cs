@@ -1,0 +1,10 @@
+namespace ALDENO.Types;
+
+/// <summary>
+/// How participants are seeded into groups and brackets.
+/// </summary>
+public enum SeedingMode
+{
+    Rating,
+    Even
+}

@@ -1,0 +1,48 @@
+namespace ALDENO.Types;
+
+/// <summary>
+/// Why a tournament operation was refused.
+/// </summary>
+public enum TournamentServiceError
+{
+    AlreadyConfirmed,
+    AlreadyFinishedOrCancelled,
+    AlreadyRegistered,
+    CannotCancelAfterStart,
+    CannotEditActiveOrFinished,
+    CannotRevertToDraftWithConfirmedParticipants,
+    Forbidden,
+    InvalidMatchStatus,
+    InvalidStatus,
+    MatchAlreadyCompleted,
+    MatchNotCompleted,
+    MatchNotFound,
+    MatchNotOnTable,
+    MatchNotReady,
+    MatchNotStarted,
+    MatchNotWaitingConfirmation,
+    MatchScoreLocked,
+    MatchScoreTieNotAllowed,
+    NotEnoughParticipants,
+    NotParticipant,
+    NotRegistered,
+    OpenMatches,
+    OrganizerOnly,
+    ParticipantBusy,
+    ParticipantNotFound,
+    ParticipantRatingNotEligible,
+    RegistrationClosed,
+    RemovedByOrganizer,
+    RequiredFieldsMissing,
+    SetsOutOfRange,
+    StageNotInFormat,
+    StartDateInPast,
+    TableNumberOutOfRange,
+    TableNumberRequired,
+    TableOccupied,
+    TablesCountBelowActive,
+    TournamentFull,
+    TournamentNotActive,
+    TournamentNotFound,
+    UnconfirmedParticipants,
+}

@@ -1,0 +1,13 @@
+namespace ALDENO.Types;
+
+/// <summary>
+/// Life cycle of a tournament.
+/// </summary>
+public enum TournamentStatus
+{
+    Draft,
+    Registration,
+    Active,
+    Finished,
+    Cancelled
+}
