@@ -1,8 +1,17 @@
 using Microsoft.EntityFrameworkCore;
+using Telegram.Bot;
+using ALDENO.Actions;
+using ALDENO.Actions.Abstractions;
+using ALDENO.Cache;
+using ALDENO.Commands;
+using ALDENO.Commands.Abstractions;
 using ALDENO.Configuration;
+using ALDENO.Core;
 using ALDENO.DataProviders;
 using ALDENO.DataProviders.Abstractions;
 using ALDENO.DataProviders.Models;
+using ALDENO.Services;
+using ALDENO.Services.Abstractions;
 
 var builder = Host.CreateApplicationBuilder(args);
 Program.ConfigureServices(builder.Services, builder.Configuration);
@@ -24,9 +33,13 @@ public partial class Program
         var connectionString = configuration.GetConnectionString("TTRatingDB")
             ?? throw new InvalidOperationException("The connection string TTRatingDB is missing.");
         var aldenoConfiguration = configuration.GetSection(nameof(AldenoConfiguration)).Get<AldenoConfiguration>() ?? new();
+        var botSettings = configuration.GetSection(nameof(BotSettings)).Get<BotSettings>() ?? new();
+        botSettings.Configuration = aldenoConfiguration;
 
         services.AddSingleton(TimeProvider.System);
         services.AddSingleton(aldenoConfiguration);
+        services.AddSingleton(botSettings);
+        services.AddMemoryCache();
         services.AddTransient(sp => new TTRatingDB(sp.GetRequiredService<ILoggerFactory>(), connectionString));
         services.AddTransient<IDbService>(sp => new DbService(sp.GetRequiredService<ILoggerFactory>(), connectionString,
             aldenoConfiguration, sp.GetRequiredService<TimeProvider>()));
@@ -34,6 +47,28 @@ public partial class Program
             aldenoConfiguration, sp.GetRequiredService<TimeProvider>()));
         services.AddTransient<IExternalTournamentRepository>(sp => new ExternalTournamentRepository(sp.GetRequiredService<ILoggerFactory>(),
             connectionString, aldenoConfiguration, sp.GetRequiredService<TimeProvider>()));
+        services.AddTransient<IChatService>(sp => new ChatService(sp.GetRequiredService<ILoggerFactory>(), connectionString,
+            sp.GetRequiredService<TimeProvider>()));
+        services.AddTransient<IPlayerRepository>(sp => new PlayerRepository(sp.GetRequiredService<ILoggerFactory>(), connectionString,
+            aldenoConfiguration, sp.GetRequiredService<TimeProvider>()));
+
+        // Telegram: a client per scope, so a new scope gets a new connection.
+        services.AddHttpClient(nameof(ITelegramBotClient), client => client.Timeout = TimeSpan.FromSeconds(botSettings.RequestTimeoutSeconds))
+            .AddTypedClient<ITelegramBotClient>(httpClient =>
+                new TelegramBotClient(new TelegramBotClientOptions(botSettings.Token, botSettings.BaseUrl), httpClient));
+        services.AddSingleton<ICacheProvider, CacheProvider>();
+        services.AddScoped<IEphemeralMessenger, EphemeralMessenger>();
+        services.AddScoped<IErrorReporting, ErrorReporting>();
+        services.AddScoped<ICommandBuilder, CommandBuilder>();
+        services.AddScoped<UpdateHandler>();
+        services.AddScoped<IReceiverService, ReceiverService>();
+        services.AddHostedService<PollingService>();
+
+        // Actions
+        services.AddScoped<CustomTitle>();
+        services.AddScoped<HelpAction>();
+        services.AddScoped<ChatSettingsAction>();
+        services.AddScoped<IUnclassifiedAction, UnclassifiedAction>();
     }
 
     /// <summary>

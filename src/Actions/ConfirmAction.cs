@@ -17,7 +17,6 @@ using ALDENO.Helpers;
 using ALDENO.PushNotifications;
 using ALDENO.RatingSystems;
 using ALDENO.Services;
-using ALDENO.Telegram;
 using ALDENO.Translations;
 using ALDENO.Types;
 

@@ -3,7 +3,7 @@ using Microsoft.Extensions.Logging;
 using Telegram.Bot;
 using Telegram.Bot.Types;
 using ALDENO.Cache;
-using ALDENO.Services.Abstractions;
+using ALDENO.DataProviders.Abstractions;
 using ALDENO.DataProviders.Models;
 using ALDENO.Core;
 
@@ -16,7 +16,7 @@ namespace ALDENO.Actions
     public class CustomTitle
     {
         private ITelegramBotClient _botClient;
-        private IPlayerService _playerService;
+        private IPlayerRepository _playerService;
 
         private readonly ILogger<CustomTitle> _logger;
         private readonly ICacheProvider _cache;
@@ -28,7 +28,7 @@ namespace ALDENO.Actions
             ILogger<CustomTitle> logger,
             ITelegramBotClient _botClient,
             ICacheProvider cache,
-            IPlayerService _playerService,
+            IPlayerRepository _playerService,
             BotSettings botSettings)
         {
             this._botClient = _botClient;

@@ -6,11 +6,15 @@ using Telegram.Bot.Types;
 using Telegram.Bot.Types.Enums;
 using Telegram.Bot.Types.InlineQueryResults;
 using Telegram.Bot.Types.ReplyMarkups;
+using ALDENO.Commands;
 using ALDENO.Commands.Models;
+using ALDENO.Core;
+using ALDENO.DataProviders.Abstractions;
 using ALDENO.DataProviders.Models;
 using ALDENO.Extensions;
 using ALDENO.Helpers;
 using ALDENO.Models;
+using ALDENO.Pagination;
 using ALDENO.Services.Abstractions;
 using ALDENO.Translations;
 
@@ -21,6 +25,14 @@ public class HelpAction : ActionsBase
 	private readonly ILogger<HelpAction> _logger;
 	private readonly ITelegramBotClient _botClient;
 	private readonly IEphemeralMessenger _ephemeralMessenger;
+
+	public HelpAction(ILogger<HelpAction> logger, IDbService database, BotSettings botSettings, ITelegramBotClient botClient,
+		IEphemeralMessenger ephemeralMessenger) : base(logger, database, botSettings)
+	{
+		_logger = logger;
+		_botClient = botClient;
+		_ephemeralMessenger = ephemeralMessenger;
+	}
 
 	internal virtual string GenerateWelcomeText(TranslationBase translation)
 	{
@@ -312,4 +324,28 @@ public class HelpAction : ActionsBase
 		});
 		return new InlineKeyboardMarkup(searchSwitchButtons);
 	}	
+
+	/// <summary>
+	/// Answers an inline query with the players whose names match it. The button under the
+	/// results opens the bot to go on searching.
+	/// </summary>
+	public async Task SearchAsync(InlineQuery inlineQuery, CancellationToken cancellationToken)
+	{
+		var (results, _) = await _database.SearchByName(inlineQuery.Query.Trim(), new PageInfo { PageSize = 20 },
+			cancellationToken: cancellationToken);
+		var articles = results.Select(r => new InlineQueryResultArticle(
+			r.Player.Id.ToString(),
+			r.Player.GetDisplayName(),
+			new InputTextMessageContent(r.Player.ToUserLink()) { ParseMode = ParseMode.Html })
+		{
+			Description = string.Join(" / ", r.Player.Hands.OrderBy(h => h.HandType).Select(h => h.Rating)),
+		});
+		var searchPayload = new string(inlineQuery.Query.Trim().Replace(' ', '_').Where(c => char.IsAsciiLetterOrDigit(c) || c == '_').ToArray());
+		await _botClient.AnswerInlineQuery(inlineQuery.Id, articles, cacheTime: 0, isPersonal: true,
+			button: new InlineQueryResultsButton(Translation().Search_Button_Continue_search)
+			{
+				StartParameter = CommandBuilder.SearchStartPrefix + searchPayload[..Math.Min(searchPayload.Length, 50)],
+			},
+			cancellationToken: cancellationToken);
+	}
 }

@@ -477,7 +477,7 @@ public class UpdateHandler : IUpdateHandler
             player.Id, message.Type);
 
         // Messages about a member leaving do not refresh the title or avatar.
-        if (message.Type == MessageType.ChatMemberLeft)
+        if (message.Type == MessageType.LeftChatMember)
         {
             _logger.LogDebug("Skipping - LeftChatMember message");
             return;

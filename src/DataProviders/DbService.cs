@@ -84,7 +84,7 @@ internal class DbService(ILoggerFactory loggerFactory, string connectionString, 
     public async Task<HandModel> GetHandAsync(int handId, bool includeHands = false)
     {
         await using var context = GetContext();
-        IQueryable<HandModel> query = context.Hands.AsNoTracking();
+        IQueryable<HandModel> query = context.Hands.AsNoTrackingWithIdentityResolution();
         if (includeHands)
         {
             query = query.Include(h => h.Player).ThenInclude(p => p.Hands);
@@ -124,11 +124,11 @@ internal class DbService(ILoggerFactory loggerFactory, string connectionString, 
     private async Task<PlayerModel> GetOrCreatePlayerAsync(TTRatingDB context, long telegramId, string? telegramUsername, string name,
         long? telegramChatId, string? languageCode, CancellationToken cancellationToken)
     {
-        var player = await context.Players.Include(p => p.PlayersChats)
+        var player = await context.Players.Include(p => p.PlayersChats).Include(p => p.Hands)
                          .FirstOrDefaultAsync(p => p.TelegramUserId == telegramId, cancellationToken)
                      ?? (telegramUsername == null
                          ? null
-                         : await context.Players.Include(p => p.PlayersChats)
+                         : await context.Players.Include(p => p.PlayersChats).Include(p => p.Hands)
                              .FirstOrDefaultAsync(p => p.TelegramUserId == null && !p.IsExternal && p.TelegramUsername == telegramUsername, cancellationToken));
         if (player == null)
         {
@@ -197,7 +197,7 @@ internal class DbService(ILoggerFactory loggerFactory, string connectionString, 
     {
         await using var context = GetContext();
         var excluded = excludedPlayerIds?.ToList() ?? [];
-        IQueryable<PlayerModel> query = context.Players.AsNoTracking()
+        IQueryable<PlayerModel> query = context.Players.AsNoTrackingWithIdentityResolution()
             .Include(p => p.Hands)
             .Where(p => !excluded.Contains(p.Id))
             .Where(p => p.Name.Contains(pattern) || (p.CustomName != null && p.CustomName.Contains(pattern)) ||

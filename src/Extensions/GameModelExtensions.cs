@@ -1,4 +1,6 @@
+using System.Globalization;
 using ALDENO.DataProviders.Models;
+using ALDENO.Helpers;
 using ALDENO.Types;
 using Microsoft.EntityFrameworkCore;
 
@@ -39,4 +41,10 @@ public static class GameModelExtensions
     /// </summary>
     public static Task<GameModel?> SingleOrDefaultAsync(this IQueryable<GameModel> games, TelegramIds ids, CancellationToken cancellationToken = default) =>
         games.With(ids).SingleOrDefaultAsync(cancellationToken);
+
+    /// <summary>
+    /// The language of the game's card.
+    /// </summary>
+    public static CultureInfo GetCultureInfo(this GameModel game, string? chatLanguage) =>
+        CultureInfoHelper.GetCultureInfo(game, chatLanguage);
 }

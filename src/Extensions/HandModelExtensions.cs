@@ -1,10 +1,12 @@
+using System.Globalization;
 using ALDENO.Configuration;
 using ALDENO.DataProviders.Models;
+using ALDENO.Helpers;
 
 namespace ALDENO.Extensions;
 
 /// <summary>
-/// Qualification of a hand.
+/// Qualification, names and links of a hand.
 /// </summary>
 public static class HandModelExtensions
 {
@@ -13,4 +15,19 @@ public static class HandModelExtensions
     /// </summary>
     public static bool IsNotQualified(this HandModel hand) =>
         !hand.IsRated && hand.QualificationPoints < AldenoConfiguration.EloQualificationPoints;
+
+    public static string ToHistoryLink(this HandModel hand, string botName) =>
+        LinkHelper.HistoryLink(botName, hand.PlayerId, hand.Player?.GetDisplayName() ?? hand.Name);
+
+    public static string ToUserLink(this HandModel hand) =>
+        hand.Player?.ToUserLink() ?? hand.Name;
+
+    /// <summary>
+    /// The display name isolated from the text around it, so a right-to-left name keeps its place.
+    /// </summary>
+    public static string GetDisplayNameRTL(this HandModel hand) =>
+        $"\u2068{hand.Player?.GetDisplayName() ?? hand.Name}\u2069";
+
+    public static CultureInfo GetCultureInfo(this HandModel hand, string? chatLanguage = null) =>
+        CultureInfoHelper.GetCultureInfo(hand, chatLanguage);
 }

@@ -9,7 +9,7 @@ using ALDENO.DataProviders.Models;
 using ALDENO.DataProviders.Models.Comparers;
 using ALDENO.Extensions;
 using ALDENO.Helpers;
-using ALDENO.Messages.Helpers;
+using ALDENO.Helpers.Messages;
 using ALDENO.Translations;
 using ALDENO.Types;
 

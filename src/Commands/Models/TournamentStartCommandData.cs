@@ -1,0 +1,8 @@
+namespace ALDENO.Commands.Models;
+
+/// <summary>
+/// 
+/// </summary>
+public class TournamentStartCommandData
+{
+}
