@@ -501,7 +501,7 @@ internal class TournamentRepository(
     /// tournament columns keep their stored values; each move touches only that match's
     /// TableNumber.
     /// </summary>
-    public async Task<TournamentModel?> SetTablesCountAsync(
+    public async Task<TournamentModel> SetTablesCountAsync(
         int tournamentId, byte tablesCount, IReadOnlyList<(int matchId, byte tableNumber)> moves,
         CancellationToken cancellationToken = default)
     {
@@ -568,9 +568,9 @@ internal class TournamentRepository(
                 continue;
             }
 
-            // Live, played and walkover matches keep the set count they were played with.
-            if (match.Status is TournamentMatchStatus.Live or TournamentMatchStatus.Played
-                or TournamentMatchStatus.Walkover)
+            // Live, completed and walkover matches keep the set count they were played with.
+            if (TableQueuePlanner.IsLive(match.Status)
+                || match.Status is TournamentMatchStatus.Completed or TournamentMatchStatus.Walkover)
             {
                 continue;
             }
@@ -605,7 +605,7 @@ internal class TournamentRepository(
         // Long rounds only apply to the mixed consolation format and are at least 1 there; every
         // other type stores null.
         tournament.LongRounds = tournamentType == TournamentType.ConsolationMixed
-            ? (byte?)Math.Max(1, tournament.LongRounds ?? 1) : null;
+            ? Math.Max((byte)1, tournament.LongRounds ?? (byte)1) : null;
 
         var activeParticipants = tournament.Participants
             .Where(p => p.RemovedAt == null)
@@ -675,7 +675,7 @@ internal class TournamentRepository(
         return tournamentType switch
         {
             TournamentType.RoundRobin => new RoundRobinScheduler(),
-            // Pre-schema fallbacks: bracket / mixed get three groups by default.
+            // Pre-schema fallbacks: bracket / mixed play the type's default schema (three sets).
             TournamentType.SingleElimination => new SchemaBracketScheduler(
                 schema ?? SchemaCalculator.DefaultSchemaFor(tournamentType, 3)),
             TournamentType.Mixed => new SchemaGroupScheduler(
@@ -706,7 +706,7 @@ internal class TournamentRepository(
             && TournamentFormatCatalog.GetFlags(schema.Type ?? string.Empty) is { Groups: true }
             && tournament.Matches.Where(m => GroupRoundCoding.IsGroupRound(m.Round)).ToList() is { Count: > 0 } gm
             && !tournament.Matches.Any(m => !GroupRoundCoding.IsGroupRound(m.Round))
-            && gm.All(m => m.Status is TournamentMatchStatus.Played or TournamentMatchStatus.Walkover))
+            && gm.All(m => m.Status is TournamentMatchStatus.Completed or TournamentMatchStatus.Walkover))
         {
             List<TournamentParticipantModel> active =
                 [.. tournament.Participants.Where(p => p.RemovedAt == null)];
@@ -717,7 +717,7 @@ internal class TournamentRepository(
             {
                 DateTime assignedAt = _now();
                 // All second-stage matches get the non-group set count from the schema.
-                byte secondStageSets = StageSets.ForMatch(schema, isGroupStage: false);
+                byte secondStageSets = StageSets.ForMatch(schema, isGroupMatch: false);
                 foreach (TournamentMatchModel match in secondStageMatches)
                 {
                     match.TournamentId = tournamentId;

@@ -20,12 +20,13 @@ namespace ALDENO.Tournaments;
 public static class TableQueuePlanner
 {
     /// <summary>
-    /// A match counts as live while scheduled, ready or playing; a live match holds its table and
-    /// makes both its participants busy.
+    /// A match counts as live from its call to a table until its score is confirmed (called,
+    /// playing, or waiting for confirmation); a live match holds its table and makes both its
+    /// participants busy.
     /// </summary>
     public static bool IsLive(TournamentMatchStatus status)
-        => status is TournamentMatchStatus.Scheduled or TournamentMatchStatus.Ready
-                  or TournamentMatchStatus.Playing;
+        => status is TournamentMatchStatus.Called or TournamentMatchStatus.Active
+                  or TournamentMatchStatus.InProgress;
 
     private static bool IsFinished(TournamentMatchStatus status)
         => status is TournamentMatchStatus.Completed or TournamentMatchStatus.Walkover;

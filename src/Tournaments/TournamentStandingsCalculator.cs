@@ -479,7 +479,7 @@ public class TournamentStandingsCalculator
         }
 
         var ordered = participants
-            .OrderBy(p => eliminatedInRound.TryGetValue(p.Id, out var r) ? -r : 0)
+            .OrderBy(p => eliminatedInRound.TryGetValue(p.Id, out var r) ? -r : -(maxRound + 1))
             .ThenBy(p => p.Id)
             .ToList();
 

@@ -2,7 +2,6 @@ using NetTopologySuite.Geometries;
 using NetTopologySuite.Geometries.Implementation;
 using ALDENO.DataProviders.Models;
 using ALDENO.Pagination;
-using ALDENO.Services;
 using ALDENO.Tournaments;
 using ALDENO.Types;
 
@@ -97,14 +96,15 @@ public interface ITournamentRepository {
     Task RemoveParticipantAsync(int participantId, bool hardDelete, CancellationToken cancellationToken = default);
     /// <summary>
     /// Sets the Confirmed flag. ResetConfirmationsAsync clears it again after any gating edit.
+    /// Null for a missing or removed participant.
     /// </summary>
-    Task<TournamentParticipantModel> ConfirmParticipationAsync(int participantId, CancellationToken cancellationToken = default);
+    Task<TournamentParticipantModel?> ConfirmParticipationAsync(int participantId, CancellationToken cancellationToken = default);
 
     /// <summary>
     /// Changes the hand type chosen at registration for this participant only. PlayerModel
-    /// preferences stay untouched.
+    /// preferences stay untouched. Null for a missing or removed participant.
     /// </summary>
-    Task<TournamentParticipantModel> UpdateParticipantHandTypeAsync(int participantId, HandType handType, CancellationToken cancellationToken = default);
+    Task<TournamentParticipantModel?> UpdateParticipantHandTypeAsync(int participantId, HandType handType, CancellationToken cancellationToken = default);
 
     /// <summary>
     /// Clears the <c>Confirmed</c> flag for every active participant of the tournament, optionally keeping
@@ -136,9 +136,10 @@ public interface ITournamentRepository {
     Task<TournamentModel> SetTablesCountAsync(int tournamentId, byte tablesCount, IReadOnlyList<(int matchId, byte tableNumber)> moves, CancellationToken cancellationToken = default);
 
     /// <summary>
-    /// Sets the number of sets needed to win a match, for a single stage only.
+    /// Sets the number of sets needed to win a match, for a single stage only. Null for an
+    /// unknown tournament.
     /// </summary>
-    Task<TournamentModel> SetStageSetsAsync(int tournamentId, TournamentStage stage, byte setsToWin, CancellationToken cancellationToken = default);
+    Task<TournamentModel?> SetStageSetsAsync(int tournamentId, TournamentStage stage, byte setsToWin, CancellationToken cancellationToken = default);
 
     /// <summary>
     /// Builds the match schedule across the given tables for the chosen type and schema, and

@@ -10,14 +10,15 @@ public class TournamentMatchModel
     public int Id { get; set; }
     public int TournamentId { get; set; }
     public TournamentModel? Tournament { get; set; }
-    public int Round { get; set; }
+    /// <summary>Round number; negative for group rounds (GroupRoundCoding), null for lower-bracket matches without one.</summary>
+    public int? Round { get; set; }
     public BracketKind Bracket { get; set; }
     public int? Participant1Id { get; set; }
     public TournamentParticipantModel? Participant1 { get; set; }
     public int? Participant2Id { get; set; }
     public TournamentParticipantModel? Participant2 { get; set; }
-    public byte? Score1 { get; set; }
-    public byte? Score2 { get; set; }
+    public decimal? Score1 { get; set; }
+    public decimal? Score2 { get; set; }
     public TournamentMatchStatus Status { get; set; }
     public byte? TableNumber { get; set; }
     public byte? SetsToWin { get; set; }

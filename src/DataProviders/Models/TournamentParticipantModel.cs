@@ -14,7 +14,8 @@ public class TournamentParticipantModel
     public PlayerModel? Player { get; set; }
     public HandType HandType { get; set; }
     public bool Confirmed { get; set; }
-    public int? Seed { get; set; }
+    /// <summary>Seed given by the organizer; participants without one follow in id order.</summary>
+    public int? SeedNumber { get; set; }
     public DateTime RegisteredAt { get; set; }
     public DateTime? RemovedAt { get; set; }
 }

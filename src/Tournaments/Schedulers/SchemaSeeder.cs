@@ -9,13 +9,13 @@ namespace ALDENO.Tournaments.Schedulers
         /// </summary>
         public static List<TournamentParticipantModel> Seed(
             IEnumerable<TournamentParticipantModel> participants,
-            SeedingMode mode)
+            SeedingMode? mode)
         {
             return BracketBuilder.SeedByRating(participants);
         }
 
         public static List<List<TournamentParticipantModel>> DistributeIntoGroups(
-            List<TournamentParticipantModel> seeded, int[] groupSizes, SeedingMode mode)
+            List<TournamentParticipantModel> seeded, int[] groupSizes, SeedingMode? mode)
         {
             int n = groupSizes.Length;
             var groups = new List<List<TournamentParticipantModel>>(n);
@@ -34,7 +34,7 @@ namespace ALDENO.Tournaments.Schedulers
                         break;
                     }
                 // Even mode deals players one per group, always starting again from group 1. Any
-                // other mode deals snake-style, reversing direction each pass.
+                // other mode, null included, deals snake-style, reversing direction each pass.
                 case SeedingMode.Even:
                     AssignRoundRobin(seeded, groups, groupSizes, snake: false);
                     break;
