@@ -10,6 +10,7 @@ using ALDENO.Core;
 using ALDENO.DataProviders;
 using ALDENO.DataProviders.Abstractions;
 using ALDENO.DataProviders.Models;
+using ALDENO.PushNotifications;
 using ALDENO.Services;
 using ALDENO.Services.Abstractions;
 
@@ -49,6 +50,8 @@ public partial class Program
             connectionString, aldenoConfiguration, sp.GetRequiredService<TimeProvider>()));
         services.AddTransient<IChatService>(sp => new ChatService(sp.GetRequiredService<ILoggerFactory>(), connectionString,
             sp.GetRequiredService<TimeProvider>()));
+        services.AddTransient<ITournamentRepository>(sp => new TournamentRepository(sp.GetRequiredService<ILoggerFactory>(), connectionString,
+            sp.GetRequiredService<TimeProvider>()));
         services.AddTransient<IPlayerRepository>(sp => new PlayerRepository(sp.GetRequiredService<ILoggerFactory>(), connectionString,
             aldenoConfiguration, sp.GetRequiredService<TimeProvider>()));
 
@@ -63,6 +66,7 @@ public partial class Program
         services.AddScoped<UpdateHandler>();
         services.AddScoped<IReceiverService, ReceiverService>();
         services.AddHostedService<PollingService>();
+        services.AddSingleton<ITournamentRefreshDebouncer, TournamentRefreshDebouncer>();
 
         // Actions
         services.AddScoped<CustomTitle>();

@@ -1,0 +1,8 @@
+namespace ALDENO.Actions;
+
+/// <summary>
+/// 
+/// </summary>
+public class Discarder
+{
+}

@@ -1,0 +1,8 @@
+namespace ALDENO.Dialogs;
+
+/// <summary>
+/// 
+/// </summary>
+public class Dialog
+{
+}

@@ -1,0 +1,8 @@
+namespace ALDENO.ExternalRatings.Models;
+
+/// <summary>
+/// 
+/// </summary>
+public class ExternalProfile
+{
+}
