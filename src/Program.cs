@@ -68,6 +68,13 @@ public partial class Program
         services.AddHostedService<PollingService>();
         services.AddSingleton<ITournamentRefreshDebouncer, TournamentRefreshDebouncer>();
 
+        // Push: FCM HTTP v1 messages to the address in the Fcm section; resolved per scope (the
+        // debouncer takes it from a scope of its own).
+        var fcmSettings = configuration.GetSection(FcmSettings.SectionName).Get<FcmSettings>() ?? new();
+        services.AddSingleton(fcmSettings);
+        services.AddHttpClient(FcmNotificationService.HttpClientName, client => client.Timeout = TimeSpan.FromSeconds(fcmSettings.RequestTimeoutSeconds));
+        services.AddScoped<IFcmNotificationService, FcmNotificationService>();
+
         // Actions
         services.AddScoped<CustomTitle>();
         services.AddScoped<HelpAction>();
