@@ -5,12 +5,15 @@ using ALDENO.Actions.Abstractions;
 using ALDENO.Cache;
 using ALDENO.Commands;
 using ALDENO.Commands.Abstractions;
+using ALDENO.Commands.Parsers;
 using ALDENO.Configuration;
 using ALDENO.Core;
 using ALDENO.DataProviders;
 using ALDENO.DataProviders.Abstractions;
 using ALDENO.DataProviders.Models;
+using ALDENO.Dialogs;
 using ALDENO.PushNotifications;
+using ALDENO.RatingSystems;
 using ALDENO.Services;
 using ALDENO.Services.Abstractions;
 
@@ -52,6 +55,8 @@ public partial class Program
             sp.GetRequiredService<TimeProvider>()));
         services.AddTransient<ITournamentRepository>(sp => new TournamentRepository(sp.GetRequiredService<ILoggerFactory>(), connectionString,
             sp.GetRequiredService<TimeProvider>()));
+        services.AddTransient<IDialogRepository>(sp => new DialogRepository(sp.GetRequiredService<ILoggerFactory>(), connectionString,
+            aldenoConfiguration, sp.GetRequiredService<TimeProvider>()));
         services.AddTransient<IPlayerRepository>(sp => new PlayerRepository(sp.GetRequiredService<ILoggerFactory>(), connectionString,
             aldenoConfiguration, sp.GetRequiredService<TimeProvider>()));
 
@@ -75,7 +80,18 @@ public partial class Program
         services.AddHttpClient(FcmNotificationService.HttpClientName, client => client.Timeout = TimeSpan.FromSeconds(fcmSettings.RequestTimeoutSeconds));
         services.AddScoped<IFcmNotificationService, FcmNotificationService>();
 
+        // Ratings
+        services.AddSingleton<IRatingSystem, EloRatingSystem>();
+        services.AddScoped<IRatingCalculator, RatingCalculator>();
+
         // Actions
+        services.AddScoped<Dialog>();
+        services.AddScoped<Discarder>();
+        services.AddScoped<GameMessageGenerator>();
+        services.AddScoped<IPlayerEntityParser, PlayerEntityParser>();
+        services.AddScoped<INewGameAction, NewGameAction>();
+        services.AddScoped<IConfirmAction, ConfirmAction>();
+        services.AddScoped<IDiscardAction, DiscardAction>();
         services.AddScoped<CustomTitle>();
         services.AddScoped<HelpAction>();
         services.AddScoped<ChatSettingsAction>();

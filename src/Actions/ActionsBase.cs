@@ -1,10 +1,14 @@
 using System.Globalization;
 using Microsoft.Extensions.Logging;
+using Telegram.Bot;
 using Telegram.Bot.Types;
+using Telegram.Bot.Types.Enums;
 using ALDENO.Actions.Abstractions;
 using ALDENO.Core;
 using ALDENO.DataProviders.Abstractions;
 using ALDENO.DataProviders.Models;
+using ALDENO.Extensions;
+using ALDENO.Services;
 using ALDENO.Helpers;
 
 namespace ALDENO.Actions;
@@ -76,4 +80,55 @@ public abstract class ActionsBase(ILogger logger, IDbService database, BotSettin
     protected bool IsSuperAdmin(PlayerModel player) => player.TelegramUserId == _botSettings.Configuration.SuperAdmin;
 
     protected bool IsSuperAdmin(User user) => user.Id == _botSettings.Configuration.SuperAdmin;
+
+    /// <summary>
+    /// A private message to the hand's player, when the player has a Telegram account.
+    /// </summary>
+    protected async Task SafeRespondPersonalMessage(ITelegramBotClient botClient, HandModel hand, string text, CancellationToken cancellationToken)
+    {
+        if (hand.TelegramUserId is { } userId)
+        {
+            await botClient.SafeRespondPersonalMessage(logger, _database, userId, text, cancellationToken);
+        }
+    }
+
+    /// <summary>
+    /// Redraws the players' private confirmation cards that list any of the games, each with the
+    /// state of all the games on it.
+    /// </summary>
+    protected async Task RefreshBatchPmCardsAsync(ITelegramBotClient botClient, IGameRepository gameRepository, GameMessageGenerator messageGenerator,
+        IEnumerable<GameModel> games, string chatLanguage, CancellationToken cancellationToken)
+    {
+        var gameList = games.ToList();
+        var cards = await gameRepository.GetConfirmationMessagesForGamesAsync(gameList.Select(g => g.Id));
+        foreach (var card in cards)
+        {
+            var cardGameIds = card.Games.Select(cg => cg.GameId).ToHashSet();
+            var cardGames = gameList.Where(g => cardGameIds.Contains(g.Id)).ToList();
+            var recipient = cardGames.Select(g => g.PlayerHand1.PlayerId == card.PlayerId ? g.PlayerHand1 : g.PlayerHand2)
+                .FirstOrDefault(h => h.PlayerId == card.PlayerId);
+            if (recipient == null)
+            {
+                continue;
+            }
+
+            var text = messageGenerator.Confirmation(cardGames, chatLanguage, out var keyboard, recipient: recipient);
+            AddDeferred(botClient.SafeEditMessageText(logger, card.TelegramChatId, card.MessageId, text, ParseMode.Html, keyboard,
+                LinkPreviewOptions.Disabled, cancellationToken));
+        }
+    }
+
+    /// <summary>
+    /// The players whose private confirmation cards show only confirmed or discarded games: the
+    /// card already tells them the outcome.
+    /// </summary>
+    protected async Task<HashSet<int>> GetTerminalCardPlayersAsync(IGameRepository gameRepository, IEnumerable<GameModel> batchGames)
+    {
+        var games = batchGames.ToDictionary(g => g.Id);
+        var cards = await gameRepository.GetConfirmationMessagesForGamesAsync(games.Keys);
+        return cards
+            .Where(c => c.Games.All(cg => !games.TryGetValue(cg.GameId, out var g) || g.IsConfirmed() || g.IsDiscarded()))
+            .Select(c => c.PlayerId)
+            .ToHashSet();
+    }
 }

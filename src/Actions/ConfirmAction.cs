@@ -7,8 +7,8 @@ using Telegram.Bot.Types.Enums;
 using Telegram.Bot.Types.ReplyMarkups;
 using ALDENO.Actions.Abstractions;
 using ALDENO.Configuration;
+using ALDENO.Core;
 using ALDENO.DataProviders.Abstractions;
-using ALDENO.DataProviders.HelperModels;
 using ALDENO.DataProviders.Models;
 using ALDENO.DataProviders.Models.Comparers;
 using ALDENO.Exceptions;
@@ -42,6 +42,22 @@ public class ConfirmAction : ActionsBase, IConfirmAction
     public const string MATCH_DISCARDED = "MatchDiscarded";
     public const string MATCH_CONFIRMED_ALL = "MatchConfirmedAll";
     public const string MATCH_DISCARDED_ALL = "MatchDiscardedAll";
+
+    public ConfirmAction(ILogger<ConfirmAction> logger, IDbService database, BotSettings botSettings, ITelegramBotClient client,
+        IGameRepository gameRepository, IChatService chatService, CustomTitle customTitle, GameMessageGenerator gameMessageGenerator,
+        IRatingCalculator ratingCalculator, IDiscardAction discardAction, IFcmNotificationService fcmNotificationService)
+        : base(logger, database, botSettings)
+    {
+        _logger = logger;
+        _client = client;
+        _gameRepository = gameRepository;
+        _chatService = chatService;
+        _customTitle = customTitle;
+        _gameMessageGenerator = gameMessageGenerator;
+        _ratingCalculator = ratingCalculator;
+        _discardAction = discardAction;
+        _fcmNotificationService = fcmNotificationService;
+    }
 
     public async Task ConfirmGameAsync(CallbackQuery callbackQuery, PlayerModel player, CancellationToken cancellationToken)
     {
@@ -148,7 +164,7 @@ public class ConfirmAction : ActionsBase, IConfirmAction
                 
                 AddDeferred(_client.SafeAnswerCallbackQuery(_logger, callbackQuery.Id, Translation().Discard_accepted, cancellationToken: cancellationToken));
                 
-                await _discardAction.DiscardGameAsync(game, player, isWonDiscard: true, chatLanguage: chatLanguage, cancellationToken: cancellationToken);
+                await _discardAction.DiscardGameAsync(game, player, updateMessages: true, chatLanguage: chatLanguage, cancellationToken: cancellationToken);
                 
                 break;
             default:

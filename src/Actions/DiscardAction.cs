@@ -14,7 +14,6 @@ using ALDENO.DataProviders.Models;
 using ALDENO.Dialogs;
 using ALDENO.Extensions;
 using ALDENO.Helpers;
-using ALDENO.Models.Telegram;
 using ALDENO.PushNotifications;
 using ALDENO.Services;
 using ALDENO.Services.Abstractions;
@@ -40,6 +39,22 @@ namespace ALDENO.Actions
         public const string SELECT_GAME = "SelectGameDiscard";
         public const string CONFIRM_DISCARD = "ConfirmDiscard";
         public const string CONFIRM_ALL = "ConfirmAll";
+
+        public DiscardAction(ILogger<DiscardAction> logger, IDbService database, BotSettings botSettings, ITelegramBotClient botClient,
+            IGameRepository gameRepository, IChatService chatService, Dialog dialog, Discarder discarder, GameMessageGenerator messageGenerator,
+            IFcmNotificationService notificationService, IEphemeralMessenger ephemeralMessenger)
+            : base(logger, database, botSettings)
+        {
+            _logger = logger;
+            _botClient = botClient;
+            _gameRepository = gameRepository;
+            _chatService = chatService;
+            _dialog = dialog;
+            _discarder = discarder;
+            _messageGenerator = messageGenerator;
+            _notificationService = notificationService;
+            _ephemeralMessenger = ephemeralMessenger;
+        }
 
 
         public async Task AskDiscardAsync(IEnumerable<GameModel> discardingGames, CallbackQuery callbackQuery, PlayerModel confirmer, string chatLanguage, CancellationToken cancellationToken)

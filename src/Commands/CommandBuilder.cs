@@ -10,11 +10,15 @@ using ALDENO.Commands.Abstractions;
 using ALDENO.Commands.Implementations;
 using ALDENO.Commands.Implementations.AdminCommands;
 using ALDENO.Commands.Models;
+using ALDENO.Commands.Parsers;
 using ALDENO.Core;
 using ALDENO.DataProviders.Abstractions;
 using ALDENO.DataProviders.Models;
+using ALDENO.Dialogs;
+using ALDENO.Extensions;
 using ALDENO.Helpers;
 using ALDENO.Models;
+using ALDENO.Types;
 
 namespace ALDENO.Commands;
 
@@ -35,7 +39,9 @@ public class CommandBuilder(IServiceProvider services, IChatService chatService,
         var culture = CultureInfoHelper.GetCultureInfo(player, chatLanguage);
         if (!TryParseCommand(message, botSettings.Name, out var name, out var arguments))
         {
-            return null!;
+            return await CreateDialogCommandAsync(message, player, culture)
+                ?? await CreateGameCommandAsync(message, player, culture, botSettings)
+                ?? null!;
         }
 
         return name switch
@@ -68,7 +74,100 @@ public class CommandBuilder(IServiceProvider services, IChatService chatService,
 
     public AbstractCommand CreateCommand(CallbackQuery callbackQuery, PlayerModel? player, BotSettings botSettings)
     {
-        return null!;
+        var culture = CultureInfoHelper.GetCultureInfo(player);
+        var data = callbackQuery.Data ?? string.Empty;
+        return data switch
+        {
+            ConfirmAction.MATCH_CONFIRMED or ConfirmAction.MATCH_DISCARDED =>
+                Run<IConfirmAction>(culture, (action, ct) => action.ConfirmGameAsync(callbackQuery, player!, ct)),
+            ConfirmAction.MATCH_CONFIRMED_ALL or ConfirmAction.MATCH_DISCARDED_ALL =>
+                Run<IConfirmAction>(culture, (action, ct) => action.ConfirmGamesAsync(callbackQuery, ct)),
+            _ when data.StartsWith(DiscardAction.SELECT_GAME + "_") =>
+                Run<IDiscardAction>(culture, (action, ct) => action.SelectGameAsync(callbackQuery, player!, ct)),
+            DiscardAction.CONFIRM_DISCARD => Run<IDiscardAction>(culture, (action, ct) => action.DiscardSelectedAsync(callbackQuery, player!, ct)),
+            DiscardAction.CONFIRM_ALL => Run<IDiscardAction>(culture, (action, ct) => action.DiscardAllAsync(callbackQuery, player!, ct)),
+            _ => null!,
+        };
+    }
+
+    /// <summary>
+    /// An answer to a question of the bot continues the player's dialog at that question.
+    /// </summary>
+    private async Task<AbstractCommand?> CreateDialogCommandAsync(Message message, PlayerModel player, CultureInfo culture)
+    {
+        if (message.GetReplyToMessage() is not { } question || question.From?.Id != services.GetRequiredService<ITelegramBotClient>().BotId)
+        {
+            return null;
+        }
+
+        return await services.GetRequiredService<Dialog>().LoadCommandAsync(question.GetTelegramIds(), player.Id) switch
+        {
+            NewCommandData command => Run<INewGameAction>(culture, (action, ct) => action.DialogAsync(message, command, ct)),
+            _ => null,
+        };
+    }
+
+    /// <summary>
+    /// A message in a group that starts by naming a player holds game results, one a line: "@opponent 3:1" is
+    /// a game of the sender against the opponent, "@first @second 3:1" a game between the two.
+    /// </summary>
+    private async Task<AbstractCommand?> CreateGameCommandAsync(Message message, PlayerModel player, CultureInfo culture, BotSettings botSettings)
+    {
+        var mentions = PlayerEntityParser.GetMentions(message, botSettings.Name);
+        if (message.Chat.Type == ChatType.Private || message.Text is not { } text || mentions.Count == 0 || text[..mentions[0].Offset].Trim().Length > 0)
+        {
+            return null;
+        }
+
+        var parser = services.GetRequiredService<IPlayerEntityParser>();
+        var newGameAction = services.GetRequiredService<INewGameAction>();
+        var commands = new List<NewCommandData>();
+        var failed = new List<string>();
+        var offset = 0;
+        foreach (var line in text.Split('\n'))
+        {
+            var lineMentions = Enumerable.Range(0, mentions.Count)
+                .Where(i => mentions[i].Offset >= offset && mentions[i].Offset < offset + line.Length).ToList();
+            offset += line.Length + 1;
+            if (lineMentions.Count == 0)
+            {
+                if (line.Trim().Length > 0) failed.Add(line.Trim());
+                continue;
+            }
+
+            var command = new NewCommandData();
+            if (lineMentions.Count == 1)
+            {
+                parser.TrySwitchRatingType(line, botSettings.Configuration.DefaultRatingType, newGameAction.HandTypeSwitches, out var senderHand);
+                command.Hand1 = new PlayerHand
+                {
+                    PlayerId = player.Id, TelegramUserId = player.TelegramUserId, TelegramUsername = player.TelegramUsername,
+                    Name = player.GetDisplayName(), LanguageCode = player.LanguageCode ?? player.TelegramLanguageCode, HandType = senderHand,
+                };
+                command.Hand2 = await parser.ParsePlayerAsync(message, lineMentions[0]);
+            }
+            else
+            {
+                command.Hand1 = await parser.ParsePlayerAsync(message, lineMentions[0]);
+                command.Hand2 = await parser.ParsePlayerAsync(message, lineMentions[1]);
+            }
+
+            command.IsConfirmed1 = command.Hand1.PlayerId == player.Id;
+            command.IsConfirmed2 = command.Hand2.PlayerId == player.Id && !command.IsConfirmed1;
+            var last = mentions[lineMentions[^1]];
+            var afterMentions = text.Substring(last.Offset + last.Length, Math.Max(0, offset - 1 - last.Offset - last.Length));
+            if (NewGameAction.TryParseScore(afterMentions, out var score1, out var score2))
+            {
+                command.Score1 = score1;
+                command.Score2 = score2;
+            }
+
+            commands.Add(command);
+        }
+
+        return commands.Count == 1 && failed.Count == 0
+            ? Run<INewGameAction>(culture, (action, ct) => action.RegisterNewGameAsync(message, commands[0], ct), true)
+            : Run<INewGameAction>(culture, (action, ct) => action.RegisterNewGamesAsync(message, commands, failed, ct), true);
     }
 
     public AbstractCommand CreateCommand(InlineQuery inlineQuery, BotSettings botSettings) =>

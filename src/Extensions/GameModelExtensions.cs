@@ -1,4 +1,6 @@
 using System.Globalization;
+using ALDENO.Commands.Models;
+using ALDENO.Configuration;
 using ALDENO.DataProviders.Models;
 using ALDENO.Helpers;
 using ALDENO.Types;
@@ -47,4 +49,23 @@ public static class GameModelExtensions
     /// </summary>
     public static CultureInfo GetCultureInfo(this GameModel game, string? chatLanguage) =>
         CultureInfoHelper.GetCultureInfo(game, chatLanguage);
+
+    /// <summary>
+    /// The game is still waiting for a confirmation and its time to confirm is over.
+    /// </summary>
+    public static bool IsExpired(this GameModel game, AldenoConfiguration configuration) =>
+        !game.IsConfirmed() && !game.IsDiscarded() && DateTime.UtcNow - game.SubmitDate > configuration.ConfirmTimeout;
+
+    /// <summary>
+    /// One of the players played with the weak hand.
+    /// </summary>
+    public static bool ContainsWeakHand(this GameModel game) =>
+        game.PlayerHand1?.HandType == HandType.Weak || game.PlayerHand2?.HandType == HandType.Weak;
+
+    public static bool ContainsWeakHand(this IEnumerable<GameModel> games) => games.Any(g => g.ContainsWeakHand());
+
+    public static bool ContainsWeakHand(this IEnumerable<PlayerHand> players) => players.Any(p => p.HandType == HandType.Weak);
+
+    public static bool ContainsWeakHand(this IEnumerable<NewCommandData> commands) =>
+        commands.Any(c => c.Hand1?.HandType == HandType.Weak || c.Hand2?.HandType == HandType.Weak);
 }

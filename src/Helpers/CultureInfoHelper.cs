@@ -26,7 +26,7 @@ public static class CultureInfoHelper
     public static CultureInfo GetCultureInfo(PlayerModel? player, string? chatLanguage = null) =>
         GetCultureInfo(player?.LanguageCode ?? chatLanguage ?? player?.TelegramLanguageCode);
 
-    public static CultureInfo GetCultureInfo(HandModel? hand, string? chatLanguage) =>
+    public static CultureInfo GetCultureInfo(HandModel? hand, string? chatLanguage = null) =>
         GetCultureInfo(hand?.Player, chatLanguage);
 
     public static CultureInfo GetCultureInfo(PlayerHand? player, string? chatLanguage) =>
@@ -37,6 +37,15 @@ public static class CultureInfoHelper
     /// </summary>
     public static CultureInfo GetCultureInfo(IEnumerable<PlayerHand> players, string? chatLanguage) =>
         GetCultureInfo(chatLanguage ?? players.Select(p => p.LanguageCode).FirstOrDefault(l => l != null));
+
+    /// <summary>
+    /// Several stored players read the message: the chat's language, else the first player's.
+    /// </summary>
+    public static CultureInfo GetCultureInfo(IEnumerable<PlayerModel> players, string? chatLanguage) =>
+        GetCultureInfo(chatLanguage ?? players.Select(p => p.LanguageCode ?? p.TelegramLanguageCode).FirstOrDefault(l => l != null));
+
+    public static CultureInfo GetCultureInfo(IEnumerable<HandModel> hands, string? chatLanguage) =>
+        GetCultureInfo(hands.Select(h => h.Player), chatLanguage);
 
     /// <summary>
     /// A game card: the chat's language, else the first player's.

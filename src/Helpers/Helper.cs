@@ -1,4 +1,5 @@
 using System.Globalization;
+using ALDENO.DataProviders.Models;
 
 namespace ALDENO.Helpers;
 
@@ -26,4 +27,11 @@ public static class Helper
         stream.CopyTo(memory);
         return memory.ToArray();
     }
+
+    /// <summary>
+    /// The hand's rating with the change a game made, e.g. "1012 (+12)"; short leaves out the
+    /// space.
+    /// </summary>
+    public static string FormatPlayerRating(HandModel hand, int ratingDelta, bool isShort = false) =>
+        $"{hand.Rating}{(isShort ? "" : " ")}({ratingDelta:+0;-0;0})";
 }

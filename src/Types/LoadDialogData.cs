@@ -1,8 +1,8 @@
+using ALDENO.DataProviders.Models;
+
 namespace ALDENO.Types;
 
 /// <summary>
-/// 
+/// A stored dialog: the type of its command and the command serialized.
 /// </summary>
-public class LoadDialogData
-{
-}
+public record LoadDialogData(string CommandType, string CommandObject, DialogModel Dialog);

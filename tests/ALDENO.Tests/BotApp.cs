@@ -167,7 +167,7 @@ internal sealed class LogCapture(System.Collections.Concurrent.ConcurrentQueue<s
     public IDisposable? BeginScope<TState>(TState state) where TState : notnull => null;
     public bool IsEnabled(LogLevel logLevel) => logLevel >= LogLevel.Information;
     public void Log<TState>(LogLevel logLevel, EventId eventId, TState state, Exception? exception, Func<TState, Exception?, string> formatter) =>
-        lines.Enqueue(formatter(state, exception));
+        lines.Enqueue(formatter(state, exception) + (exception == null ? "" : " :: " + exception));
     public void Dispose() { }
 }
 

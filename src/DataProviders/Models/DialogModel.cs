@@ -16,5 +16,7 @@ public class DialogModel
     public string CommandObject { get; set; } = string.Empty;
     public DateTime CreatedAt { get; set; }
     public DateTime UpdatedAt { get; set; }
+    /// <summary>When an unanswered dialog is closed and its message removed.</summary>
+    public DateTime Expires { get; set; }
     public bool IsCompleted { get; set; }
 }

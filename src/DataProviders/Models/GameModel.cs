@@ -1,4 +1,5 @@
 using System.ComponentModel.DataAnnotations.Schema;
+using ALDENO.Extensions;
 using ALDENO.Types;
 
 namespace ALDENO.DataProviders.Models;
@@ -42,12 +43,22 @@ public class GameModel
     /// <summary>Set when the confirmation brings a hand up to the qualification threshold; not stored.</summary>
     [NotMapped]
     public bool IsQualifying { get; set; }
-    /// <summary>The first player's card as read from a message; not stored.</summary>
+    /// <summary>The first player as the cards show it; derived from the hand, not stored.</summary>
     [NotMapped]
-    public PlayerHand? PlayerCard1 { get; set; }
-    /// <summary>The second player's card as read from a message; not stored.</summary>
+    public PlayerHand PlayerCard1 => ToCard(PlayerHand1);
+    /// <summary>The second player as the cards show it; derived from the hand, not stored.</summary>
     [NotMapped]
-    public PlayerHand? PlayerCard2 { get; set; }
+    public PlayerHand PlayerCard2 => ToCard(PlayerHand2);
+
+    private static PlayerHand ToCard(HandModel hand) => new()
+    {
+        PlayerId = hand.PlayerId,
+        TelegramUserId = hand.TelegramUserId,
+        TelegramUsername = hand.TelegramUsername,
+        Name = hand.Player?.GetDisplayName() ?? hand.Name,
+        LanguageCode = hand.LanguageCode,
+        HandType = hand.HandType,
+    };
 
     public override string ToString() => $"#{Id} {PlayerHand1Id}-{PlayerHand2Id} {Score1}:{Score2}";
 }

@@ -782,4 +782,37 @@ public class TranslationBase
     /// Private message to a player whose opponent {0} discarded a game the player had confirmed.
     /// </summary>
     public string Your_opponent_trying_to_discard_a_match_results => ResourceManager.GetString(nameof(Your_opponent_trying_to_discard_a_match_results), CultureInfo)!;
+
+    /// <summary>Prompt over the list of games to select; {0} is the player's link.</summary>
+    public string Discarder_select_prompt => ResourceManager.GetString(nameof(Discarder_select_prompt), CultureInfo)!;
+
+    /// <summary>Prompt to revert an imported tournament; {0} is the player's link, {1} the tournament name.</summary>
+    public string Discarder_tournament_prompt => ResourceManager.GetString(nameof(Discarder_tournament_prompt), CultureInfo)!;
+
+    /// <summary>Button that applies the selection.</summary>
+    public string Discarder_button_done => ResourceManager.GetString(nameof(Discarder_button_done), CultureInfo)!;
+
+    /// <summary>Button that applies to every game of the message.</summary>
+    public string Discarder_button_all => ResourceManager.GetString(nameof(Discarder_button_all), CultureInfo)!;
+
+    /// <summary>Button that applies to the whole imported tournament {0}.</summary>
+    public string Discarder_button_tournament => ResourceManager.GetString(nameof(Discarder_button_tournament), CultureInfo)!;
+
+    /// <summary>Asks the sender {0} for the score of the game against {1}.</summary>
+    public string New_game_ask_score => ResourceManager.GetString(nameof(New_game_ask_score), CultureInfo)!;
+
+    /// <summary>A result names the sender {0} as the opponent.</summary>
+    public string New_game_error_same_player => ResourceManager.GetString(nameof(New_game_error_same_player), CultureInfo)!;
+
+    /// <summary>A score {0}:{1} outside the allowed range up to {2}.</summary>
+    public string New_game_error_score => ResourceManager.GetString(nameof(New_game_error_score), CultureInfo)!;
+
+    /// <summary>The daily limit stops the game between {0} and {1}.</summary>
+    public string New_game_error_daily_limit => ResourceManager.GetString(nameof(New_game_error_daily_limit), CultureInfo)!;
+
+    /// <summary>Lines {0} of a message that could not be read as results.</summary>
+    public string New_game_failed_lines => ResourceManager.GetString(nameof(New_game_failed_lines), CultureInfo)!;
+
+    /// <summary>How to switch the sender's hand type; {0} lists the switch words.</summary>
+    public string New_game_change_rating_type_instruction => ResourceManager.GetString(nameof(New_game_change_rating_type_instruction), CultureInfo)!;
 }

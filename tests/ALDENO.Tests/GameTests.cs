@@ -1,0 +1,217 @@
+using System.Text.Json.Nodes;
+using System.Text.RegularExpressions;
+using Microsoft.EntityFrameworkCore;
+using ALDENO.DataProviders.Abstractions;
+using ALDENO.DataProviders.Models;
+using ALDENO.Configuration;
+using ALDENO.RatingSystems;
+using ALDENO.Types;
+
+namespace ALDENO.Tests;
+
+[Collection(nameof(BotApp))]
+public class GameTests(BotApp app)
+{
+    /// <summary>A group the bot is in, and two players who have written there.</summary>
+    private async Task<(long chat, long ann, long bob)> GroupAsync()
+    {
+        var chat = -app.NewId();
+        await app.PostAsync(new
+        {
+            my_chat_member = new
+            {
+                chat = new { id = chat, type = "supergroup", title = "Club" },
+                from = new { id = BotApp.SuperAdmin, is_bot = false, first_name = "Admin" },
+                old_chat_member = new { user = new { id = BotApp.BotId, is_bot = true, first_name = "Bot" }, status = "left" },
+                new_chat_member = new { user = new { id = BotApp.BotId, is_bot = true, first_name = "Bot" }, status = "member" },
+            },
+        });
+        var (ann, bob) = (app.NewId(), app.NewId());
+        foreach (var user in new[] { ann, bob })
+        {
+            await app.SendAsync(chat, user, "hi");
+        }
+
+        await BotApp.UntilAsync(async () => await HandsAsync(bob) != null);
+        return (chat, ann, bob);
+    }
+
+    private async Task<PlayerModel?> HandsAsync(long userId)
+    {
+        await using var context = app.Get<TTRatingDB>();
+        return await context.Players.AsNoTrackingWithIdentityResolution().Include(p => p.Hands).FirstOrDefaultAsync(p => p.TelegramUserId == userId);
+    }
+
+    private async Task<List<GameModel>> GamesAsync(long chat)
+    {
+        await using var context = app.Get<TTRatingDB>();
+        return await context.Games.AsNoTracking().Where(g => g.Chat!.TelegramChatId == chat).OrderBy(g => g.Id).ToListAsync();
+    }
+
+    /// <summary>A message whose @names are mentions.</summary>
+    private Task<JsonObject> PostResultAsync(long chat, long from, string text)
+    {
+        var entities = Regex.Matches(text, @"@\w+").Select(m => new { type = "mention", offset = m.Index, length = m.Length }).ToArray();
+        return app.SendAsync(chat, from, text, extra: new { entities });
+    }
+
+    private Task<JsonObject> PressAsync(long chat, long user, int messageId, string data) =>
+        app.PostAsync(new
+        {
+            callback_query = new
+            {
+                from = new { id = user, is_bot = false, first_name = "U", username = $"user{user}" },
+                message = new { message_id = messageId, chat = new { id = chat } },
+                chat_instance = "1",
+                data,
+            },
+        });
+
+    private static bool Method(JsonObject s, string method) => (string?)s["method"] == method;
+
+    [Fact]
+    public async Task ResultMessagesRegisterGamesAndPostCardsOrSayWhyNot()
+    {
+        var (chat, ann, bob) = await GroupAsync();
+        var carol = app.NewId();
+        await app.SendAsync(chat, carol, "hello");
+        var after = await app.LastSeqAsync();
+
+        await PostResultAsync(chat, ann, $"@user{bob} 3:1");
+        var card = await app.WaitForAsync(s => Method(s, "sendMessage") && (long?)s["chatId"] == chat, after);
+        Assert.Contains("MatchConfirmed", card["replyMarkup"]!.ToJsonString());
+
+        after = await app.LastSeqAsync();
+        await PostResultAsync(chat, ann, $"@user{bob} 2:3\n@user{carol} 3:0");
+        var batch = await app.WaitForAsync(s => Method(s, "sendMessage") && (long?)s["chatId"] == chat, after);
+        Assert.Contains("MatchConfirmedAll", batch["replyMarkup"]!.ToJsonString());
+
+        var games = await GamesAsync(chat);
+        Assert.Equal(3, games.Count);
+        Assert.All(games, g => Assert.True(g.IsConfirmed1 && !g.IsConfirmed2));
+        Assert.Equal((int?)(long)card["messageId"]!, games[0].TelegramMessageId);
+        Assert.Equal(games[1].TelegramMessageId, games[2].TelegramMessageId);
+
+        after = await app.LastSeqAsync();
+        await PostResultAsync(chat, ann, $"@user{bob} good game");
+        var question = await app.WaitForAsync(s => Method(s, "sendMessage") && (long?)s["chatId"] == chat, after);
+        Assert.Contains("score", (string)question["text"]!);
+        await PostResultAsync(chat, ann, $"@user{ann} 3:0");
+        await app.WaitForAsync(s => Method(s, "sendMessage") && ((string)s["text"]!).Contains("yourself"), after);
+        Assert.Equal(3, (await GamesAsync(chat)).Count);
+
+        // The answer to the question completes the result.
+        await BotApp.UntilAsync(async () =>
+        {
+            await using var context = app.Get<TTRatingDB>();
+            return await context.Dialogs.AnyAsync(d => d.TelegramChatId == chat && d.TelegramMessageId == (int)(long)question["messageId"]!);
+        });
+        await app.SendAsync(chat, ann, "3:2", extra: new { reply_to_message = new { message_id = (long)question["messageId"]!, chat = new { id = chat } } });
+        await BotApp.UntilAsync(async () => (await GamesAsync(chat)).Count == 4);
+        Assert.Equal(3m, (await GamesAsync(chat))[3].Score1);
+    }
+
+    [Fact]
+    public async Task OpponentConfirmsAndBothRatingsChangeByElo()
+    {
+        var (chat, ann, bob) = await GroupAsync();
+        var bobPlayer = (await HandsAsync(bob))!;
+        await app.Get<IPlayerRepository>().AddFcmTokenAsync(bobPlayer.Id, "bob-token", PushNotifications.FcmPlatform.Android, default);
+        var after = await app.LastSeqAsync();
+        await PostResultAsync(chat, ann, $"@user{bob} 3:1");
+        var card = await app.WaitForAsync(s => Method(s, "sendMessage") && (long?)s["chatId"] == chat, after);
+        var cardId = (int)(long)card["messageId"]!;
+
+        after = await app.LastSeqAsync();
+        await PressAsync(chat, app.NewId(), cardId, "MatchConfirmed");
+        var refused = await app.WaitForAsync(s => Method(s, "answerCallbackQuery"), after);
+        Assert.Contains("show_alert", refused["parameters"]!.ToJsonString());
+        Assert.False((await GamesAsync(chat))[0].IsConfirmed2);
+
+        after = await app.LastSeqAsync();
+        await PressAsync(chat, bob, cardId, "MatchConfirmed");
+        await BotApp.UntilAsync(async () => (await GamesAsync(chat))[0].IsValuable);
+        var annHand = (await HandsAsync(ann))!.Hands.Single();
+        var bobHand = (await HandsAsync(bob))!.Hands.Single();
+        // 3:1 between equal ratings: a 0.75 share against an expected 0.5, over four games, with
+        // the qualification multiplier for new players.
+        var expected = (int)Math.Round(32.0 / 2 * 4 * 0.25 * AldenoConfiguration.EloQualificationCoefficient / 100, MidpointRounding.AwayFromZero);
+        Assert.Equal(1000 + expected, annHand.Rating);
+        Assert.Equal(1000 - expected, bobHand.Rating);
+        await app.WaitForAsync(s => Method(s, "sendMessage") && (long?)s["chatId"] == ann && ((string)s["text"]!).Contains("3:1"), after);
+        await app.WaitForAsync(s => Method(s, "sendMessage") && (long?)s["chatId"] == bob && ((string)s["text"]!).Contains("3:1"), after);
+        await BotApp.UntilAsync(async () => (await app.Api.GetStringAsync("/test/fcm")).Contains("bob-token"));
+    }
+
+    [Fact]
+    public async Task ConfirmAllConfirmsThePressersGamesAndAnExpiredGameIsRefused()
+    {
+        var (chat, ann, bob) = await GroupAsync();
+        var carol = app.NewId();
+        await app.SendAsync(chat, carol, "hello");
+        var after = await app.LastSeqAsync();
+        await PostResultAsync(chat, ann, $"@user{bob} 3:1\n@user{bob} 0:3\n@user{carol} 3:2");
+        var card = await app.WaitForAsync(s => Method(s, "sendMessage") && (long?)s["chatId"] == chat, after);
+
+        await PressAsync(chat, bob, (int)(long)card["messageId"]!, "MatchConfirmedAll");
+        await BotApp.UntilAsync(async () => (await GamesAsync(chat)).Count(g => g.IsValuable) == 2);
+        Assert.False((await GamesAsync(chat))[2].IsConfirmed2);
+
+        after = await app.LastSeqAsync();
+        await PostResultAsync(chat, ann, $"@user{bob} 1:3");
+        card = await app.WaitForAsync(s => Method(s, "sendMessage") && (long?)s["chatId"] == chat, after);
+        await using (var context = app.Get<TTRatingDB>())
+        {
+            var old = DateTime.UtcNow.AddDays(-4);
+            await context.Games.Where(g => g.TelegramMessageId == (int)(long)card["messageId"]!).ExecuteUpdateAsync(s => s.SetProperty(g => g.SubmitDate, old));
+        }
+
+        after = await app.LastSeqAsync();
+        await PressAsync(chat, bob, (int)(long)card["messageId"]!, "MatchConfirmed");
+        var answer = await app.WaitForAsync(s => Method(s, "answerCallbackQuery"), after);
+        Assert.Contains("time to confirm", answer["parameters"]!.ToJsonString());
+        Assert.False((await GamesAsync(chat))[3].IsConfirmed2);
+    }
+
+    [Fact]
+    public async Task PlayerReachingQualificationIsCongratulated()
+    {
+        var (chat, ann, bob) = await GroupAsync();
+        var after = await app.LastSeqAsync();
+        await PostResultAsync(chat, ann, $"@user{bob} 3:1");
+        var card = await app.WaitForAsync(s => Method(s, "sendMessage") && (long?)s["chatId"] == chat, after);
+        await using (var context = app.Get<TTRatingDB>())
+        {
+            var points = AldenoConfiguration.EloQualificationPoints - 1;
+            await context.Hands.Where(h => h.Player.TelegramUserId == ann).ExecuteUpdateAsync(s => s.SetProperty(h => h.QualificationPoints, points));
+        }
+
+        await PressAsync(chat, bob, (int)(long)card["messageId"]!, "MatchConfirmed");
+
+        await app.WaitForAsync(s => Method(s, "sendMessage") && (long?)s["chatId"] == chat && ((string)s["text"]!).Contains("Congratulations"), after);
+    }
+
+    [Theory]
+    [InlineData(1000, 1000, 3, 1, 1, 16)]     // the winner of more games gains
+    [InlineData(1400, 1000, 3, 2, 1, -25)]   // a narrow win over a much weaker player costs rating
+    [InlineData(1000, 1000, 2, 2, 1, 0)]     // the expected share changes nothing
+    [InlineData(1000, 1000, 3, 1, 0, 27)]    // qualification multiplies the change
+    public void EloMovesRatingsByTheShareOfGamesAgainstTheExpectation(int rating1, int rating2, int score1, int score2, int qualified, int delta1)
+    {
+        var elo = new EloRatingSystem(new AldenoConfiguration());
+        elo.CalculateNewRating(new HandModel { Rating = rating1 }, new HandModel { Rating = rating2 }, score1, score2,
+            out var new1, out var new2, qualified == 1);
+
+        Assert.Equal(rating1 + delta1, new1);
+        Assert.Equal(rating2 - delta1, new2);
+    }
+
+    [Fact]
+    public void HigherRatedPlayerFourHundredAboveGainsNothingWhenBlocked()
+    {
+        var elo = new EloRatingSystem(new AldenoConfiguration());
+        elo.CalculateNewRating(new HandModel { Rating = 1500 }, new HandModel { Rating = 1000 }, 3, 0, out var new1, out var new2, true, false);
+
+        Assert.Equal((1500, 1000), (new1, new2));
+    }
+}
