@@ -10,6 +10,8 @@ using ALDENO.Core;
 using ALDENO.DataProviders;
 using ALDENO.DataProviders.Abstractions;
 using ALDENO.DataProviders.Models;
+using ALDENO.ExternalRatings;
+using ALDENO.ExternalRatings.Abstractions;
 using ALDENO.PushNotifications;
 using ALDENO.Services;
 using ALDENO.Services.Abstractions;
@@ -54,6 +56,18 @@ public partial class Program
             sp.GetRequiredService<TimeProvider>()));
         services.AddTransient<IPlayerRepository>(sp => new PlayerRepository(sp.GetRequiredService<ILoggerFactory>(), connectionString,
             aldenoConfiguration, sp.GetRequiredService<TimeProvider>()));
+
+        // External rating site (RTTF): the profile repository, the site's pages fetched from the
+        // configured address, and the tournament and profile providers that read them.
+        var rttfSettings = configuration.GetSection("Rttf").Get<RttfSettings>() ?? new();
+        services.AddTransient<IRttfRepository>(sp => new RttfRepository(sp.GetRequiredService<ILoggerFactory>(), connectionString,
+            aldenoConfiguration, sp.GetRequiredService<TimeProvider>()));
+        services.AddSingleton(rttfSettings);
+        services.AddHttpClient(RttfSite.HttpClientName, client => client.Timeout = TimeSpan.FromSeconds(rttfSettings.RequestTimeoutSeconds))
+            .ConfigurePrimaryHttpMessageHandler(() => new SocketsHttpHandler { UseProxy = RttfConfiguration.UseProxy });
+        services.AddSingleton<RttfSite>();
+        services.AddTransient<IExternalTournamentProvider, RttfTournamentProvider>();
+        services.AddTransient<IExternalProfileProvider, RttfProfileProvider>();
 
         // Telegram: a client per scope, so a new scope gets a new connection.
         services.AddHttpClient(nameof(ITelegramBotClient), client => client.Timeout = TimeSpan.FromSeconds(botSettings.RequestTimeoutSeconds))

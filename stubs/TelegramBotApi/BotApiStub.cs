@@ -89,6 +89,7 @@ public static class BotApiStub
             return new JsonObject { ["token"] = token, ["invalid"] = s.InvalidFcmTokens.Contains(token) };
         }));
         app.MapGet("/test/fcm", (HttpContext ctx) => Tester(ctx, s, _ => Arr(s.Pushes)));
+        RttfSiteStub.Map(app);
         return app;
     }
 
