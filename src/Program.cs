@@ -14,10 +14,13 @@ using ALDENO.DataProviders.Models;
 using ALDENO.Dialogs;
 using ALDENO.ExternalRatings;
 using ALDENO.ExternalRatings.Abstractions;
+using ALDENO.Notifications;
 using ALDENO.PushNotifications;
 using ALDENO.RatingSystems;
 using ALDENO.Services;
 using ALDENO.Services.Abstractions;
+using ALDENO.Timers;
+using ALDENO.Timers.Core;
 
 var builder = Host.CreateApplicationBuilder(args);
 Program.ConfigureServices(builder.Services, builder.Configuration);
@@ -94,6 +97,16 @@ public partial class Program
         services.AddHttpClient(FcmNotificationService.HttpClientName, client => client.Timeout = TimeSpan.FromSeconds(fcmSettings.RequestTimeoutSeconds));
         services.AddScoped<IFcmNotificationService, FcmNotificationService>();
 
+        // Notifications: Telegram and push, resolved together.
+        services.AddScoped<INotificationService, TelegramNotificationService>();
+        services.AddScoped<INotificationService, PushNotificationService>();
+
+        // Timers
+        AddTimer<DialogsTimer>(services);
+        AddTimer<DbMaintenanceTimer>(services);
+        AddTimer<InactivePlayersTimer>(services);
+        AddTimer<TournamentRatingRecoveryTimer>(services);
+
         // Ratings
         services.AddSingleton<IRatingSystem, EloRatingSystem>();
         services.AddScoped<IRatingCalculator, RatingCalculator>();
@@ -110,6 +123,16 @@ public partial class Program
         services.AddScoped<HelpAction>();
         services.AddScoped<ChatSettingsAction>();
         services.AddScoped<IUnclassifiedAction, UnclassifiedAction>();
+    }
+
+    /// <summary>
+    /// A timer runs as a hosted service and is known as a timer, so polling sessions can run it.
+    /// </summary>
+    private static void AddTimer<TTimer>(IServiceCollection services) where TTimer : TimersBase
+    {
+        services.AddSingleton<TTimer>();
+        services.AddSingleton<TimersBase>(sp => sp.GetRequiredService<TTimer>());
+        services.AddHostedService(sp => sp.GetRequiredService<TTimer>());
     }
 
     /// <summary>

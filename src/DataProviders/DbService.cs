@@ -245,13 +245,13 @@ internal class DbService(ILoggerFactory loggerFactory, string connectionString, 
     }
 
     /// <summary>
-    /// Hands that have qualification points and no confirmed game within the last days.
+    /// Hands above the inactive qualification points with no confirmed game within the last days.
     /// </summary>
     private IQueryable<HandModel> QueryInactiveHands(TTRatingDB context, int inactiveDays)
     {
         var since = _now().AddDays(-inactiveDays);
         return context.Hands
-            .Where(h => h.QualificationPoints > 0 && !h.Player.IsExternal)
+            .Where(h => h.QualificationPoints > aldenoConfiguration.InactiveQualificationPoints && !h.Player.IsExternal)
             .Where(h => !context.Games.Any(g => (g.PlayerHand1Id == h.Id || g.PlayerHand2Id == h.Id) &&
                                                 g.IsConfirmed1 && g.IsConfirmed2 && g.DiscardedById == null &&
                                                 g.ConfirmDate > since))

@@ -29,7 +29,7 @@ public sealed class DialogsTimer(IServiceScopeFactory serviceScopeFactory, ILogg
             logger.LogInformation("Removing old dialog {TelegramIds} for player id {PlayerId}.", telegramIds, dialog.PlayerId);
             // Completing after deletion means a failed delete leaves the dialog for the next run
             // to retry.
-            await dialogRepository.CompleteDialogAsync(telegramIds);
+            await dialogRepository.CompleteDialogAsync(telegramIds, null);
         }
     }
 }

@@ -40,8 +40,8 @@ public class InactivePlayersTimer(IServiceScopeFactory serviceScopeFactory, ILog
             // Qualification points are set to the configured inactive value, then every
             // notification service is told in parallel.
             await database.UpdateQualificationPointsAsync(player.Id, botSettings.Configuration.InactiveQualificationPoints);
-            // The true flag marks an applied demotion; warnings pass false.
-            await Task.WhenAll(notificationServices.Select(service => service.NotifyInactivePlayerAsync(player, true, cancellationToken)));
+            // isWarning is false for an applied demotion; warnings pass true.
+            await Task.WhenAll(notificationServices.Select(service => service.NotifyInactivePlayerAsync(player, false, cancellationToken)));
         }
     }
 
@@ -56,7 +56,8 @@ public class InactivePlayersTimer(IServiceScopeFactory serviceScopeFactory, ILog
         var playersWithoutNotifications = await database.GetInactivePlayersWithoutNotificationsAsync(botSettings.Configuration.InactiveQualificationWarningDays, cancellationToken);
 
         foreach (var player in playersWithoutNotifications) {
-            await Task.WhenAll(notificationServices.Select(service => service.NotifyInactivePlayerAsync(player, false, cancellationToken)));
+            await Task.WhenAll(notificationServices.Select(service => service.NotifyInactivePlayerAsync(player, true, cancellationToken)));
+            await database.SetInactiveNotification(player.Id);
         }
     }
 }

@@ -10,9 +10,9 @@ namespace ALDENO.Timers.Core;
 public abstract class TimersBase(IServiceScopeFactory serviceScopeFactory, ILogger logger) : BackgroundService
 {
     /// <summary>
-    /// Minutes between runs; null means no periodic run.
+    /// Minutes between runs, one by default; null means no periodic run.
     /// </summary>
-    public virtual int? IntervalInMinutes => null;
+    public virtual int? IntervalInMinutes => 1;
 
     /// <summary>
     /// Runs once when the program starts.

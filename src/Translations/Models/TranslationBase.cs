@@ -815,4 +815,22 @@ public class TranslationBase
 
     /// <summary>How to switch the sender's hand type; {0} lists the switch words.</summary>
     public string New_game_change_rating_type_instruction => ResourceManager.GetString(nameof(New_game_change_rating_type_instruction), CultureInfo)!;
+
+    /// <summary>Warning to an inactive player {0}: days {1} without a game, points {2} after a reduction.</summary>
+    public string Inactive_warning => ResourceManager.GetString(nameof(Inactive_warning), CultureInfo)!;
+
+    /// <summary>Tells an inactive player {0} that after {1} days the qualification points were reduced to {2}.</summary>
+    public string Inactive_demoted => ResourceManager.GetString(nameof(Inactive_demoted), CultureInfo)!;
+
+    /// <summary>A private message {1} from the player {0}.</summary>
+    public string Notification_private_message => ResourceManager.GetString(nameof(Notification_private_message), CultureInfo)!;
+
+    /// <summary>Invitation to the tournament {0}.</summary>
+    public string Notification_tournament_invited => ResourceManager.GetString(nameof(Notification_tournament_invited), CultureInfo)!;
+
+    /// <summary>Registration for the tournament {0}.</summary>
+    public string Notification_tournament_registered => ResourceManager.GetString(nameof(Notification_tournament_registered), CultureInfo)!;
+
+    /// <summary>A called match of the tournament {0} at table {1} against {2}.</summary>
+    public string Notification_match_called => ResourceManager.GetString(nameof(Notification_match_called), CultureInfo)!;
 }
