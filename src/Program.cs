@@ -57,7 +57,7 @@ public partial class Program
         services.AddTransient<IExternalTournamentRepository>(sp => new ExternalTournamentRepository(sp.GetRequiredService<ILoggerFactory>(),
             connectionString, aldenoConfiguration, sp.GetRequiredService<TimeProvider>()));
         services.AddTransient<IChatService>(sp => new ChatService(sp.GetRequiredService<ILoggerFactory>(), connectionString,
-            sp.GetRequiredService<TimeProvider>()));
+            sp.GetRequiredService<TimeProvider>(), sp.GetRequiredService<ITelegramBotClient>(), sp.GetRequiredService<ICacheProvider>(), botSettings));
         services.AddTransient<ITournamentRepository>(sp => new TournamentRepository(sp.GetRequiredService<ILoggerFactory>(), connectionString,
             sp.GetRequiredService<TimeProvider>()));
         services.AddTransient<IDialogRepository>(sp => new DialogRepository(sp.GetRequiredService<ILoggerFactory>(), connectionString,
@@ -119,6 +119,8 @@ public partial class Program
         services.AddScoped<INewGameAction, NewGameAction>();
         services.AddScoped<IConfirmAction, ConfirmAction>();
         services.AddScoped<IDiscardAction, DiscardAction>();
+        services.AddScoped<IRevertAction, RevertAction>();
+        services.AddScoped<ForceConfirmAction>();
         services.AddScoped<CustomTitle>();
         services.AddScoped<HelpAction>();
         services.AddScoped<ChatSettingsAction>();

@@ -7,6 +7,7 @@ using Telegram.Bot.Types.Enums;
 using Telegram.Bot.Types.ReplyMarkups;
 using ALDENO.Commands.Models;
 using ALDENO.Configuration;
+using ALDENO.Core;
 using ALDENO.DataProviders.Abstractions;
 using ALDENO.DataProviders.Models;
 using ALDENO.DataProviders.Models.Comparers;
@@ -34,6 +35,20 @@ public class ForceConfirmAction : ActionsBase
 
     public const string FORCE_CONFIRMED = "ForceConfirmed";
     public const string FORCE_DISCARDED = "ForceDiscarded";
+
+    public ForceConfirmAction(ILogger<ForceConfirmAction> logger, IDbService database, BotSettings botSettings, ITelegramBotClient botClient,
+        IGameRepository gameRepository, IChatService chatService, CustomTitle customTitle, GameMessageGenerator gameMessageGenerator,
+        Dialog dialog, IRatingCalculator ratingCalculator) : base(logger, database, botSettings)
+    {
+        _logger = logger;
+        _botClient = botClient;
+        _gameRepository = gameRepository;
+        _chatService = chatService;
+        _customTitle = customTitle;
+        _gameMessageGenerator = gameMessageGenerator;
+        _dialog = dialog;
+        _ratingCalculator = ratingCalculator;
+    }
 
     public async Task AskForceConfirmAsync(Message message, PlayerModel player, CancellationToken cancellationToken)
     {
@@ -64,11 +79,11 @@ public class ForceConfirmAction : ActionsBase
         };
 
         var lang = translation;
-        var keyboard = new InlineKeyboardMarkup(
-        [
+        var keyboard = new InlineKeyboardMarkup(new InlineKeyboardButton[]
+        {
             new InlineKeyboardButton(lang.ButtonYes) { CallbackData = FORCE_CONFIRMED },
             new InlineKeyboardButton(lang.ButtonNo) { CallbackData = FORCE_DISCARDED }
-        ]);
+        });
 
         var confirmationMessage = await _botClient.RespondInChat(
             message.GetReplyToMessage(), lang.ForceConfirm_ask_confirmation, keyboard, cancellationToken);

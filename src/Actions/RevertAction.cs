@@ -7,6 +7,7 @@ using Telegram.Bot.Types.ReplyMarkups;
 using ALDENO.Actions.Abstractions;
 using ALDENO.Commands.Abstractions;
 using ALDENO.Commands.Models;
+using ALDENO.Core;
 using ALDENO.DataProviders.Abstractions;
 using ALDENO.DataProviders.Models;
 using ALDENO.Dialogs;
@@ -39,6 +40,23 @@ public class RevertAction : ActionsBase, IRevertAction, IAldenoAction
 	public const string REVERT_ALL = "RevertAll";
 	public const string REVERT_TOURNAMENT = "RevertTournament";
 
+	public RevertAction(ILogger<RevertAction> logger, IDbService database, BotSettings botSettings, IExternalTournamentRepository externalTournamentRepository,
+		ITelegramBotClient botClient, IGameRepository gameRepository, IChatService chatService, Dialog dialog, CustomTitle customTitle,
+		Discarder discarder, IFcmNotificationService fcmNotificationService, IEphemeralMessenger ephemeralMessenger)
+		: base(logger, database, botSettings)
+	{
+		_logger = logger;
+		_externalTournamentRepository = externalTournamentRepository;
+		_botClient = botClient;
+		_gameRepository = gameRepository;
+		_chatService = chatService;
+		_dialog = dialog;
+		_customTitle = customTitle;
+		_discarder = discarder;
+		_fcmNotificationService = fcmNotificationService;
+		_ephemeralMessenger = ephemeralMessenger;
+	}
+
 	public async Task AskRevertAsync(Message message, PlayerModel player, CancellationToken cancellationToken)
 	{
 		string chatLanguage = await _chatService.GetChatLanguage(message.Chat.Id);
@@ -55,7 +73,7 @@ public class RevertAction : ActionsBase, IRevertAction, IAldenoAction
 		string? validationError = await ParamValidationFailedAsync(player, message, _botClient.BotId, translation);
 		if (validationError is not null)
 		{
-			await _ephemeralMessenger.SendAsync(message, validationError, EphemeralFallback.PersonalNotice, cancellationToken);
+			await _ephemeralMessenger.SendAsync(message, validationError, EphemeralFallback.VisibleWithNotice, cancellationToken);
 			return;
 		}
 
@@ -78,7 +96,7 @@ public class RevertAction : ActionsBase, IRevertAction, IAldenoAction
 				// games to revert" reply.
 				if (tournamentGames.All(g => g.IsDiscarded()))
 				{
-					await _ephemeralMessenger.SendAsync(message, translation.Revert_no_games_to_revert, EphemeralFallback.PersonalNotice, cancellationToken);
+					await _ephemeralMessenger.SendAsync(message, translation.Revert_no_games_to_revert, EphemeralFallback.VisibleWithNotice, cancellationToken);
 					return;
 				}
 
@@ -108,7 +126,7 @@ public class RevertAction : ActionsBase, IRevertAction, IAldenoAction
 			}
 			else
 			{
-				await _ephemeralMessenger.SendAsync(message, translation.Revert_no_games_to_revert, EphemeralFallback.PersonalNotice, cancellationToken);
+				await _ephemeralMessenger.SendAsync(message, translation.Revert_no_games_to_revert, EphemeralFallback.VisibleWithNotice, cancellationToken);
 				return;
 			}
 		}

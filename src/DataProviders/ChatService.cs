@@ -1,6 +1,9 @@
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 using NetTopologySuite.Geometries;
+using Telegram.Bot;
+using ALDENO.Cache;
+using ALDENO.Core;
 using ALDENO.DataProviders.Abstractions;
 using ALDENO.DataProviders.Models;
 using ALDENO.Types;
@@ -10,7 +13,8 @@ namespace ALDENO.DataProviders;
 /// <summary>
 /// Chats, their admins, settings and location in the rating database.
 /// </summary>
-internal class ChatService(ILoggerFactory loggerFactory, string connectionString, TimeProvider timeProvider) :
+internal class ChatService(ILoggerFactory loggerFactory, string connectionString, TimeProvider timeProvider,
+    ITelegramBotClient botClient, ICacheProvider cache, BotSettings botSettings) :
     SqlServicesBase(loggerFactory, connectionString, timeProvider),
     IChatService
 {
@@ -114,10 +118,26 @@ internal class ChatService(ILoggerFactory loggerFactory, string connectionString
         return true;
     }
 
+    /// <summary>
+    /// A stored admin of the chat, or an administrator of the Telegram chat, who is then stored.
+    /// </summary>
     public async Task<bool> IsChatAdminAsync(int playerId, long telegramChatId)
     {
         await using var context = GetContext();
-        return await context.Chats.AnyAsync(c => c.TelegramChatId == telegramChatId && c.Admins.Any(a => a.Id == playerId));
+        if (await context.Chats.AnyAsync(c => c.TelegramChatId == telegramChatId && c.Admins.Any(a => a.Id == playerId)))
+        {
+            return true;
+        }
+
+        var userId = await context.Players.Where(p => p.Id == playerId).Select(p => p.TelegramUserId).FirstOrDefaultAsync();
+        var admins = await cache.GetChatAdminsAsync(botSettings.Type, telegramChatId, () => botClient.GetChatAdministrators(telegramChatId));
+        if (userId == null || admins.All(a => a.User.Id != userId))
+        {
+            return false;
+        }
+
+        await AddChatAdministratorAsync(telegramChatId, playerId);
+        return true;
     }
 
     public async Task<ChatModel> UpdateChatSettingsAsync(long telegramChatId, bool? removeJoinMessages = null, string? languageCode = null,

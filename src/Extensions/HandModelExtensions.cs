@@ -19,7 +19,10 @@ public static class HandModelExtensions
     public static string ToHistoryLink(this HandModel hand, string botName) =>
         LinkHelper.HistoryLink(botName, hand.PlayerId, hand.Player?.GetDisplayName() ?? hand.Name);
 
-    public static string ToUserLink(this HandModel hand) =>
+    /// <summary>
+    /// A mention of the hand's player; a mention reads the same in any forum topic.
+    /// </summary>
+    public static string ToUserLink(this HandModel hand, int? topicId = null) =>
         hand.Player?.ToUserLink() ?? hand.Name;
 
     /// <summary>

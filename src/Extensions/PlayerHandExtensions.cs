@@ -13,12 +13,11 @@ public static class PlayerHandExtensions
         player.PlayerId > 0 ? LinkHelper.HistoryLink(botName, player.PlayerId, player.Name) : player.ToUserLink();
 
     /// <summary>
-    /// A mention of the player; without <paramref name="mention"/>, a link to the player's games
-    /// in the bot when its name is given, else the plain name.
+    /// A mention of the player, or without <paramref name="mention"/> the plain name; a mention
+    /// reads the same in any forum topic.
     /// </summary>
-    public static string ToUserLink(this PlayerHand player, string? botName = null, bool mention = true) =>
-        mention ? LinkHelper.UserLink(player.TelegramUserId, player.TelegramUsername, player.Name)
-        : botName != null ? player.ToHistoryLink(botName) : System.Net.WebUtility.HtmlEncode(player.Name);
+    public static string ToUserLink(this PlayerHand player, int? topicId = null, bool mention = true) =>
+        mention ? LinkHelper.UserLink(player.TelegramUserId, player.TelegramUsername, player.Name) : System.Net.WebUtility.HtmlEncode(player.Name);
 
     public static CultureInfo GetCultureInfo(this PlayerHand player, string? chatLanguage) =>
         CultureInfoHelper.GetCultureInfo(player, chatLanguage);

@@ -106,6 +106,12 @@ public static class TelegramBotClientExtensions
         botClient.TryRemoveMessage(logger, message.Chat.Id, message.Id, cancellationToken);
 
     /// <summary>
+    /// Deletes the message of the ids; false when there is none or it could not be deleted.
+    /// </summary>
+    public static async Task<bool> TryRemoveMessage(this ITelegramBotClient botClient, ILogger logger, TelegramIds ids, CancellationToken cancellationToken) =>
+        ids.MessageId is { } messageId && await botClient.TryRemoveMessage(logger, ids.ChatId, messageId, cancellationToken);
+
+    /// <summary>
     /// Deletes the message; false when it could not be deleted.
     /// </summary>
     public static async Task<bool> TryRemoveMessage(this ITelegramBotClient botClient, ILogger logger, long chatId, int messageId, CancellationToken cancellationToken)

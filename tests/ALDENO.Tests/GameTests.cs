@@ -191,6 +191,131 @@ public class GameTests(BotApp app)
         await app.WaitForAsync(s => Method(s, "sendMessage") && (long?)s["chatId"] == chat && ((string)s["text"]!).Contains("Congratulations"), after);
     }
 
+    /// <summary>Posts results and returns the card the bot answered with.</summary>
+    private async Task<int> CardAsync(long chat, long from, string text)
+    {
+        var after = await app.LastSeqAsync();
+        await PostResultAsync(chat, from, text);
+        var card = await app.WaitForAsync(s => Method(s, "sendMessage") && (long?)s["chatId"] == chat, after);
+        await BotApp.UntilAsync(async () => (await GamesAsync(chat)).Any(g => g.TelegramMessageId == (int)(long)card["messageId"]!));
+        return (int)(long)card["messageId"]!;
+    }
+
+    /// <summary>Waits for the selection the bot sent the user in private and returns its message id and buttons.</summary>
+    private async Task<(int messageId, string keyboard)> SelectionAsync(long user, long after)
+    {
+        var selection = await app.WaitForAsync(s => Method(s, "sendMessage") && (long?)s["chatId"] == user && s["replyMarkup"] != null, after);
+        var messageId = (int)(long)selection["messageId"]!;
+        await BotApp.UntilAsync(async () =>
+        {
+            await using var context = app.Get<TTRatingDB>();
+            return await context.Dialogs.AnyAsync(d => d.TelegramChatId == user && d.TelegramMessageId == messageId);
+        });
+        return (messageId, selection["replyMarkup"]!.ToJsonString());
+    }
+
+    [Fact]
+    public async Task OpponentDiscardsSelectedGamesThenTheRest()
+    {
+        var (chat, ann, bob) = await GroupAsync();
+        var card = await CardAsync(chat, ann, $"@user{bob} 3:1\n@user{bob} 3:2\n@user{bob} 0:3");
+        var games = await GamesAsync(chat);
+        var after = await app.LastSeqAsync();
+        await PressAsync(chat, bob, card, "MatchDiscardedAll");
+        var (selection, keyboard) = await SelectionAsync(bob, after);
+        Assert.Contains($"SelectGameDiscard_{games[0].Id}", keyboard);
+
+        after = await app.LastSeqAsync();
+        await PressAsync(bob, app.NewId(), selection, $"SelectGameDiscard_{games[0].Id}");
+        await app.WaitForAsync(s => Method(s, "answerCallbackQuery") && s["parameters"]!.ToJsonString().Contains("show_alert"), after);
+        await PressAsync(bob, bob, selection, $"SelectGameDiscard_{games[0].Id}");
+        await app.WaitForAsync(s => Method(s, "editMessageText") && (long?)s["chatId"] == bob, after);
+        await PressAsync(bob, bob, selection, "ConfirmDiscard");
+        await BotApp.UntilAsync(async () => (await GamesAsync(chat))[0].DiscardedById != null);
+        await app.WaitForAsync(s => Method(s, "editMessageText") && (long?)s["chatId"] == chat && (long?)s["messageId"] == card, after);
+        Assert.Null((await GamesAsync(chat))[1].DiscardedById);
+
+        after = await app.LastSeqAsync();
+        await PressAsync(chat, bob, card, "MatchDiscardedAll");
+        (selection, _) = await SelectionAsync(bob, after);
+        await PressAsync(bob, bob, selection, "ConfirmAll");
+        await BotApp.UntilAsync(async () => (await GamesAsync(chat)).All(g => g.DiscardedById != null));
+    }
+
+    [Fact]
+    public async Task AdminRevertsAConfirmedGameAndAMemberIsRefused()
+    {
+        var (chat, ann, bob) = await GroupAsync();
+        var card = await CardAsync(chat, ann, $"@user{bob} 3:1");
+        await PressAsync(chat, bob, card, "MatchConfirmed");
+        await BotApp.UntilAsync(async () => (await GamesAsync(chat))[0].IsValuable);
+        var replyToCard = new { reply_to_message = new { message_id = card, chat = new { id = chat } } };
+
+        var after = await app.LastSeqAsync();
+        await app.SendAsync(chat, bob, "/revert", extra: replyToCard);
+        await app.WaitForAsync(s => Method(s, "sendMessage") && ((string)s["text"]!).Contains("not allowed"), after);
+
+        // Ann is promoted; the chat tells the bot.
+        await app.PostAsync(new
+        {
+            chat_member = new
+            {
+                chat = new { id = chat, type = "supergroup", title = "Club" },
+                from = new { id = BotApp.SuperAdmin, is_bot = false, first_name = "Owner" },
+                old_chat_member = new { user = new { id = ann, is_bot = false, first_name = "Ann" }, status = "member" },
+                new_chat_member = new { user = new { id = ann, is_bot = false, first_name = "Ann" }, status = "administrator", can_be_edited = false,
+                    is_anonymous = false, can_manage_chat = true, can_delete_messages = true, can_manage_video_chats = false, can_restrict_members = false,
+                    can_promote_members = false, can_change_info = false, can_invite_users = true, can_post_stories = false, can_edit_stories = false,
+                    can_delete_stories = false },
+            },
+        });
+        await Task.Delay(500);
+        after = await app.LastSeqAsync();
+        await app.SendAsync(chat, ann, "/revert", extra: replyToCard);
+        var (selection, _) = await SelectionAsync(ann, after);
+        var game = (await GamesAsync(chat))[0];
+        await PressAsync(ann, ann, selection, $"SelectGameRevert_{game.Id}");
+        await app.WaitForAsync(s => Method(s, "editMessageText") && (long?)s["chatId"] == ann, after);
+        await PressAsync(ann, ann, selection, "RevertConfirmed");
+
+        await BotApp.UntilAsync(async () => (await GamesAsync(chat))[0].DiscardedById != null);
+        Assert.All(new[] { ann, bob }, user => Assert.Equal(1000, HandsAsync(user).Result!.Hands.Single().Rating));
+        await app.WaitForAsync(s => Method(s, "sendMessage") && (long?)s["chatId"] == bob && ((string)s["text"]!).Contains("reverted"), after);
+    }
+
+    [Fact]
+    public async Task SuperAdminForceConfirmsABatchAndOthersCannot()
+    {
+        var (chat, ann, bob) = await GroupAsync();
+        var card = await CardAsync(chat, ann, $"@user{bob} 3:1\n@user{bob} 1:3");
+        var replyToCard = new { reply_to_message = new { message_id = card, chat = new { id = chat } } };
+
+        var after = await app.LastSeqAsync();
+        await app.SendAsync(chat, ann, "/forceconfirm", extra: replyToCard);
+        await app.WaitForAsync(s => Method(s, "sendMessage") && ((string)s["text"]!).Contains("not allowed"), after);
+        Assert.DoesNotContain(await app.SentAsync(after), s => s["replyMarkup"]?.ToJsonString().Contains("ForceConfirmed") == true);
+
+        await app.SendAsync(chat, BotApp.SuperAdmin, "/forceconfirm", extra: replyToCard);
+        var prompt = await app.WaitForAsync(s => s["replyMarkup"]?.ToJsonString().Contains("ForceConfirmed") == true, after);
+        await BotApp.UntilAsync(async () =>
+        {
+            await using var context = app.Get<TTRatingDB>();
+            return await context.Dialogs.AnyAsync(d => d.TelegramChatId == chat && d.TelegramMessageId == (int)(long)prompt["messageId"]!);
+        });
+        await PressAsync(chat, BotApp.SuperAdmin, (int)(long)prompt["messageId"]!, "ForceConfirmed");
+        await BotApp.UntilAsync(async () => (await GamesAsync(chat)).All(g => g.IsValuable));
+        Assert.Equal(1000, (await HandsAsync(ann))!.Hands.Single().Rating + (await HandsAsync(bob))!.Hands.Single().Rating - 1000);
+
+        var other = await CardAsync(chat, ann, $"@user{bob} 2:3");
+        after = await app.LastSeqAsync();
+        await app.SendAsync(chat, BotApp.SuperAdmin, "/forceconfirm", extra: new { reply_to_message = new { message_id = other, chat = new { id = chat } } });
+        prompt = await app.WaitForAsync(s => s["replyMarkup"]?.ToJsonString().Contains("ForceDiscarded") == true, after);
+        await Task.Delay(500);
+        await PressAsync(chat, BotApp.SuperAdmin, (int)(long)prompt["messageId"]!, "ForceDiscarded");
+        await app.WaitForAsync(s => Method(s, "deleteMessage") && (long?)s["messageId"] == (long)prompt["messageId"]!, after);
+        Assert.False((await GamesAsync(chat)).Last().IsConfirmed2);
+    }
+
     [Theory]
     [InlineData(1000, 1000, 3, 1, 1, 16)]     // the winner of more games gains
     [InlineData(1400, 1000, 3, 2, 1, -25)]   // a narrow win over a much weaker player costs rating
