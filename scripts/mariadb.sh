@@ -1,7 +1,7 @@
 #!/usr/bin/env bash
 # Installs Debian's MariaDB server when it is missing, starts it, and creates the database and
-# user that src/appsettings.json names (aldeno/aldeno on 127.0.0.1:3306) plus the tests' own
-# database (aldeno_tests).
+# user that src/appsettings.json names (aldeno/aldeno on 127.0.0.1:3306); the user may also create
+# the tests' own databases (aldeno_tests_*).
 set -euo pipefail
 
 if ! command -v mariadbd >/dev/null 2>&1; then
@@ -22,7 +22,6 @@ fi
 
 mariadb <<'SQL'
 CREATE DATABASE IF NOT EXISTS aldeno CHARACTER SET utf8mb4 COLLATE utf8mb4_unicode_ci;
-CREATE DATABASE IF NOT EXISTS aldeno_tests CHARACTER SET utf8mb4 COLLATE utf8mb4_unicode_ci;
 CREATE USER IF NOT EXISTS 'aldeno'@'localhost' IDENTIFIED BY 'aldeno';
 CREATE USER IF NOT EXISTS 'aldeno'@'127.0.0.1' IDENTIFIED BY 'aldeno';
 GRANT ALL PRIVILEGES ON aldeno.* TO 'aldeno'@'localhost', 'aldeno'@'127.0.0.1';

@@ -48,7 +48,7 @@ public sealed class BotApp : IAsyncLifetime
             .AddJsonFile(Path.Combine(AppContext.BaseDirectory, "appsettings.json"))
             .AddInMemoryCollection(new Dictionary<string, string?>
             {
-                ["ConnectionStrings:TTRatingDB"] = Database.ConnectionString.Replace("aldeno_tests", "aldeno_tests_bot"),
+                ["ConnectionStrings:TTRatingDB"] = Database.ConnectionString.Replace("aldeno_tests_", "aldeno_tests_bot_"),
                 ["BotSettings:Token"] = $"{BotId}:test-token",
                 ["BotSettings:BaseUrl"] = url,
                 ["BotSettings:RequestTimeoutSeconds"] = "3",
@@ -72,6 +72,11 @@ public sealed class BotApp : IAsyncLifetime
     public async Task DisposeAsync()
     {
         await Host.StopAsync();
+        await using (var context = Get<TTRatingDB>())
+        {
+            await context.Database.EnsureDeletedAsync();
+        }
+
         Host.Dispose();
         await _stub.StopAsync();
         await _stub.DisposeAsync();

@@ -11,7 +11,8 @@ namespace ALDENO.Tests;
 /// </summary>
 public sealed class Database : IAsyncLifetime
 {
-    public const string ConnectionString = "Server=127.0.0.1;Port=3306;Database=aldeno_tests;User=aldeno;Password=aldeno";
+    /// <summary>A database of this test run's own, so that runs side by side don't meet.</summary>
+    public static readonly string ConnectionString = $"Server=127.0.0.1;Port=3306;Database=aldeno_tests_{Environment.ProcessId};User=aldeno;Password=aldeno";
 
     public ServiceProvider Services { get; private set; } = null!;
 
@@ -33,7 +34,15 @@ public sealed class Database : IAsyncLifetime
         await Program.CreateDatabaseAsync(Services);
     }
 
-    public async Task DisposeAsync() => await Services.DisposeAsync();
+    public async Task DisposeAsync()
+    {
+        await using (var context = Get<TTRatingDB>())
+        {
+            await context.Database.EnsureDeletedAsync();
+        }
+
+        await Services.DisposeAsync();
+    }
 }
 
 [CollectionDefinition(nameof(Database))]
