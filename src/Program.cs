@@ -50,6 +50,7 @@ public partial class Program
         services.AddSingleton(botSettings);
         services.AddMemoryCache();
         services.AddTransient(sp => new TTRatingDB(sp.GetRequiredService<ILoggerFactory>(), connectionString));
+        services.AddTransient<Func<TTRatingDB>>(sp => () => sp.GetRequiredService<TTRatingDB>());
         services.AddTransient<IDbService>(sp => new DbService(sp.GetRequiredService<ILoggerFactory>(), connectionString,
             aldenoConfiguration, sp.GetRequiredService<TimeProvider>()));
         services.AddTransient<IGameRepository>(sp => new GameRepository(sp.GetRequiredService<ILoggerFactory>(), connectionString,

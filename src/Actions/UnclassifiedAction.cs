@@ -6,6 +6,8 @@ using ALDENO.Commands.Models;
 using ALDENO.Core;
 using ALDENO.DataProviders.Abstractions;
 using ALDENO.DataProviders.Models;
+using ALDENO.RatingSystems;
+using ALDENO.Services.Abstractions;
 
 namespace ALDENO.Actions;
 
@@ -18,7 +20,14 @@ public partial class UnclassifiedAction(
     BotSettings botSettings,
     ITelegramBotClient botClient,
     IPlayerRepository playerRepository,
-    TimeProvider timeProvider) : ActionsBase(logger, database, botSettings), IUnclassifiedAction
+    TimeProvider timeProvider,
+    IChatService chatService,
+    IGameRepository gameRepository,
+    IDialogRepository dialogRepository,
+    IRatingSystem ratingSystem,
+    IEphemeralMessenger ephemeralMessenger,
+    CustomTitle customTitle,
+    Func<TTRatingDB> contextFactory) : ActionsBase(logger, database, botSettings), IUnclassifiedAction
 {
     /// <summary>
     /// Fetches the user's Telegram profile photo and stores it as the player's avatar, unless the

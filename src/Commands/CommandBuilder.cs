@@ -37,6 +37,11 @@ public class CommandBuilder(IServiceProvider services, IChatService chatService,
     {
         var chatLanguage = message.Chat.Type == ChatType.Private ? null : await chatService.GetChatLanguage(message.Chat.Id);
         var culture = CultureInfoHelper.GetCultureInfo(player, chatLanguage);
+        if (message.NewChatMembers?.Any(u => u.Id == services.GetRequiredService<ITelegramBotClient>().BotId) == true)
+        {
+            return Run<IUnclassifiedAction>(culture, (action, ct) => action.RemoveJoinMessageAsync(message, ct));
+        }
+
         if (!TryParseCommand(message, botSettings.Name, out var name, out var arguments))
         {
             return await CreateDialogCommandAsync(message, player, culture)
@@ -67,6 +72,15 @@ public class CommandBuilder(IServiceProvider services, IChatService chatService,
             "revert" when message.GetReplyToMessage() != null =>
                 Run<IRevertAction>(culture, (action, ct) => action.AskRevertAsync(message, player, ct)),
             "revert" => Run<HelpAction>(culture, (help, ct) => help.Revert(message, ct)),
+            "removekeyboard" => Run<IUnclassifiedAction>(culture, (action, ct) => action.RemoveKeyboard(message, ct)),
+            "refreshcommands" => Run<IUnclassifiedAction>(culture, (action, ct) => action.RefreshCommandsAsync(message, ct)),
+            "cancel" => Run<IUnclassifiedAction>(culture, (action, ct) => action.CancelCurrentDialogAsync(message, player, ct)),
+            "recalculaterating" => Run<IUnclassifiedAction>(culture, (action, ct) => action.RecalculateRatingAsync(message, ct)),
+            "status" => Run<IUnclassifiedAction>(culture, (action, ct) => action.SystemStatusAsync(message, ct)),
+            "test" => Run<IUnclassifiedAction>(culture, (action, ct) => action.TestAsync(message, ct)),
+            "migratetags" => Run<IUnclassifiedAction>(culture, (action, ct) => action.MigrateTagsAsync(message, ct)),
+            "importrating" when TryParseRatingImport(arguments, botSettings, out var ratingImport) =>
+                Run<IUnclassifiedAction>(culture, (action, ct) => action.ImportRatingAsync(message, ratingImport, ct)),
             "forceconfirm" => Run<ForceConfirmAction>(culture, (action, ct) => action.AskForceConfirmAsync(message, player, ct)),
             "import" => Run<HelpAction>(culture, (help, ct) => help.Import(message, ct)),
             "addchat" => new AddChatCommand(message, chatService, services.GetRequiredService<IDbService>(),
@@ -216,6 +230,26 @@ public class CommandBuilder(IServiceProvider services, IChatService chatService,
             execute(action, ct);
             return Task.CompletedTask;
         });
+
+    /// <summary>
+    /// "@username rating games [hand type]": a rating to import for the player's hand.
+    /// </summary>
+    internal static bool TryParseRatingImport(string arguments, BotSettings botSettings, out RatingImportCommandData command)
+    {
+        var parts = arguments.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+        command = new RatingImportCommandData { HandType = botSettings.Configuration.DefaultRatingType, RatingSystem = botSettings.Type.ToString() };
+        if (parts.Length < 3 || !parts[0].StartsWith('@') || !int.TryParse(parts[1], out var rating) || !int.TryParse(parts[2], out var games)
+            || (parts.Length > 3 && !Enum.TryParse(parts[3], true, out HandType _)))
+        {
+            return false;
+        }
+
+        command.TelegramUsername = parts[0][1..];
+        command.Rating = command.ExternalRating = rating;
+        command.Games = games;
+        command.HandType = parts.Length > 3 ? Enum.Parse<HandType>(parts[3], true) : command.HandType;
+        return true;
+    }
 
     /// <summary>
     /// The command name, in lower case, and the text after it; a command addressed to another bot

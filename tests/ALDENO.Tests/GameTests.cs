@@ -86,6 +86,7 @@ public class GameTests(BotApp app)
         var batch = await app.WaitForAsync(s => Method(s, "sendMessage") && (long?)s["chatId"] == chat, after);
         Assert.Contains("MatchConfirmedAll", batch["replyMarkup"]!.ToJsonString());
 
+        await BotApp.UntilAsync(async () => (await GamesAsync(chat)).Count(g => g.TelegramMessageId == (int)(long)batch["messageId"]!) == 2);
         var games = await GamesAsync(chat);
         Assert.Equal(3, games.Count);
         Assert.All(games, g => Assert.True(g.IsConfirmed1 && !g.IsConfirmed2));
@@ -196,7 +197,7 @@ public class GameTests(BotApp app)
     {
         var after = await app.LastSeqAsync();
         await PostResultAsync(chat, from, text);
-        var card = await app.WaitForAsync(s => Method(s, "sendMessage") && (long?)s["chatId"] == chat, after);
+        var card = await app.WaitForAsync(s => Method(s, "sendMessage") && (long?)s["chatId"] == chat && s["replyMarkup"]?.ToJsonString().Contains("Match") == true, after);
         await BotApp.UntilAsync(async () => (await GamesAsync(chat)).Any(g => g.TelegramMessageId == (int)(long)card["messageId"]!));
         return (int)(long)card["messageId"]!;
     }
@@ -314,6 +315,105 @@ public class GameTests(BotApp app)
         await PressAsync(chat, BotApp.SuperAdmin, (int)(long)prompt["messageId"]!, "ForceDiscarded");
         await app.WaitForAsync(s => Method(s, "deleteMessage") && (long?)s["messageId"] == (long)prompt["messageId"]!, after);
         Assert.False((await GamesAsync(chat)).Last().IsConfirmed2);
+    }
+
+    private async Task PromoteAsync(long chat, long user)
+    {
+        await app.PostTestAsync("/test/members", new { chatId = chat, userId = user, status = "administrator" });
+        await app.PostAsync(new
+        {
+            chat_member = new
+            {
+                chat = new { id = chat, type = "supergroup", title = "Club" },
+                from = new { id = BotApp.SuperAdmin, is_bot = false, first_name = "Owner" },
+                old_chat_member = new { user = new { id = app.NewId(), is_bot = false, first_name = "U" }, status = "left" },
+                new_chat_member = new { user = new { id = app.NewId(), is_bot = false, first_name = "U" }, status = "member" },
+            },
+        });
+        await Task.Delay(300);
+    }
+
+    [Fact]
+    public async Task RecalculationGivesTheRatingsTheGamesGaveAndIsForAdminsOnly()
+    {
+        var (chat, ann, bob) = await GroupAsync();
+        foreach (var result in new[] { "3:1", "0:3", "3:2" })
+        {
+            var card = await CardAsync(chat, ann, $"@user{bob} {result}");
+            await PressAsync(chat, bob, card, "MatchConfirmed");
+            await BotApp.UntilAsync(async () => (await GamesAsync(chat)).All(g => g.IsValuable));
+        }
+
+        var ratings = new[] { (await HandsAsync(ann))!.Hands.Single().Rating, (await HandsAsync(bob))!.Hands.Single().Rating };
+        var after = await app.LastSeqAsync();
+        await app.SendAsync(chat, bob, "/recalculaterating");
+        await app.WaitForAsync(s => Method(s, "sendMessage") && ((string)s["text"]!).Contains("not allowed"), after);
+
+        await PromoteAsync(chat, ann);
+        await app.SendAsync(chat, ann, "/recalculaterating");
+        await app.WaitForAsync(s => Method(s, "sendMessage") && ((string)s["text"]!).Contains("recalculated"), after);
+        Assert.Equal(ratings, new[] { (await HandsAsync(ann))!.Hands.Single().Rating, (await HandsAsync(bob))!.Hands.Single().Rating });
+        Assert.Equal(3, (await HandsAsync(bob))!.Hands.Single().Games);
+    }
+
+    [Fact]
+    public async Task ServiceCommandsAnswerAndCommandListsFollowAdminStatus()
+    {
+        var (chat, ann, bob) = await GroupAsync();
+        await PromoteAsync(chat, ann);
+        var after = await app.LastSeqAsync();
+
+        await app.SendAsync(chat, ann, "/refreshcommands");
+        await app.SendAsync(chat, bob, "/refreshcommands");
+        await BotApp.UntilAsync(async () => (await app.SentAsync(after)).Count(s => Method(s, "setMyCommands")) == 2);
+        var lists = (await app.SentAsync(after)).Where(s => Method(s, "setMyCommands")).ToDictionary(
+            s => (long)s["parameters"]!["scope"]!["user_id"]!, s => s["parameters"]!["commands"]!.ToJsonString());
+        Assert.Contains("recalculaterating", lists[ann]);
+        Assert.DoesNotContain("recalculaterating", lists[bob]);
+        Assert.Contains("faq", lists[bob]);
+
+        await app.SendAsync(chat, ann, "/removekeyboard");
+        await app.WaitForAsync(s => s["replyMarkup"]?.ToJsonString().Contains("remove_keyboard") == true, after);
+        await app.SendAsync(chat, ann, "/status");
+        var status = await app.WaitForAsync(s => Method(s, "sendMessage") && ((string)s["text"]!).Contains("Players:"), after);
+        Assert.Matches(@"Players: [1-9]", (string)status["text"]!);
+
+        await PostResultAsync(chat, bob, $"@user{ann} well played");
+        var question = await app.WaitForAsync(s => Method(s, "sendMessage") && ((string)s["text"]!).Contains("/cancel"), after);
+        await BotApp.UntilAsync(async () =>
+        {
+            await using var context = app.Get<TTRatingDB>();
+            return await context.Dialogs.AnyAsync(d => d.TelegramChatId == chat && d.TelegramMessageId == (int)(long)question["messageId"]! && !d.IsCompleted);
+        });
+        await app.SendAsync(chat, bob, "/cancel");
+        await app.WaitForAsync(s => Method(s, "deleteMessage") && (long?)s["messageId"] == (long)question["messageId"]!, after);
+    }
+
+    [Fact]
+    public async Task RatingImportSetsTheHandsRatingAndGames()
+    {
+        var (chat, ann, _) = await GroupAsync();
+        await app.SendAsync(chat, BotApp.SuperAdmin, $"/importrating @user{ann} 1350 40 weak");
+
+        await BotApp.UntilAsync(async () => (await HandsAsync(ann))!.Hands.Any(h => h.HandType == HandType.Weak && h.Rating == 1350 && h.Games == 40));
+    }
+
+    [Fact]
+    public async Task JoinMessageIsRemovedWhenTheBotIsAdded()
+    {
+        var chat = -app.NewId();
+        var after = await app.LastSeqAsync();
+        var join = await app.PostAsync(new
+        {
+            message = new
+            {
+                chat = new { id = chat, type = "supergroup", title = "Club" },
+                from = new { id = BotApp.SuperAdmin, is_bot = false, first_name = "Owner" },
+                new_chat_members = new[] { new { id = BotApp.BotId, is_bot = true, first_name = "Bot", username = "aldeno_bot" } },
+            },
+        });
+
+        await app.WaitForAsync(s => Method(s, "deleteMessage") && (long?)s["messageId"] == (long)join["message"]!["message_id"]!, after);
     }
 
     [Theory]

@@ -833,4 +833,34 @@ public class TranslationBase
 
     /// <summary>A called match of the tournament {0} at table {1} against {2}.</summary>
     public string Notification_match_called => ResourceManager.GetString(nameof(Notification_match_called), CultureInfo)!;
+
+    /// <summary>Sent with the removal of the bot's keyboard.</summary>
+    public string Keyboard_removed => ResourceManager.GetString(nameof(Keyboard_removed), CultureInfo)!;
+
+    /// <summary>Tells that the command list was set for the user.</summary>
+    public string Commands_refreshed => ResourceManager.GetString(nameof(Commands_refreshed), CultureInfo)!;
+
+    /// <summary>The player's current dialog was cancelled.</summary>
+    public string Dialog_cancelled => ResourceManager.GetString(nameof(Dialog_cancelled), CultureInfo)!;
+
+    /// <summary>The player has no open dialog.</summary>
+    public string Dialog_nothing_to_cancel => ResourceManager.GetString(nameof(Dialog_nothing_to_cancel), CultureInfo)!;
+
+    /// <summary>Recalculation finished over {0} games.</summary>
+    public string Recalculate_done => ResourceManager.GetString(nameof(Recalculate_done), CultureInfo)!;
+
+    /// <summary>System figures: players {0}, chats {1}, games {2}, confirmed {3}, database state {4}, version {5}.</summary>
+    public string Status_report => ResourceManager.GetString(nameof(Status_report), CultureInfo)!;
+
+    /// <summary>Results of the integrity test: database {0}, Bot API {1}.</summary>
+    public string Test_report => ResourceManager.GetString(nameof(Test_report), CultureInfo)!;
+
+    /// <summary>Imported rating: player {0}, hand {1}, rating {2}, games {3}.</summary>
+    public string Rating_imported => ResourceManager.GetString(nameof(Rating_imported), CultureInfo)!;
+
+    /// <summary>The rating import failed.</summary>
+    public string Rating_import_failed => ResourceManager.GetString(nameof(Rating_import_failed), CultureInfo)!;
+
+    /// <summary>Member tags set for {0} players of the chat.</summary>
+    public string Tags_migrated => ResourceManager.GetString(nameof(Tags_migrated), CultureInfo)!;
 }
