@@ -106,6 +106,7 @@ public partial class Program
         AddTimer<DbMaintenanceTimer>(services);
         AddTimer<InactivePlayersTimer>(services);
         AddTimer<TournamentRatingRecoveryTimer>(services);
+        AddTimer<TournamentsTimer>(services);
 
         // Ratings
         services.AddSingleton<IRatingSystem, EloRatingSystem>();
@@ -123,6 +124,9 @@ public partial class Program
         services.AddScoped<HelpAction>();
         services.AddScoped<ChatSettingsAction>();
         services.AddScoped<IUnclassifiedAction, UnclassifiedAction>();
+        // External ratings: tournament import and profile settings.
+        services.AddScoped<IImportAction, ImportAction>();
+        services.AddScoped<ProfileSettingsAction>();
     }
 
     /// <summary>

@@ -9,6 +9,7 @@ using ALDENO.DataProviders.Abstractions;
 using ALDENO.DataProviders.Models;
 using ALDENO.Extensions;
 using ALDENO.Services;
+using ALDENO.Services.Abstractions;
 using ALDENO.Helpers;
 
 namespace ALDENO.Actions;
@@ -130,5 +131,29 @@ public abstract class ActionsBase(ILogger logger, IDbService database, BotSettin
             .Where(c => c.Games.All(cg => !games.TryGetValue(cg.GameId, out var g) || g.IsConfirmed() || g.IsDiscarded()))
             .Select(c => c.PlayerId)
             .ToHashSet();
+    }
+
+    /// <summary>
+    /// Whether the command may run in the message's chat: a private chat, or a group that the bot
+    /// serves (one it was added to and still is in). In any other group the command message is
+    /// removed and the sender is told in private.
+    /// </summary>
+    protected async Task<bool> ValidateAllowedChats(ITelegramBotClient botClient, Message message, IChatService chatService,
+        IEphemeralMessenger ephemeralMessenger, CancellationToken cancellationToken)
+    {
+        if (message.Chat.Type == ChatType.Private ||
+            (await chatService.GetAllowedChatsAsync(true)).Any(c => c.TelegramChatId == message.Chat.Id))
+        {
+            return true;
+        }
+
+        logger.LogWarning("{Action}: chat {ChatId} is not an allowed chat.", GetType().Name, message.Chat.Id);
+        if (IsRemoveCommandAllowed())
+        {
+            AddDeferred(botClient.TryRemoveMessage(logger, message, cancellationToken));
+        }
+
+        await ephemeralMessenger.SendAsync(message, Translation().Not_allowed_user, EphemeralFallback.SilentDrop, cancellationToken);
+        return false;
     }
 }

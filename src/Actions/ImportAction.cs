@@ -14,6 +14,7 @@ using ALDENO.ExternalRatings.Models;
 using ALDENO.ExternalRatings.Abstractions;
 using ALDENO.DataProviders.Models.Comparers;
 using ALDENO.Configuration;
+using ALDENO.Core;
 using ALDENO.Extensions;
 using ALDENO.Types;
 using ALDENO.Helpers;
@@ -43,6 +44,27 @@ public partial class ImportAction : ActionsBase,  IImportAction
     private IEphemeralMessenger           bdt;
     private const string TOURNAMET_LINK_SAMPLE = "https://rttf.ru/tournaments/98275";
 
+    public ImportAction(ILogger<ImportAction> bdh, IDbService database, BotSettings botSettings, IExternalTournamentRepository bdi,
+        IRttfRepository bdj, ITelegramBotClient bdk, IGameRepository bdl, IChatService bdm, Dialog bdn, CustomTitle bdo,
+        GameMessageGenerator bdp, IExternalTournamentProvider bdq, IExternalProfileProvider bdr, IRatingCalculator bds,
+        IEphemeralMessenger bdt)
+        : base(bdh, database, botSettings)
+    {
+        this.bdh = bdh;
+        this.bdi = bdi;
+        this.bdj = bdj;
+        this.bdk = bdk;
+        this.bdl = bdl;
+        this.bdm = bdm;
+        this.bdn = bdn;
+        this.bdo = bdo;
+        this.bdp = bdp;
+        this.bdq = bdq;
+        this.bdr = bdr;
+        this.bds = bds;
+        this.bdt = bdt;
+    }
+
     public async Task RegisterTournamentGamesAsync(ExternalTournament tournament, TelegramIds idsWithoutMessageId, PlayerModel owner,
                                                    CancellationToken cancellationToken)
     {
@@ -53,7 +75,7 @@ public partial class ImportAction : ActionsBase,  IImportAction
         }
         
         string chatLanguage = await bdm.GetChatLanguage(idsWithoutMessageId.ChatId);
-        var    translation  = Translation(chatLanguage.GetCultureInfo());
+        var    translation  = Translation(CultureInfoHelper.GetCultureInfo(chatLanguage));
 
         // сохраняем игры без привязки к сообщению
         (tournament, var games) = await RegisterUnratedGamesAsync(tournament,
@@ -169,7 +191,7 @@ public partial class ImportAction : ActionsBase,  IImportAction
             message = string.Format(
                         translation.Import_Tournament_exists,
                         owner.ToUserLink(),
-                        model.Uri,
+                        System.Net.WebUtility.HtmlEncode(model.Uri?.ToString()),
                         tournament.TelegramPostLink);
         }
         else
@@ -180,13 +202,13 @@ public partial class ImportAction : ActionsBase,  IImportAction
                         tournament.TelegramPostLink);
         }
 
-        await bdk.RespondInChat(idsWithoutMessageId, message, cts: cancellationToken);
+        await bdk.RespondInChat(idsWithoutMessageId, message, cancellationToken: cancellationToken);
     }
 
     private void SendQualificationCongrats(long chatId, int? topicId, HandModel player, string chatLanguage, CancellationToken cancellationToken)
     {
         var message = bdp.QualificationCongrats(player, chatLanguage);
-        AddDeferred(bdk.RespondInChat(chatId, topicId, message, cts: cancellationToken));
+        AddDeferred(bdk.RespondInChat(chatId, topicId, message, cancellationToken: cancellationToken));
     }
     
     private void SendPmNotification(ExternalTournament tournament, List<GameModel> games, IEnumerable<HandModel> hands, HandModel hand,
@@ -207,7 +229,7 @@ public partial class ImportAction : ActionsBase,  IImportAction
             text += bdp.NewConfirmedGameShort(playerGame, cultureInfo, hands);
         }
 
-        var message = string.Format(translation.Import_new_game_PM_notification, tournament.Name, tournament.Uri.AbsoluteUri, tournament.TelegramIds.CreatePostLink(), text);
+        var message = string.Format(translation.Import_new_game_PM_notification, System.Net.WebUtility.HtmlEncode(tournament.Name), tournament.Uri.AbsoluteUri, tournament.TelegramIds.ToPostLink(), text);
         AddDeferred(bdk.SafeRespondPersonalMessage(bdh, _database, hand.TelegramUserId.Value, message, cancellationToken));
     }
 
@@ -251,7 +273,7 @@ public partial class ImportAction : ActionsBase,  IImportAction
         // A hand already known to have more than 5 external tournaments is recorded directly,
         // which skips the profile download below.
         if (hand.ExternalTournamentsCount > 5)
-            tournament.PlayerTournamentsCount[rttfId] = hand.ExternalTournamentsCount.Value;
+            tournament.PlayerTournamentsCount[rttfId] = hand.ExternalTournamentsCount;
 
         if (tournament.PlayerTournamentsCount.TryGetValue(rttfId, out var tournaments))
         {
@@ -273,7 +295,7 @@ public partial class ImportAction : ActionsBase,  IImportAction
                 // The stored count never goes down and grows by at least one for this tournament.
                 // For example, with a profile showing 3 and a stored value of 4, the new count is
                 // 5.
-                var ett = Math.Max(externalTournaments, (hand.ExternalTournamentsCount ?? 0) + 1);
+                var ett = Math.Max(externalTournaments, hand.ExternalTournamentsCount + 1);
                 await bdj.UpdateHandAsync(hand, ett);
             }
             else
@@ -301,7 +323,7 @@ public partial class ImportAction : ActionsBase,  IImportAction
 
         if (message.Chat.Type == ChatType.Private)
         {
-            await bdk.RespondInChat(message, translation.Import_Private_not_allowed, ctt: cancellationToken);
+            await bdk.RespondInChat(message, translation.Import_Private_not_allowed, cancellationToken: cancellationToken);
             return;
         }
 
@@ -322,7 +344,7 @@ public partial class ImportAction : ActionsBase,  IImportAction
         }
         else
         {
-            var replyText = string.Format(translation.Import_Not_link, player.ToUserLink(), message.Text) + translation.Dialog_cancel_advice;
+            var replyText = string.Format(translation.Import_Not_link, player.ToUserLink(), System.Net.WebUtility.HtmlEncode(message.Text)) + translation.Dialog_cancel_advice;
             var replyMessage = await bdk.SendMessage(
                                 chatId:    message.Chat.Id, 
                                 text:      replyText, 
@@ -377,7 +399,7 @@ public partial class ImportAction : ActionsBase,  IImportAction
                 CancellationToken            cancellationToken)
     {
         var text = string.Format(translation.Import_Tournament_header, 
-                                  tournament.Name,
+                                  System.Net.WebUtility.HtmlEncode(tournament.Name),
                                   tournament.Uri, 
                                   tournament.GamesCount, 
                                   tournament.ImportedGamesCount,
@@ -390,7 +412,7 @@ public partial class ImportAction : ActionsBase,  IImportAction
             text += translation.Import_External_players_hint;
         }
 
-        return await bdk.RespondInChat(ids, text, ctt: cancellationToken);
+        return await bdk.RespondInChat(ids, text, cancellationToken: cancellationToken);
     }
 
     private async Task<(ExternalTournament, List<GameModel>)> RegisterUnratedGamesAsync(

@@ -5,10 +5,10 @@ using Telegram.Bot.Types;
 using Telegram.Bot.Types.Enums;
 using Telegram.Bot.Types.ReplyMarkups;
 using ALDENO.Commands.Models;
+using ALDENO.Core;
 using ALDENO.DataProviders.Abstractions;
 using ALDENO.DataProviders.Models;
 using ALDENO.Dialogs;
-using ALDENO.Dialogs.Models;
 using ALDENO.Exceptions;
 using ALDENO.ExternalRatings.Abstractions;
 using ALDENO.Extensions;
@@ -26,13 +26,26 @@ public class ProfileSettingsAction : ActionsBase
     private ITelegramBotClient _botClient;
     private Dialog _dialog;
     private IExternalProfileProvider _externalProfileProvider;
-    private IPlayerService _playerService;
+    private IPlayerRepository _playerService;
     public const string LINK_RTTF = "LinkRTTF";
     public const string USE_RTTF_NAME = "UseRTTFName";
     public const string CHECK_PROFILE = "CheckRTTFProfile";
     public const string SHOW_PROFILE_LANGUAGE = "ShowProfileLanguage";
     public const string SELECT_PROFILE_LANGUAGE = "SelectProfileLanguage";
     public const string SHOW_PROFILE_SETTINGS = "ShowProfileSettings";
+
+    public ProfileSettingsAction(ILogger<ProfileSettingsAction> logger, IDbService database, BotSettings botSettings,
+        IRttfRepository personalRepository, ITelegramBotClient botClient, Dialog dialog, IExternalProfileProvider externalProfileProvider,
+        IPlayerRepository playerService)
+        : base(logger, database, botSettings)
+    {
+        _logger = logger;
+        _personalRepository = personalRepository;
+        _botClient = botClient;
+        _dialog = dialog;
+        _externalProfileProvider = externalProfileProvider;
+        _playerService = playerService;
+    }
 
     /// <summary> Показать настройки профиля пользователя </summary>
     public async Task ShowPersonalSettingsAsync(Message message, PlayerModel player, CancellationToken cancellationToken)
@@ -201,11 +214,11 @@ public class ProfileSettingsAction : ActionsBase
             {
                 LoadProfileError.IncorrectUri => translation.Settings_profile_RTTF_Error_IncorrectUri,
                 LoadProfileError.UnavailableUri => translation.Settings_profile_RTTF_Error_UnavailableUri,
-                LoadProfileError.IncorrectId => string.Format(translation.Settings_profile_RTTF_Error_IncorrectId, link),
+                LoadProfileError.IncorrectId => string.Format(translation.Settings_profile_RTTF_Error_IncorrectId, System.Net.WebUtility.HtmlEncode(link)),
                 LoadProfileError.ParsingError => translation.Settings_profile_RTTF_parsing_error + " " + translation.Contact_support,
                 _ => throw new ArgumentOutOfRangeException(nameof(error), error, null)
             };
-            await _botClient.RespondInChat(message, responseMessage, ct: cancellationToken);
+            await _botClient.RespondInChat(message, responseMessage, cancellationToken: cancellationToken);
             // Passing null skips removing and answering a callback, since this retry follows a
             // text reply rather than a button press.
             await AskLinkWithRTTFAsync(null, player, cancellationToken);
@@ -244,7 +257,7 @@ public class ProfileSettingsAction : ActionsBase
 
         AddDeferred(_botClient.SafeAnswerCallbackQuery(_logger, callbackQuery.Id, cancellationToken: cancellationToken));
         // Only the name preference is passed, so other profile fields are left as they are.
-        player = await _personalRepository.UpdateRttfProfileAsync(player.Id, isUseRttfName: useRttfName);
+        player = await _personalRepository.UpdateRttfProfileAsync(player.Id, useRttfName: useRttfName);
         var translation = Translation();
         var profileText = GenerateProfileText(player, translation);
         var keyboard = GenerateProfileKeyboard(player, translation);

@@ -65,7 +65,9 @@ public class CommandBuilder(IServiceProvider services, IChatService chatService,
             "aboutidealgame" => Run<HelpAction>(culture, (help, ct) => help.AboutIdealGameAsync(message, Helper.GetTranslation(culture), ct)),
             "aboutranking" => Run<HelpAction>(culture, (help, ct) => help.AboutRankingAsync(message, Helper.GetTranslation(culture), ct)),
             "revert" => Run<HelpAction>(culture, (help, ct) => help.Revert(message, ct)),
-            "import" => Run<HelpAction>(culture, (help, ct) => help.Import(message, ct)),
+            // External ratings: /import reads the link from the command or asks for it; /settings shows the profile.
+            "import" => Run<IImportAction>(culture, (action, ct) => action.ImportTournamentAsync(message, player, new ImportCommandData(), ct)),
+            "settings" => Run<ProfileSettingsAction>(culture, (action, ct) => action.ShowPersonalSettingsAsync(message, player, ct)),
             "addchat" => new AddChatCommand(message, chatService, services.GetRequiredService<IDbService>(),
                 services.GetRequiredService<ITelegramBotClient>(), logger),
             _ => null!,
@@ -86,6 +88,19 @@ public class CommandBuilder(IServiceProvider services, IChatService chatService,
                 Run<IDiscardAction>(culture, (action, ct) => action.SelectGameAsync(callbackQuery, player!, ct)),
             DiscardAction.CONFIRM_DISCARD => Run<IDiscardAction>(culture, (action, ct) => action.DiscardSelectedAsync(callbackQuery, player!, ct)),
             DiscardAction.CONFIRM_ALL => Run<IDiscardAction>(culture, (action, ct) => action.DiscardAllAsync(callbackQuery, player!, ct)),
+            // Profile settings buttons: "{name}_{playerId}" and "{name}_{playerId}_{value}".
+            _ when data.StartsWith(ProfileSettingsAction.LINK_RTTF + "_") =>
+                Run<ProfileSettingsAction>(culture, (action, ct) => action.AskLinkWithRTTFAsync(callbackQuery, player!, ct)),
+            _ when data.StartsWith(ProfileSettingsAction.CHECK_PROFILE + "_") =>
+                Run<ProfileSettingsAction>(culture, (action, ct) => action.CheckProfileConfirmationAsync(callbackQuery, player!, ct)),
+            _ when data.StartsWith(ProfileSettingsAction.USE_RTTF_NAME + "_") =>
+                Run<ProfileSettingsAction>(culture, (action, ct) => action.SwitchUseRttfNameAsync(callbackQuery, player!, ct)),
+            _ when data.StartsWith(ProfileSettingsAction.SHOW_PROFILE_LANGUAGE + "_") =>
+                Run<ProfileSettingsAction>(culture, (action, ct) => action.ShowProfileLanguagesAsync(callbackQuery, player!, ct)),
+            _ when data.StartsWith(ProfileSettingsAction.SELECT_PROFILE_LANGUAGE + "_") =>
+                Run<ProfileSettingsAction>(culture, (action, ct) => action.SelectProfileLanguageAsync(callbackQuery, player!, ct)),
+            _ when data.StartsWith(ProfileSettingsAction.SHOW_PROFILE_SETTINGS + "_") =>
+                Run<ProfileSettingsAction>(culture, (action, ct) => action.ShowPersonalSettingsFromCallbackAsync(callbackQuery, player!, ct)),
             _ => null!,
         };
     }
@@ -103,6 +118,9 @@ public class CommandBuilder(IServiceProvider services, IChatService chatService,
         return await services.GetRequiredService<Dialog>().LoadCommandAsync(question.GetTelegramIds(), player.Id) switch
         {
             NewCommandData command => Run<INewGameAction>(culture, (action, ct) => action.DialogAsync(message, command, ct)),
+            // External ratings: the tournament link for /import, the profile link for the settings.
+            ImportCommandData command => Run<IImportAction>(culture, (action, ct) => action.CheckTournamentLinkAsync(message, player, command, ct)),
+            RttfLinkCommandData command => Run<ProfileSettingsAction>(culture, (action, ct) => action.LinkWithRTTFAsync(message, player, command, ct)),
             _ => null,
         };
     }

@@ -140,6 +140,11 @@ internal class DbService(ILoggerFactory loggerFactory, string connectionString, 
         player.TelegramUsername = telegramUsername;
         player.Name = name;
         player.TelegramLanguageCode = languageCode;
+        if (telegramChatId == telegramId)
+        {
+            // The user writes to the bot in private, so the bot may write there too.
+            player.IsPMAllowed = true;
+        }
 
         if (telegramChatId is { } chatId && chatId != telegramId)
         {

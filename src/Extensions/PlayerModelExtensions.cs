@@ -31,6 +31,12 @@ public static class PlayerModelExtensions
     public static string ToUserLink(this PlayerModel player) =>
         LinkHelper.UserLink(player.TelegramUserId, player.TelegramUsername, player.GetDisplayName());
 
+    /// <summary>
+    /// An HTML mention of the player that shows the name.
+    /// </summary>
+    public static string ToUserLink(this PlayerModel player, string name) =>
+        LinkHelper.UserLink(player.TelegramUserId, player.TelegramUsername, name);
+
     public static CultureInfo GetCultureInfo(this PlayerModel player, string? chatLanguage = null) =>
         CultureInfoHelper.GetCultureInfo(player, chatLanguage);
 

@@ -102,8 +102,40 @@ public static class TelegramBotClientExtensions
         }
     }
 
+    /// <summary>
+    /// Edits the message in the chat, as above.
+    /// </summary>
+    public static Task SafeEditMessageText(this ITelegramBotClient botClient, ILogger logger, Chat chat, int messageId, string text,
+        ParseMode parseMode = ParseMode.Html, InlineKeyboardMarkup? replyMarkup = null, LinkPreviewOptions? linkPreviewOptions = null,
+        CancellationToken cancellationToken = default) =>
+        botClient.SafeEditMessageText(logger, chat.Id, messageId, text, parseMode, replyMarkup, linkPreviewOptions, cancellationToken);
+
+    /// <summary>
+    /// Edits the message in the chat, as above; without a chat id nothing is edited.
+    /// </summary>
+    public static Task SafeEditMessageText(this ITelegramBotClient botClient, ILogger logger, long? chatId, int messageId, string text,
+        ParseMode parseMode = ParseMode.Html, InlineKeyboardMarkup? replyMarkup = null, LinkPreviewOptions? linkPreviewOptions = null,
+        CancellationToken cancellationToken = default)
+    {
+        if (chatId is not { } id)
+        {
+            logger.LogWarning("Unable to edit message {MessageId}: no chat id.", messageId);
+            return Task.CompletedTask;
+        }
+
+        return botClient.SafeEditMessageText(logger, id, messageId, text, parseMode, replyMarkup, linkPreviewOptions, cancellationToken);
+    }
+
     public static Task<bool> TryRemoveMessage(this ITelegramBotClient botClient, ILogger logger, Message message, CancellationToken cancellationToken) =>
         botClient.TryRemoveMessage(logger, message.Chat.Id, message.Id, cancellationToken);
+
+    /// <summary>
+    /// Deletes the message of the ids; false when they name no message or it could not be deleted.
+    /// </summary>
+    public static Task<bool> TryRemoveMessage(this ITelegramBotClient botClient, ILogger logger, TelegramIds ids, CancellationToken cancellationToken) =>
+        ids.MessageId is { } messageId
+            ? botClient.TryRemoveMessage(logger, ids.ChatId, messageId, cancellationToken)
+            : Task.FromResult(false);
 
     /// <summary>
     /// Deletes the message; false when it could not be deleted.
@@ -126,12 +158,20 @@ public static class TelegramBotClientExtensions
     /// A private HTML message; when the user does not accept private messages this is recorded
     /// and nothing is thrown.
     /// </summary>
+    public static Task<Message?> SafeRespondPersonalMessage(this ITelegramBotClient botClient, ILogger logger, IDbService database,
+        long telegramUserId, string text, CancellationToken cancellationToken) =>
+        botClient.SafeRespondPersonalMessage(logger, database, telegramUserId, text, cancellationToken, null);
+
+    /// <summary>
+    /// A private HTML message with the markup (buttons, or a request to reply); as above when the
+    /// user does not accept private messages.
+    /// </summary>
     public static async Task<Message?> SafeRespondPersonalMessage(this ITelegramBotClient botClient, ILogger logger, IDbService database,
-        long telegramUserId, string text, CancellationToken cancellationToken)
+        long telegramUserId, string text, CancellationToken cancellationToken, ReplyMarkup? replyMarkup)
     {
         try
         {
-            return await botClient.RespondInChat(telegramUserId, null, text, cancellationToken: cancellationToken);
+            return await botClient.RespondInChat(telegramUserId, null, text, replyMarkup, cancellationToken);
         }
         catch (ApiRequestException ex)
         {

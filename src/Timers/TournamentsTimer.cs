@@ -51,9 +51,10 @@ public class TournamentsTimer(
 
 			// Ties the loaded tournament to its stored row before any games are registered.
 			tournament.DbId = dbTounament.Id;
-			// Games are registered only while the external tournament is NotStarted; other
-			// statuses are loaded and then left alone.
-			if (tournament.Status == ExternalRatings.Models.TournamentStatus.NotStarted)
+			// Games are registered only once the site shows the tournament Completed; a protocol
+			// still NotFinished is left for a later run, since registering it would mark the
+			// import finished and lose the games played after this run.
+			if (tournament.Status == ExternalRatings.Models.TournamentStatus.Completed)
 			{
 				if (!dbTounament.TelegramIds.HasValue)
 				{
@@ -63,9 +64,15 @@ public class TournamentsTimer(
 				}
 				else
 				{
-					await import.RegisterTournamentGamesAsync(tournament, dbTounament.TelegramIds.Value, dbTounament.ImportedBy, cancellationToken);
+					await import.RegisterTournamentGamesAsync(tournament, dbTounament.TelegramIds.Value, dbTounament.ImportedBy!, cancellationToken);
 				}
 			}
+		}
+
+		// The players' private notices are left running by the import; they end before the scope does.
+		if (import is Actions.ActionsBase action)
+		{
+			await action.WhenDeferredAsync();
 		}
 	}
 }

@@ -21,10 +21,10 @@ public class ExternalTournamentModel
     public int? TelegramMessageId { get; set; }
     public int? TelegramTopicId { get; set; }
     public int? RevertedById { get; set; }
-    /// <summary>The ids of the chat message that announced the import.</summary>
+    /// <summary>The ids of the chat message that announced the import; null when the row has no chat message.</summary>
     [NotMapped]
-    public TelegramIds TelegramIds => new(Chat?.TelegramChatId ?? 0, TelegramMessageId, TelegramTopicId);
-    /// <summary>A link to the announcing message.</summary>
+    public TelegramIds? TelegramIds => Chat == null || TelegramMessageId == null ? null : new(Chat.TelegramChatId, TelegramMessageId, TelegramTopicId);
+    /// <summary>A link to the announcing message; empty when there is none.</summary>
     [NotMapped]
-    public string TelegramPostLink => TelegramIds.ToPostLink();
+    public string TelegramPostLink => TelegramIds?.ToPostLink() ?? string.Empty;
 }

@@ -329,6 +329,11 @@ public class TranslationBase
     public string Import_Tournament_exists_not_finished => ResourceManager.GetString(nameof(Import_Tournament_exists_not_finished), CultureInfo)!;
 
     /// <summary>
+    /// Shown when a tournament is too old to import: {0} user, {1} name, {2} link, {3} the days a tournament can be imported in.
+    /// </summary>
+    public string Import_Tournament_expired => ResourceManager.GetString(nameof(Import_Tournament_expired), CultureInfo)!;
+
+    /// <summary>
     /// Post about an imported tournament: {0} name, {1} link, {2} games, {3} imported games, {4} players, {5} imported players, {6} who imported it.
     /// </summary>
     public string Import_Tournament_header => ResourceManager.GetString(nameof(Import_Tournament_header), CultureInfo)!;
@@ -337,6 +342,11 @@ public class TranslationBase
     /// Shown when no game of a tournament could be imported.
     /// </summary>
     public string Import_Tournament_no_imported_games => ResourceManager.GetString(nameof(Import_Tournament_no_imported_games), CultureInfo)!;
+
+    /// <summary>
+    /// Post about an import of a tournament not finished yet, whose games follow once it is: {0} user, {1} name, {2} link.
+    /// </summary>
+    public string Import_Tournament_not_finished => ResourceManager.GetString(nameof(Import_Tournament_not_finished), CultureInfo)!;
 
     /// <summary>
     /// Name of the Arabic language.
