@@ -82,7 +82,9 @@ public class CommandBuilder(IServiceProvider services, IChatService chatService,
             "importrating" when TryParseRatingImport(arguments, botSettings, out var ratingImport) =>
                 Run<IUnclassifiedAction>(culture, (action, ct) => action.ImportRatingAsync(message, ratingImport, ct)),
             "forceconfirm" => Run<ForceConfirmAction>(culture, (action, ct) => action.AskForceConfirmAsync(message, player, ct)),
-            "import" => Run<HelpAction>(culture, (help, ct) => help.Import(message, ct)),
+            // External ratings: /import reads the link from the command or asks for it; /settings shows the profile.
+            "import" => Run<IImportAction>(culture, (action, ct) => action.ImportTournamentAsync(message, player, new ImportCommandData(), ct)),
+            "settings" => Run<ProfileSettingsAction>(culture, (action, ct) => action.ShowPersonalSettingsAsync(message, player, ct)),
             "addchat" => new AddChatCommand(message, chatService, services.GetRequiredService<IDbService>(),
                 services.GetRequiredService<ITelegramBotClient>(), logger),
             _ => null!,
@@ -110,6 +112,19 @@ public class CommandBuilder(IServiceProvider services, IChatService chatService,
             RevertAction.REVERT_TOURNAMENT => Run<IRevertAction>(culture, (action, ct) => action.RevertExternalTournamentAsync(callbackQuery, player!, ct)),
             ForceConfirmAction.FORCE_CONFIRMED => Run<ForceConfirmAction>(culture, (action, ct) => action.ForceConfirmAsync(callbackQuery, player!, ct)),
             ForceConfirmAction.FORCE_DISCARDED => Run<ForceConfirmAction>(culture, (action, ct) => action.DiscardConfirmationAsync(callbackQuery, player!, ct)),
+            // Profile settings buttons: "{name}_{playerId}" and "{name}_{playerId}_{value}".
+            _ when data.StartsWith(ProfileSettingsAction.LINK_RTTF + "_") =>
+                Run<ProfileSettingsAction>(culture, (action, ct) => action.AskLinkWithRTTFAsync(callbackQuery, player!, ct)),
+            _ when data.StartsWith(ProfileSettingsAction.CHECK_PROFILE + "_") =>
+                Run<ProfileSettingsAction>(culture, (action, ct) => action.CheckProfileConfirmationAsync(callbackQuery, player!, ct)),
+            _ when data.StartsWith(ProfileSettingsAction.USE_RTTF_NAME + "_") =>
+                Run<ProfileSettingsAction>(culture, (action, ct) => action.SwitchUseRttfNameAsync(callbackQuery, player!, ct)),
+            _ when data.StartsWith(ProfileSettingsAction.SHOW_PROFILE_LANGUAGE + "_") =>
+                Run<ProfileSettingsAction>(culture, (action, ct) => action.ShowProfileLanguagesAsync(callbackQuery, player!, ct)),
+            _ when data.StartsWith(ProfileSettingsAction.SELECT_PROFILE_LANGUAGE + "_") =>
+                Run<ProfileSettingsAction>(culture, (action, ct) => action.SelectProfileLanguageAsync(callbackQuery, player!, ct)),
+            _ when data.StartsWith(ProfileSettingsAction.SHOW_PROFILE_SETTINGS + "_") =>
+                Run<ProfileSettingsAction>(culture, (action, ct) => action.ShowPersonalSettingsFromCallbackAsync(callbackQuery, player!, ct)),
             _ => null!,
         };
     }
@@ -127,6 +142,9 @@ public class CommandBuilder(IServiceProvider services, IChatService chatService,
         return await services.GetRequiredService<Dialog>().LoadCommandAsync(question.GetTelegramIds(), player.Id) switch
         {
             NewCommandData command => Run<INewGameAction>(culture, (action, ct) => action.DialogAsync(message, command, ct)),
+            // External ratings: the tournament link for /import, the profile link for the settings.
+            ImportCommandData command => Run<IImportAction>(culture, (action, ct) => action.CheckTournamentLinkAsync(message, player, command, ct)),
+            RttfLinkCommandData command => Run<ProfileSettingsAction>(culture, (action, ct) => action.LinkWithRTTFAsync(message, player, command, ct)),
             _ => null,
         };
     }
