@@ -167,6 +167,27 @@ public class ImportTests(BotApp app)
     }
 
     [Fact]
+    public async Task SuperAdminRevertsAnImportedTournamentAsAWhole()
+    {
+        var (chat, ann, bob) = await GroupAsync();
+        var id = await PostTournamentAsync(ann, bob);
+        var after = await app.LastSeqAsync();
+        await app.SendAsync(chat, ann, $"/import {Link(id)}");
+        var header = await app.WaitForAsync(s => Says(s, chat, "Tournament imported"), after);
+        await BotApp.UntilAsync(async () => (await GamesAsync((await ImportAsync(id))!.Id)).All(g => g.IsValuable));
+
+        after = await app.LastSeqAsync();
+        await ReplyAsync(chat, BotApp.SuperAdmin, header, "/revert");
+        var prompt = await app.WaitForAsync(s => s["replyMarkup"]?.ToJsonString().Contains("RevertTournament") == true, after);
+        await DialogAtAsync(BotApp.SuperAdmin, prompt);
+        await PressAsync(BotApp.SuperAdmin, BotApp.SuperAdmin, (int)(long)prompt["messageId"]!, "RevertTournament");
+
+        await BotApp.UntilAsync(async () => (await ImportAsync(id))!.RevertedById != null);
+        Assert.All(await GamesAsync((await ImportAsync(id))!.Id), g => Assert.NotNull(g.DiscardedById));
+        Assert.All(new[] { ann, bob }, user => Assert.Equal(1000, PlayerAsync(user).Result!.Hands.Single().Rating));
+    }
+
+    [Fact]
     public async Task SameLinkAgainIsRefusedWithThePostOfTheImport()
     {
         var (chat, ann, bob) = await GroupAsync();
