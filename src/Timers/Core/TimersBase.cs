@@ -1,3 +1,4 @@
+using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
@@ -35,6 +36,7 @@ public abstract class TimersBase(IServiceScopeFactory serviceScopeFactory, ILogg
         {
             await using var scope = serviceScopeFactory.CreateAsyncScope();
             await InvokeInternalAsync(scope.ServiceProvider, cancellationToken);
+            logger.LogInformation("Timer {Timer} has run.", GetType().Name);
         }
         catch (Exception ex) when (ex is not OperationCanceledException || !cancellationToken.IsCancellationRequested)
         {
@@ -49,12 +51,22 @@ public abstract class TimersBase(IServiceScopeFactory serviceScopeFactory, ILogg
             await InvokeAsync(stoppingToken);
         }
 
-        if (IntervalInMinutes is not { } interval)
+        // The setting Timers:{name}:IntervalInMinutes overrides the interval, e.g. for a try.
+        var interval = IntervalInMinutes;
+        using (var scope = serviceScopeFactory.CreateScope())
+        {
+            if (int.TryParse(scope.ServiceProvider.GetService<IConfiguration>()?[$"Timers:{GetType().Name}:IntervalInMinutes"], out var minutes))
+            {
+                interval = minutes;
+            }
+        }
+
+        if (interval is not { } period)
         {
             return;
         }
 
-        using var timer = new PeriodicTimer(TimeSpan.FromMinutes(interval));
+        using var timer = new PeriodicTimer(TimeSpan.FromMinutes(period));
         try
         {
             while (await timer.WaitForNextTickAsync(stoppingToken))
