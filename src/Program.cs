@@ -21,6 +21,7 @@ using ALDENO.Services;
 using ALDENO.Services.Abstractions;
 using ALDENO.Timers;
 using ALDENO.Timers.Core;
+using ALDENO.Tournaments;
 
 var builder = Host.CreateApplicationBuilder(args);
 Program.ConfigureServices(builder.Services, builder.Configuration);
@@ -89,6 +90,9 @@ public partial class Program
         services.AddScoped<IReceiverService, ReceiverService>();
         services.AddHostedService<PollingService>();
         services.AddSingleton<ITournamentRefreshDebouncer, TournamentRefreshDebouncer>();
+        services.AddScoped<BracketProgression>();
+        services.AddSingleton<ITournamentCalculator, TournamentCalculator>();
+        services.AddScoped<ITournamentService, TournamentService>();
 
         // Push: FCM HTTP v1 messages to the address in the Fcm section; resolved per scope (the
         // debouncer takes it from a scope of its own).

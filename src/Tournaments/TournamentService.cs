@@ -140,7 +140,7 @@ public class TournamentService : ITournamentService
 
     public async Task<(TournamentParticipantModel? Participant, TournamentModel? Tournament, TournamentServiceError? Error)> RegisterAsync(int tournamentId, int playerId, HandType handType, CancellationToken ct = default)
     {
-        var tournament = await _tournamentRepository.GetTournamentAsync(tournamentId, ct: ct);
+        var tournament = await _tournamentRepository.GetTournamentAsync(tournamentId, cancellationToken: ct);
         if (tournament == null)
             return (null, null, TournamentServiceError.TournamentNotFound);
 
@@ -179,7 +179,7 @@ public class TournamentService : ITournamentService
         }
 
         var participant = await _tournamentRepository.AddParticipantAsync(
-            tournamentId, playerId, handType, isConfirmed: true, ct);
+            tournamentId, playerId, handType, confirmed: true, ct);
         await RefreshAnnouncementAsync(tournamentId, ct);
         DispatchTournamentNotifications(TournamentNotificationKind.Registered, tournamentId, participant.Id, playerId);
         NotifyDataChanged(tournamentId, TournamentChange.Participants);
@@ -205,7 +205,7 @@ public class TournamentService : ITournamentService
         int tournamentId, int playerId, HandType handType, int requesterId, bool isOrganizer, CancellationToken ct = default)
     {
         // Rating-band eligibility is intentionally not checked when the organizer adds a player.
-        var tournament = await _tournamentRepository.GetTournamentAsync(tournamentId, ct: ct);
+        var tournament = await _tournamentRepository.GetTournamentAsync(tournamentId, cancellationToken: ct);
         if (tournament == null)
             return (null, TournamentServiceError.TournamentNotFound);
 
@@ -220,7 +220,7 @@ public class TournamentService : ITournamentService
         if (existing is { RemovedAt: null })
             return (null, TournamentServiceError.AlreadyRegistered);
 
-        var participant = await _tournamentRepository.AddParticipantAsync(tournamentId, playerId, handType, isConfirmed: false, ct);
+        var participant = await _tournamentRepository.AddParticipantAsync(tournamentId, playerId, handType, confirmed: false, ct);
         await RefreshAnnouncementAsync(tournamentId, ct);
         if (playerId != tournament.OrganizerId)
         {
@@ -233,7 +233,7 @@ public class TournamentService : ITournamentService
     public async Task<TournamentServiceError?> RemoveParticipantAsync(
         int tournamentId, int participantId, int requesterId, bool isOrganizer, CancellationToken ct = default)
     {
-        var tournament = await _tournamentRepository.GetTournamentAsync(tournamentId, ct: ct);
+        var tournament = await _tournamentRepository.GetTournamentAsync(tournamentId, cancellationToken: ct);
         if (tournament == null)
             return TournamentServiceError.TournamentNotFound;
 
@@ -256,7 +256,7 @@ public class TournamentService : ITournamentService
     public async Task<TournamentServiceError?> CancelRegistrationAsync(
         int tournamentId, int playerId, CancellationToken ct = default)
     {
-        var tournament = await _tournamentRepository.GetTournamentAsync(tournamentId, ct: ct);
+        var tournament = await _tournamentRepository.GetTournamentAsync(tournamentId, cancellationToken: ct);
         if (tournament == null)
             return TournamentServiceError.TournamentNotFound;
 
@@ -267,7 +267,7 @@ public class TournamentService : ITournamentService
         if (participant is null || participant.RemovedAt != null)
             return TournamentServiceError.NotRegistered;
 
-        await _tournamentRepository.RemoveParticipantAsync(participant.Id, selfRemoval: true, ct: ct);
+        await _tournamentRepository.RemoveParticipantAsync(participant.Id, hardDelete: true, ct);
         await RefreshAnnouncementAsync(tournamentId, ct);
         NotifyDataChanged(tournamentId, TournamentChange.Participants);
         return null;
@@ -276,7 +276,7 @@ public class TournamentService : ITournamentService
     public async Task<(TournamentParticipantModel? Participant, TournamentServiceError? Error)> ConfirmParticipationAsync(
         int tournamentId, int participantId, int requesterId, bool isOrganizer, CancellationToken ct = default)
     {
-        var tournament = await _tournamentRepository.GetTournamentAsync(tournamentId, ct: ct);
+        var tournament = await _tournamentRepository.GetTournamentAsync(tournamentId, cancellationToken: ct);
         if (tournament == null)
             return (null, TournamentServiceError.TournamentNotFound);
 
@@ -307,7 +307,7 @@ public class TournamentService : ITournamentService
     public async Task<(TournamentParticipantModel? Participant, TournamentServiceError? Error)> SetParticipantHandAsync(
         int tournamentId, int participantId, HandType handType, int requesterId, bool isAdmin, CancellationToken ct = default)
     {
-        var tournament = await _tournamentRepository.GetTournamentAsync(tournamentId, ct: ct);
+        var tournament = await _tournamentRepository.GetTournamentAsync(tournamentId, cancellationToken: ct);
         if (tournament == null)
             return (null, TournamentServiceError.TournamentNotFound);
 
@@ -333,7 +333,7 @@ public class TournamentService : ITournamentService
     public async Task<(TournamentModel? Tournament, TournamentServiceError? Error, IReadOnlyList<string>? MissingFields)> UpdateTournamentAsync(
         int tournamentId, int requesterId, bool isOrganizer, TournamentUpdate update, CancellationToken ct = default)
     {
-        var tournament = await _tournamentRepository.GetTournamentAsync(tournamentId, ct: ct);
+        var tournament = await _tournamentRepository.GetTournamentAsync(tournamentId, cancellationToken: ct);
         if (tournament == null)
             return (null, TournamentServiceError.TournamentNotFound, null);
 
@@ -516,7 +516,7 @@ public class TournamentService : ITournamentService
         if (match == null || match.TournamentId != tournamentId)
             return (null, TournamentServiceError.MatchNotFound);
 
-        var tournament = await _tournamentRepository.GetTournamentAsync(tournamentId, ct: ct);
+        var tournament = await _tournamentRepository.GetTournamentAsync(tournamentId, cancellationToken: ct);
         if (tournament == null)
             return (null, TournamentServiceError.TournamentNotFound);
 
@@ -586,7 +586,7 @@ public class TournamentService : ITournamentService
         if (!isParticipant && !isOrganizer)
             return (null, TournamentServiceError.Forbidden);
 
-        var tournament = await _tournamentRepository.GetTournamentAsync(tournamentId, ct: ct);
+        var tournament = await _tournamentRepository.GetTournamentAsync(tournamentId, cancellationToken: ct);
         var now = _timeProvider.GetUtcNow().UtcDateTime;
 
         match.Status = TournamentMatchStatus.Completed;
@@ -614,7 +614,7 @@ public class TournamentService : ITournamentService
 
     public async Task<(TournamentModel? Plan, TournamentServiceError? Error, int ShortfallCount, int MinParticipants)> StartTournamentAsync(int tournamentId, int requesterId, byte tablesCount, Types.TournamentType tournamentType, TournamentSchema? schema, CancellationToken ct = default)
     {
-        var tournament = await _tournamentRepository.GetTournamentAsync(tournamentId, true, ct: ct);
+        var tournament = await _tournamentRepository.GetTournamentAsync(tournamentId, true, cancellationToken: ct);
         if (tournament == null)
             return (null, TournamentServiceError.TournamentNotFound, 0, 0);
 
@@ -659,7 +659,7 @@ public class TournamentService : ITournamentService
 
         await _tournamentRepository.GenerateScheduleAsync(tournamentId, tablesCount, tournamentType, validatedSchema, ct);
 
-        tournament = await _tournamentRepository.GetTournamentAsync(tournamentId, true, true, true, ct: ct);
+        tournament = await _tournamentRepository.GetTournamentAsync(tournamentId, true, true, true, cancellationToken: ct);
         if (tournament != null)
             await EditAnnouncementForStartAsync(tournament, ct);
 
@@ -669,7 +669,7 @@ public class TournamentService : ITournamentService
 
     public async Task<TournamentServiceError?> CancelTournamentAsync(int tournamentId, int requesterId, bool registerCompleted = false, CancellationToken ct = default)
     {
-        var tournament = await _tournamentRepository.GetTournamentAsync(tournamentId, true, true, ct: ct);
+        var tournament = await _tournamentRepository.GetTournamentAsync(tournamentId, true, true, cancellationToken: ct);
         if (tournament == null)
             return TournamentServiceError.TournamentNotFound;
 
@@ -701,7 +701,7 @@ public class TournamentService : ITournamentService
     public async Task<(TournamentModel? Tournament, TournamentServiceError? Error, IReadOnlyList<int> OpenMatchIds)> FinishTournamentAsync(
         int tournamentId, int requesterId, CancellationToken ct = default)
     {
-        var tournament = await _tournamentRepository.GetTournamentAsync(tournamentId, true, true, ct: ct);
+        var tournament = await _tournamentRepository.GetTournamentAsync(tournamentId, true, true, cancellationToken: ct);
         if (tournament == null)
             return (null, TournamentServiceError.TournamentNotFound, Array.Empty<int>());
 
@@ -727,7 +727,7 @@ public class TournamentService : ITournamentService
         _ = RunCompletionFanOutAsync(tournament, standingsByPlayer);
         NotifyDataChanged(tournamentId, TournamentChange.Finished);
 
-        finished = await _tournamentRepository.GetTournamentAsync(tournamentId, true, true, ct: ct) ?? finished;
+        finished = await _tournamentRepository.GetTournamentAsync(tournamentId, true, true, cancellationToken: ct) ?? finished;
         return (finished, null, Array.Empty<int>());
     }
 
@@ -739,7 +739,7 @@ public class TournamentService : ITournamentService
     public async Task<(TournamentMatchModel? Match, TournamentServiceError? Error, byte? TableNumber)> CallMatchAsync(
         int tournamentId, int matchId, int requesterId, byte? tableNumber, CancellationToken ct = default)
     {
-        var tournament = await _tournamentRepository.GetTournamentAsync(tournamentId, ct: ct);
+        var tournament = await _tournamentRepository.GetTournamentAsync(tournamentId, cancellationToken: ct);
         if (tournament == null)
             return (null, TournamentServiceError.TournamentNotFound, null);
 
@@ -782,7 +782,7 @@ public class TournamentService : ITournamentService
     public async Task<(TournamentMatchModel? Match, TournamentServiceError? Error)> MoveMatchAsync(
         int tournamentId, int matchId, int requesterId, byte tableNumber, CancellationToken ct = default)
     {
-        var tournament = await _tournamentRepository.GetTournamentAsync(tournamentId, ct: ct);
+        var tournament = await _tournamentRepository.GetTournamentAsync(tournamentId, cancellationToken: ct);
         if (tournament == null)
             return (null, TournamentServiceError.TournamentNotFound);
 
@@ -830,7 +830,7 @@ public class TournamentService : ITournamentService
     public async Task<(TournamentMatchModel? Match, TournamentServiceError? Error)> UnassignMatchAsync(
         int tournamentId, int matchId, int requesterId, CancellationToken ct = default)
     {
-        var tournament = await _tournamentRepository.GetTournamentAsync(tournamentId, ct: ct);
+        var tournament = await _tournamentRepository.GetTournamentAsync(tournamentId, cancellationToken: ct);
         if (tournament == null)
             return (null, TournamentServiceError.TournamentNotFound);
 
@@ -856,7 +856,7 @@ public class TournamentService : ITournamentService
     public async Task<(TournamentModel? Tournament, TournamentServiceError? Error)> SetTablesCountAsync(
         int tournamentId, int requesterId, bool isOrganizer, byte tablesCount, CancellationToken ct = default)
     {
-        var tournament = await _tournamentRepository.GetTournamentAsync(tournamentId, ct: ct);
+        var tournament = await _tournamentRepository.GetTournamentAsync(tournamentId, cancellationToken: ct);
         if (tournament == null)
             return (null, TournamentServiceError.TournamentNotFound);
 
@@ -905,7 +905,7 @@ public class TournamentService : ITournamentService
             NotifyDataChanged(tournamentId, TournamentChange.MatchCall);
         }
 
-        var fresh = await _tournamentRepository.GetTournamentAsync(tournamentId, ct: ct) ?? updated;
+        var fresh = await _tournamentRepository.GetTournamentAsync(tournamentId, cancellationToken: ct) ?? updated;
         return (fresh, null);
     }
 
@@ -915,7 +915,7 @@ public class TournamentService : ITournamentService
     public async Task<(TournamentModel? Tournament, TournamentServiceError? Error)> SetStageSetsAsync(
         int tournamentId, int requesterId, bool isOrganizer, TournamentStage stage, byte setsToWin, CancellationToken ct = default)
     {
-        var tournament = await _tournamentRepository.GetTournamentAsync(tournamentId, ct: ct);
+        var tournament = await _tournamentRepository.GetTournamentAsync(tournamentId, cancellationToken: ct);
         if (tournament == null)
             return (null, TournamentServiceError.TournamentNotFound);
 
@@ -937,7 +937,7 @@ public class TournamentService : ITournamentService
             return (null, TournamentServiceError.TournamentNotFound);
 
         NotifyDataChanged(tournamentId, TournamentChange.Settings);
-        var fresh = await _tournamentRepository.GetTournamentAsync(tournamentId, ct: ct) ?? updated;
+        var fresh = await _tournamentRepository.GetTournamentAsync(tournamentId, cancellationToken: ct) ?? updated;
         return (fresh, null);
     }
 
@@ -1045,7 +1045,7 @@ public class TournamentService : ITournamentService
                 await _tournamentRepository.BumpVersionAsync(tournamentId, CancellationToken.None);
 
                 var participants = await _tournamentRepository.GetActiveParticipantsAsync(tournamentId, CancellationToken.None);
-                var tournament = await _tournamentRepository.GetTournamentAsync(tournamentId, ct: CancellationToken.None);
+                var tournament = await _tournamentRepository.GetTournamentAsync(tournamentId, cancellationToken: CancellationToken.None);
                 var recipients = participants.Select(p => p.PlayerId).ToList();
                 if (tournament != null) recipients.Add(tournament.OrganizerId);
                 _refreshDebouncer.Signal(tournamentId, recipients, change);
@@ -1060,7 +1060,7 @@ public class TournamentService : ITournamentService
     public async Task<(TournamentMatchModel? Match, TournamentServiceError? Error)> RecordWalkoverAsync(
         int tournamentId, int matchId, int winnerId, int requesterId, CancellationToken ct = default)
     {
-        var tournament = await _tournamentRepository.GetTournamentAsync(tournamentId, ct: ct);
+        var tournament = await _tournamentRepository.GetTournamentAsync(tournamentId, cancellationToken: ct);
         if (tournament == null)
             return (null, TournamentServiceError.TournamentNotFound);
 
@@ -1106,7 +1106,7 @@ public class TournamentService : ITournamentService
         if (match == null || match.TournamentId != tournamentId)
             return (null, ScoreEditImpact.NoDownstreamEffect, TournamentServiceError.MatchNotFound);
 
-        var tournament = await _tournamentRepository.GetTournamentAsync(tournamentId, ct: ct);
+        var tournament = await _tournamentRepository.GetTournamentAsync(tournamentId, cancellationToken: ct);
         if (tournament == null)
             return (null, ScoreEditImpact.NoDownstreamEffect, TournamentServiceError.TournamentNotFound);
 
@@ -1259,7 +1259,7 @@ public class TournamentService : ITournamentService
     {
         try
         {
-            var tournament = await _tournamentRepository.GetTournamentAsync(tournamentId, true, ct: ct);
+            var tournament = await _tournamentRepository.GetTournamentAsync(tournamentId, true, cancellationToken: ct);
             if (tournament == null || tournament.ChatId == null) return;
             if (tournament.AnnouncementMessageId != null) return;
             if (tournament.Chat is not { IsInaccessible: false } chat) return;
@@ -1285,7 +1285,7 @@ public class TournamentService : ITournamentService
         }
         catch (ApiRequestException ex) when (ex.IsChatNotFound())
         {
-            var tournament = await _tournamentRepository.GetTournamentAsync(tournamentId, ct: ct);
+            var tournament = await _tournamentRepository.GetTournamentAsync(tournamentId, cancellationToken: ct);
             if (tournament?.Chat != null)
                 await _chatService.SetChatInaccessibleAsync(tournament.Chat.TelegramChatId, true);
         }
@@ -1299,7 +1299,7 @@ public class TournamentService : ITournamentService
     {
         try
         {
-            var tournament = await _tournamentRepository.GetTournamentAsync(tournamentId, true, ct: ct);
+            var tournament = await _tournamentRepository.GetTournamentAsync(tournamentId, true, cancellationToken: ct);
             if (tournament == null) return;
             if (tournament.AnnouncementMessageId == null || tournament.AnnouncementChatId == null) return;
             if (tournament.Status != TournamentStatus.Registration) return;
@@ -1625,8 +1625,8 @@ public class TournamentService : ITournamentService
             var chunk = games.GetRange(offset, Math.Min(chunkSize, games.Count - offset));
             var html = _messageGenerator.Confirmation(
                 chunk, chatLanguage, out var inline,
-                doNotNotify: offset > 0,
-                handCurrent: null);
+                noHeader: offset > 0,
+                recipient: null);
 
             await _botClient.SendMessage(
                 chatId: tournament.Chat.TelegramChatId,
