@@ -254,11 +254,14 @@ internal class TournamentRepository(
     {
         using var context = GetContext();
         // Only the two announcement columns are marked modified on the stub, so other tournament
-        // columns are untouched and no read is needed.
+        // columns are untouched and no read is needed. They are marked explicitly, because a null
+        // (clearing them) equals the stub's own value and would not be detected as a change.
         var stub = new TournamentModel { Id = tournamentId };
-        context.Tournaments.Attach(stub);
+        var entry = context.Tournaments.Attach(stub);
         stub.AnnouncementMessageId = announcementMessageId;
         stub.AnnouncementChatId = announcementChatId;
+        entry.Property(t => t.AnnouncementMessageId).IsModified = true;
+        entry.Property(t => t.AnnouncementChatId).IsModified = true;
         await context.SaveChangesAsync(cancellationToken);
     }
 

@@ -251,7 +251,7 @@ public class TournamentService : ITournamentService
         return null;
     }
 
-    // The player withdraws their own registration; the row is kept as a self-removed one.
+    // The player withdraws their own registration; the row is deleted, so they may register again.
     // Refused once the tournament has started or finished.
     public async Task<TournamentServiceError?> CancelRegistrationAsync(
         int tournamentId, int playerId, CancellationToken ct = default)
