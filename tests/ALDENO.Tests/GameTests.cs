@@ -164,7 +164,7 @@ public class GameTests(BotApp app)
         await using (var context = app.Get<TTRatingDB>())
         {
             var old = DateTime.UtcNow.AddDays(-4);
-            await context.Games.Where(g => g.TelegramMessageId == (int)(long)card["messageId"]!).ExecuteUpdateAsync(s => s.SetProperty(g => g.SubmitDate, old));
+            await context.Games.Where(g => g.Chat!.TelegramChatId == chat && g.TelegramMessageId == (int)(long)card["messageId"]!).ExecuteUpdateAsync(s => s.SetProperty(g => g.SubmitDate, old));
         }
 
         after = await app.LastSeqAsync();
