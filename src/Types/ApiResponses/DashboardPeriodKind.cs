@@ -5,4 +5,7 @@ namespace ALDENO.Types.ApiResponses;
 /// </summary>
 public enum DashboardPeriodKind
 {
+    Week,
+    Month,
+    Year,
 }

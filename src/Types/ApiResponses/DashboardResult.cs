@@ -1,8 +1,11 @@
 namespace ALDENO.Types.ApiResponses;
 
 /// <summary>
-/// 
+/// The outcome of a game for the player the dashboard is about.
 /// </summary>
-public class DashboardResult
+public enum DashboardResult
 {
+    Win,
+    Loss,
+    Draw,
 }

@@ -5,4 +5,5 @@ namespace ALDENO.Types.ApiResponses;
 /// </summary>
 public enum ErrorCode
 {
+    Unknown,
 }
