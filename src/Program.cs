@@ -112,6 +112,8 @@ public partial class Program
         AddTimer<InactivePlayersTimer>(services);
         AddTimer<TournamentRatingRecoveryTimer>(services);
         AddTimer<TournamentsTimer>(services);
+        AddTimer<TournamentMatchTimer>(services);
+        AddTimer<TournamentRegistrationTimer>(services);
 
         // Ratings
         services.AddSingleton<IRatingSystem, EloRatingSystem>();
@@ -134,6 +136,13 @@ public partial class Program
         // External ratings: tournament import and profile settings.
         services.AddScoped<IImportAction, ImportAction>();
         services.AddScoped<ProfileSettingsAction>();
+        // Tournaments in the group: commands and buttons.
+        services.AddScoped<ITournamentCreateAction, TournamentCreateAction>();
+        services.AddScoped<ITournamentRegisterAction, TournamentRegisterAction>();
+        services.AddScoped<ITournamentStartAction, TournamentStartAction>();
+        services.AddScoped<ITournamentSubmitAction, TournamentSubmitAction>();
+        services.AddScoped<ITournamentConfirmAction, TournamentConfirmAction>();
+        services.AddScoped<ITournamentInfoAction, TournamentInfoAction>();
     }
 
     /// <summary>

@@ -18,6 +18,7 @@ using ALDENO.Dialogs;
 using ALDENO.Extensions;
 using ALDENO.Helpers;
 using ALDENO.Models;
+using ALDENO.Pagination;
 using ALDENO.Types;
 
 namespace ALDENO.Commands;
@@ -85,6 +86,17 @@ public class CommandBuilder(IServiceProvider services, IChatService chatService,
             // External ratings: /import reads the link from the command or asks for it; /settings shows the profile.
             "import" => Run<IImportAction>(culture, (action, ct) => action.ImportTournamentAsync(message, player, new ImportCommandData(), ct)),
             "settings" => Run<ProfileSettingsAction>(culture, (action, ct) => action.ShowPersonalSettingsAsync(message, player, ct)),
+            // Tournaments in the group: create, start, a match score, and a tournament shown; a
+            // start or score written wrong gets the command list.
+            "createtournament" => Run<ITournamentCreateAction>(culture, (action, ct) =>
+                action.CreateTournamentAsync(message, TournamentCreateCommandData.FromArguments(arguments), ct)),
+            "starttournament" when TournamentStartCommandData.TryParse(arguments, out var start) =>
+                Run<ITournamentStartAction>(culture, (action, ct) => action.StartTournamentAsync(message, start, ct)),
+            "score" when TournamentSubmitCommandData.TryParse(arguments, out var score) =>
+                Run<ITournamentSubmitAction>(culture, (action, ct) => action.SubmitScoreAsync(message, score, ct)),
+            "starttournament" or "score" => Run<HelpAction>(culture, (help, ct) => help.Commands(message, ct)),
+            "tournament" => Run<ITournamentInfoAction>(culture, async (action, ct) =>
+                await action.ShowTournamentAsync(message, await TournamentIdAsync(message, arguments, ct), ct)),
             "addchat" => new AddChatCommand(message, chatService, services.GetRequiredService<IDbService>(),
                 services.GetRequiredService<ITelegramBotClient>(), logger),
             _ => null!,
@@ -125,6 +137,13 @@ public class CommandBuilder(IServiceProvider services, IChatService chatService,
                 Run<ProfileSettingsAction>(culture, (action, ct) => action.SelectProfileLanguageAsync(callbackQuery, player!, ct)),
             _ when data.StartsWith(ProfileSettingsAction.SHOW_PROFILE_SETTINGS + "_") =>
                 Run<ProfileSettingsAction>(culture, (action, ct) => action.ShowPersonalSettingsFromCallbackAsync(callbackQuery, player!, ct)),
+            // Tournaments: the announcement's "TournamentRegister_{tournamentId}", and the
+            // "TournamentConfirm_{tournamentId}_{participantId}" under a submitted score.
+            _ when data.StartsWith(TournamentRegisterAction.REGISTER + "_") &&
+                   int.TryParse(data[(TournamentRegisterAction.REGISTER.Length + 1)..], NumberStyles.None, CultureInfo.InvariantCulture, out var tournamentId) =>
+                Run<ITournamentRegisterAction>(culture, (action, ct) => action.HandleRegisterCallbackAsync(callbackQuery, tournamentId, ct)),
+            _ when Helper.TryParseCallbackLink<int>(data, TournamentConfirmAction.CONFIRM_SCORE, out var confirmTournamentId, out var participantId) =>
+                Run<ITournamentConfirmAction>(culture, (action, ct) => action.HandleConfirmCallbackAsync(callbackQuery, confirmTournamentId, participantId, ct)),
             _ => null!,
         };
     }
@@ -145,6 +164,10 @@ public class CommandBuilder(IServiceProvider services, IChatService chatService,
             // External ratings: the tournament link for /import, the profile link for the settings.
             ImportCommandData command => Run<IImportAction>(culture, (action, ct) => action.CheckTournamentLinkAsync(message, player, command, ct)),
             RttfLinkCommandData command => Run<ProfileSettingsAction>(culture, (action, ct) => action.LinkWithRTTFAsync(message, player, command, ct)),
+            // Tournaments: what /createtournament, /starttournament and /score lacked.
+            TournamentCreateCommandData command => Run<ITournamentCreateAction>(culture, (action, ct) => action.DialogAsync(message, command, ct)),
+            TournamentStartCommandData command => Run<ITournamentStartAction>(culture, (action, ct) => action.DialogAsync(message, command, ct)),
+            TournamentSubmitCommandData command => Run<ITournamentSubmitAction>(culture, (action, ct) => action.DialogAsync(message, command, ct)),
             _ => null,
         };
     }
@@ -210,6 +233,36 @@ public class CommandBuilder(IServiceProvider services, IChatService chatService,
         return commands.Count == 1 && failed.Count == 0
             ? Run<INewGameAction>(culture, (action, ct) => action.RegisterNewGameAsync(message, commands[0], ct), true)
             : Run<INewGameAction>(culture, (action, ct) => action.RegisterNewGamesAsync(message, commands, failed, ct), true);
+    }
+
+    /// <summary>
+    /// /tournament: "#12" or "12" names the tournament; without a number it is the group's running
+    /// tournament, else the one open for registration, else its latest; 0 when there is none.
+    /// </summary>
+    private async Task<int> TournamentIdAsync(Message message, string arguments, CancellationToken cancellationToken)
+    {
+        if (int.TryParse(arguments.TrimStart('#'), NumberStyles.None, CultureInfo.InvariantCulture, out var id))
+        {
+            return id;
+        }
+
+        if (message.Chat.Type == ChatType.Private || await chatService.GetChatInfoAsync(message.Chat.Id) is not { } chat)
+        {
+            return 0;
+        }
+
+        var repository = services.GetRequiredService<ITournamentRepository>();
+        var (open, _) = await repository.GetTournamentsAsync(
+            new TournamentFilter { ChatId = chat.Id, Statuses = [TournamentStatus.Active, TournamentStatus.Registration] },
+            new PageInfo(), cancellationToken: cancellationToken);
+        if (open.OrderBy(t => t.Status == TournamentStatus.Active ? 0 : 1).FirstOrDefault() is { } current)
+        {
+            return current.Id;
+        }
+
+        var (latest, _) = await repository.GetTournamentsAsync(new TournamentFilter { ChatId = chat.Id }, new PageInfo { PageSize = 1 },
+            cancellationToken: cancellationToken);
+        return latest.FirstOrDefault()?.Id ?? 0;
     }
 
     public AbstractCommand CreateCommand(InlineQuery inlineQuery, BotSettings botSettings) =>

@@ -63,8 +63,10 @@ public class TournamentMatchTimer(IServiceScopeFactory serviceScopeFactory, ILog
 
 		foreach (var match in noShowMatches)
 		{
-			var refusalReason = match.Participant1?.Player?.GetDisplayName() ?? match.Participant1Id.ToString();
-			var message = $"Стол {match.TableNumber}: {refusalReason} vs {match.Participant2?.Player?.GetDisplayName() ?? match.Participant2Id.ToString()}";
+			// The sweep loads the matches without their players; the alert names them.
+			var players = await repo.GetMatchAsync(match.Id, ct) ?? match;
+			var refusalReason = players.Participant1?.Player?.GetDisplayName() ?? match.Participant1Id.ToString();
+			var message = $"Стол {match.TableNumber}: {refusalReason} vs {players.Participant2?.Player?.GetDisplayName() ?? match.Participant2Id.ToString()}";
 
 			log.LogWarning("No-show timeout for match {MatchId} in tournament {TournamentId}", match.Id, tournament.Id);
 

@@ -1460,7 +1460,7 @@ public class TournamentService : ITournamentService
     private string TournamentPageUrl(int tournamentId) =>
         $"{_botSettings.Configuration.WebAppUrl.TrimEnd('/')}/tournaments/{tournamentId}";
 
-    private static string TournamentTypeName(Types.TournamentType type, TranslationBase translation) => type switch
+    internal static string TournamentTypeName(Types.TournamentType type, TranslationBase translation) => type switch
     {
         Types.TournamentType.RoundRobin           => translation.Tournament_Type_RoundRobin,
         Types.TournamentType.SingleElimination    => translation.Tournament_Type_SingleElimination,

@@ -873,4 +873,89 @@ public class TranslationBase
 
     /// <summary>Member tags set for {0} players of the chat.</summary>
     public string Tags_migrated => ResourceManager.GetString(nameof(Tags_migrated), CultureInfo)!;
+
+    // Tournaments in the chat: commands, buttons and their answers.
+
+    /// <summary>Tournament commands run in a group.</summary>
+    public string Tournament_Group_only => ResourceManager.GetString(nameof(Tournament_Group_only), CultureInfo)!;
+
+    /// <summary>Asks player {0} for the name of the new tournament.</summary>
+    public string Tournament_Create_Ask_name => ResourceManager.GetString(nameof(Tournament_Create_Ask_name), CultureInfo)!;
+
+    /// <summary>Asks player {0} when the tournament {1} starts.</summary>
+    public string Tournament_Create_Ask_start => ResourceManager.GetString(nameof(Tournament_Create_Ask_start), CultureInfo)!;
+
+    /// <summary>Answer to the register button: registered for the tournament {0}.</summary>
+    public string Tournament_Registered => ResourceManager.GetString(nameof(Tournament_Registered), CultureInfo)!;
+
+    /// <summary>Asks player {0} which tournament to start; {1} lists them, one a line.</summary>
+    public string Tournament_Start_Ask_tournament => ResourceManager.GetString(nameof(Tournament_Start_Ask_tournament), CultureInfo)!;
+
+    /// <summary>Asks player {0} on how many tables the tournament {1} is played.</summary>
+    public string Tournament_Start_Ask_tables => ResourceManager.GetString(nameof(Tournament_Start_Ask_tables), CultureInfo)!;
+
+    /// <summary>Schedule of a started tournament: {0} name, {1} number of matches, {2} tables, {3} the matches, one a line.</summary>
+    public string Tournament_Started_Schedule => ResourceManager.GetString(nameof(Tournament_Started_Schedule), CultureInfo)!;
+
+    /// <summary>Asks player {0} for the score of the match against {1}.</summary>
+    public string Tournament_Score_Ask => ResourceManager.GetString(nameof(Tournament_Score_Ask), CultureInfo)!;
+
+    /// <summary>Player {0} has no tournament match to score.</summary>
+    public string Tournament_Score_No_match => ResourceManager.GetString(nameof(Tournament_Score_No_match), CultureInfo)!;
+
+    /// <summary>A submitted score: {0} the match with its score, {1} the opponent who is to confirm it.</summary>
+    public string Tournament_Score_Submitted => ResourceManager.GetString(nameof(Tournament_Score_Submitted), CultureInfo)!;
+
+    /// <summary>A score entered by the organizer, final at once; {0} the match with its score.</summary>
+    public string Tournament_Score_Recorded => ResourceManager.GetString(nameof(Tournament_Score_Recorded), CultureInfo)!;
+
+    /// <summary>A confirmed score; {0} the match with its score.</summary>
+    public string Tournament_Score_Confirmed => ResourceManager.GetString(nameof(Tournament_Score_Confirmed), CultureInfo)!;
+
+    /// <summary>Label of the button that confirms a submitted tournament score.</summary>
+    public string Tournament_Button_Confirm_score => ResourceManager.GetString(nameof(Tournament_Button_Confirm_score), CultureInfo)!;
+
+    /// <summary>Label of the tournament status.</summary>
+    public string Tournament_Info_Status => ResourceManager.GetString(nameof(Tournament_Info_Status), CultureInfo)!;
+
+    /// <summary>Header of the participants list; {0} is their number.</summary>
+    public string Tournament_Info_Participants_list => ResourceManager.GetString(nameof(Tournament_Info_Participants_list), CultureInfo)!;
+
+    /// <summary>Header of the matches list.</summary>
+    public string Tournament_Info_Matches => ResourceManager.GetString(nameof(Tournament_Info_Matches), CultureInfo)!;
+
+    /// <summary>Header of the standings.</summary>
+    public string Tournament_Info_Standings => ResourceManager.GetString(nameof(Tournament_Info_Standings), CultureInfo)!;
+
+    /// <summary>A match called to table {0}.</summary>
+    public string Tournament_Match_Table => ResourceManager.GetString(nameof(Tournament_Match_Table), CultureInfo)!;
+
+    /// <summary>A match whose score waits for confirmation.</summary>
+    public string Tournament_Match_Awaiting_confirmation => ResourceManager.GetString(nameof(Tournament_Match_Awaiting_confirmation), CultureInfo)!;
+
+    /// <summary>Status of a tournament being prepared.</summary>
+    public string Tournament_Status_Draft => ResourceManager.GetString(nameof(Tournament_Status_Draft), CultureInfo)!;
+
+    /// <summary>Status of a tournament open for registration.</summary>
+    public string Tournament_Status_Registration => ResourceManager.GetString(nameof(Tournament_Status_Registration), CultureInfo)!;
+
+    /// <summary>Status of a running tournament.</summary>
+    public string Tournament_Status_Active => ResourceManager.GetString(nameof(Tournament_Status_Active), CultureInfo)!;
+
+    /// <summary>Status of a finished tournament.</summary>
+    public string Tournament_Status_Finished => ResourceManager.GetString(nameof(Tournament_Status_Finished), CultureInfo)!;
+
+    /// <summary>Status of a cancelled tournament.</summary>
+    public string Tournament_Status_Cancelled => ResourceManager.GetString(nameof(Tournament_Status_Cancelled), CultureInfo)!;
+
+    /// <summary>Refusal of a tournament operation without a text of its own; {0} is the reason's code.</summary>
+    public string Tournament_Error => ResourceManager.GetString(nameof(Tournament_Error), CultureInfo)!;
+
+    /// <summary>
+    /// Why a tournament operation was refused, from the entry Tournament_Error_{reason}; a reason
+    /// without an entry of its own falls back to <see cref="Tournament_Error"/> with its code.
+    /// NotEnoughParticipants takes the count {0} and the minimum {1}.
+    /// </summary>
+    public string TournamentError(ALDENO.Types.TournamentServiceError error) =>
+        ResourceManager.GetString($"{nameof(Tournament_Error)}_{error}", CultureInfo) ?? string.Format(Tournament_Error, error);
 }
