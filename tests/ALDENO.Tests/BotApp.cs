@@ -55,6 +55,10 @@ public sealed class BotApp : IAsyncLifetime
                 ["AldenoConfiguration:SuperAdmin"] = SuperAdmin.ToString(),
                 ["Fcm:BaseUrl"] = url + "/fcm",
                 ["Rttf:BaseUrl"] = url + "/rttf",
+                // The tournament timers act on every running tournament of the database: the tests
+                // run them themselves, so that no periodic run calls matches in the middle of one.
+                ["Timers:TournamentMatchTimer:IntervalInMinutes"] = "10000",
+                ["Timers:TournamentRegistrationTimer:IntervalInMinutes"] = "10000",
             });
         builder.Logging.SetMinimumLevel(LogLevel.Information).AddProvider(new LogCapture(Logs));
         Program.ConfigureServices(builder.Services, builder.Configuration);
