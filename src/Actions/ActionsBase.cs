@@ -156,4 +156,25 @@ public abstract class ActionsBase(ILogger logger, IDbService database, BotSettin
         await ephemeralMessenger.SendAsync(message, Translation().Not_allowed_user, EphemeralFallback.SilentDrop, cancellationToken);
         return false;
     }
+
+    /// <summary>
+    /// A command that only works in a group the bot serves: refused, as ValidateAllowedChats says,
+    /// in a group it doesn't serve, and with the given answer in a private chat.
+    /// </summary>
+    protected async Task<bool> ValidateAllowedGroupAsync(ITelegramBotClient botClient, Message message, IChatService chatService,
+        IEphemeralMessenger ephemeralMessenger, string privateChatAnswer, CancellationToken cancellationToken)
+    {
+        if (!await ValidateAllowedChats(botClient, message, chatService, ephemeralMessenger, cancellationToken))
+        {
+            return false;
+        }
+
+        if (message.Chat.Type == ChatType.Private)
+        {
+            await botClient.RespondInChat(message, privateChatAnswer, cancellationToken: cancellationToken);
+            return false;
+        }
+
+        return true;
+    }
 }

@@ -25,15 +25,9 @@ public partial class ImportAction
     /// </summary>
     public async Task ImportTournamentAsync(Message message, PlayerModel owner, ImportCommandData model, CancellationToken cancellationToken)
     {
-        if (!await ValidateAllowedChats(bdk, message, bdm, bdt, cancellationToken))
-        {
-            return;
-        }
-
         var translation = Translation(null);
-        if (message.Chat.Type == ChatType.Private)
+        if (!await ValidateAllowedGroupAsync(bdk, message, bdm, bdt, translation.Import_Private_not_allowed, cancellationToken))
         {
-            await bdk.RespondInChat(message, translation.Import_Private_not_allowed, cancellationToken: cancellationToken);
             return;
         }
 

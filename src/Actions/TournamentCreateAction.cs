@@ -2,7 +2,6 @@ using System.Net;
 using Microsoft.Extensions.Logging;
 using Telegram.Bot;
 using Telegram.Bot.Types;
-using Telegram.Bot.Types.Enums;
 using ALDENO.Actions.Abstractions;
 using ALDENO.Commands.Models;
 using ALDENO.Core;
@@ -51,14 +50,9 @@ public class TournamentCreateAction : ActionsBase, ITournamentCreateAction
 
     public async Task CreateTournamentAsync(Message message, TournamentCreateCommandData command, CancellationToken cancellationToken)
     {
-        if (!await ValidateAllowedChats(_botClient, message, _chatService, _ephemeralMessenger, cancellationToken))
+        if (!await ValidateAllowedGroupAsync(_botClient, message, _chatService, _ephemeralMessenger,
+            Translation().Tournament_Group_only, cancellationToken))
         {
-            return;
-        }
-
-        if (message.Chat.Type == ChatType.Private)
-        {
-            await _botClient.RespondInChat(message, Translation().Tournament_Group_only, cancellationToken: cancellationToken);
             return;
         }
 

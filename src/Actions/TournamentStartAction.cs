@@ -2,7 +2,6 @@ using System.Net;
 using Microsoft.Extensions.Logging;
 using Telegram.Bot;
 using Telegram.Bot.Types;
-using Telegram.Bot.Types.Enums;
 using ALDENO.Actions.Abstractions;
 using ALDENO.Commands.Models;
 using ALDENO.Core;
@@ -49,17 +48,13 @@ public class TournamentStartAction : ActionsBase, ITournamentStartAction
 
     public async Task StartTournamentAsync(Message message, TournamentStartCommandData command, CancellationToken cancellationToken)
     {
-        if (!await ValidateAllowedChats(_botClient, message, _chatService, _ephemeralMessenger, cancellationToken))
+        if (!await ValidateAllowedGroupAsync(_botClient, message, _chatService, _ephemeralMessenger,
+            Translation().Tournament_Group_only, cancellationToken))
         {
             return;
         }
 
         var translation = Translation();
-        if (message.Chat.Type == ChatType.Private)
-        {
-            await _botClient.RespondInChat(message, translation.Tournament_Group_only, cancellationToken: cancellationToken);
-            return;
-        }
 
         var player = await message.From!.GetOrCreatePlayerAsync(_database, message.Chat.Id, cancellationToken);
         if (command.TournamentId == null)

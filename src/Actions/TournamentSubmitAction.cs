@@ -1,7 +1,6 @@
 using Microsoft.Extensions.Logging;
 using Telegram.Bot;
 using Telegram.Bot.Types;
-using Telegram.Bot.Types.Enums;
 using Telegram.Bot.Types.ReplyMarkups;
 using ALDENO.Actions.Abstractions;
 using ALDENO.Commands.Models;
@@ -49,17 +48,13 @@ public class TournamentSubmitAction : ActionsBase, ITournamentSubmitAction
 
     public async Task SubmitScoreAsync(Message message, TournamentSubmitCommandData command, CancellationToken cancellationToken)
     {
-        if (!await ValidateAllowedChats(_botClient, message, _chatService, _ephemeralMessenger, cancellationToken))
+        if (!await ValidateAllowedGroupAsync(_botClient, message, _chatService, _ephemeralMessenger,
+            Translation().Tournament_Group_only, cancellationToken))
         {
             return;
         }
 
         var translation = Translation();
-        if (message.Chat.Type == ChatType.Private)
-        {
-            await _botClient.RespondInChat(message, translation.Tournament_Group_only, cancellationToken: cancellationToken);
-            return;
-        }
 
         var player = await message.From!.GetOrCreatePlayerAsync(_database, message.Chat.Id, cancellationToken);
         if (await FindMatchAsync(message.Chat.Id, player, command.TournamentId, cancellationToken) is not var (tournament, match))
