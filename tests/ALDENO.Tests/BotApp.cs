@@ -4,6 +4,7 @@ using System.Net.Http.Json;
 using System.Net.Sockets;
 using System.Text.Json.Nodes;
 using Microsoft.AspNetCore.Builder;
+using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
@@ -94,6 +95,42 @@ public sealed class BotApp : IAsyncLifetime
         var response = await Api.PostAsJsonAsync("/test/updates", update);
         response.EnsureSuccessStatusCode();
         return (await response.Content.ReadFromJsonAsync<JsonObject>())!;
+    }
+
+    /// <summary>
+    /// A group the bot was added to, and players who have written there and, with
+    /// <paramref name="privately"/>, to the bot in private.
+    /// </summary>
+    public async Task<(long Chat, long[] Users)> GroupAsync(int players, bool privately = false)
+    {
+        var chat = -NewId();
+        await PostAsync(new
+        {
+            my_chat_member = new
+            {
+                chat = new { id = chat, type = "supergroup", title = "Club" },
+                from = new { id = SuperAdmin, is_bot = false, first_name = "Admin" },
+                old_chat_member = new { user = new { id = BotId, is_bot = true, first_name = "Bot" }, status = "left" },
+                new_chat_member = new { user = new { id = BotId, is_bot = true, first_name = "Bot" }, status = "member" },
+            },
+        });
+        var users = Enumerable.Range(0, players).Select(_ => NewId()).ToArray();
+        foreach (var user in users)
+        {
+            await SendAsync(chat, user, "hi");
+            if (privately)
+            {
+                await SendAsync(user, user, "hi");
+            }
+        }
+
+        var ids = users.ToList();
+        await UntilAsync(async () =>
+        {
+            await using var context = Get<TTRatingDB>();
+            return await context.Players.CountAsync(p => p.TelegramUserId != null && ids.Contains(p.TelegramUserId.Value) && (!privately || p.IsPMAllowed)) == players;
+        });
+        return (chat, users);
     }
 
     /// <summary>

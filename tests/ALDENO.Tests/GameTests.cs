@@ -15,25 +15,8 @@ public class GameTests(BotApp app)
     /// <summary>A group the bot is in, and two players who have written there.</summary>
     private async Task<(long chat, long ann, long bob)> GroupAsync()
     {
-        var chat = -app.NewId();
-        await app.PostAsync(new
-        {
-            my_chat_member = new
-            {
-                chat = new { id = chat, type = "supergroup", title = "Club" },
-                from = new { id = BotApp.SuperAdmin, is_bot = false, first_name = "Admin" },
-                old_chat_member = new { user = new { id = BotApp.BotId, is_bot = true, first_name = "Bot" }, status = "left" },
-                new_chat_member = new { user = new { id = BotApp.BotId, is_bot = true, first_name = "Bot" }, status = "member" },
-            },
-        });
-        var (ann, bob) = (app.NewId(), app.NewId());
-        foreach (var user in new[] { ann, bob })
-        {
-            await app.SendAsync(chat, user, "hi");
-        }
-
-        await BotApp.UntilAsync(async () => await HandsAsync(bob) != null);
-        return (chat, ann, bob);
+        var (chat, users) = await app.GroupAsync(2);
+        return (chat, users[0], users[1]);
     }
 
     private async Task<PlayerModel?> HandsAsync(long userId)

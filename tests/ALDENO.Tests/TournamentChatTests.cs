@@ -21,29 +21,7 @@ public class TournamentChatTests(BotApp app)
 {
     private static readonly string Future = DateTime.UtcNow.AddDays(3).ToString("dd.MM.yyyy' 18:00'", CultureInfo.InvariantCulture);
 
-    /// <summary>A group the bot is in, and players who have written there; the first one organizes.</summary>
-    private async Task<(long Chat, long[] Users)> GroupAsync(int players)
-    {
-        var chat = -app.NewId();
-        await app.PostAsync(new
-        {
-            my_chat_member = new
-            {
-                chat = new { id = chat, type = "supergroup", title = "Club" },
-                from = new { id = BotApp.SuperAdmin, is_bot = false, first_name = "Admin" },
-                old_chat_member = new { user = new { id = BotApp.BotId, is_bot = true, first_name = "Bot" }, status = "left" },
-                new_chat_member = new { user = new { id = BotApp.BotId, is_bot = true, first_name = "Bot" }, status = "member" },
-            },
-        });
-        var users = Enumerable.Range(0, players).Select(_ => app.NewId()).ToArray();
-        foreach (var user in users)
-        {
-            await app.SendAsync(chat, user, "hi");
-        }
-
-        await BotApp.UntilAsync(async () => await PlayerIdAsync(users[^1]) != null);
-        return (chat, users);
-    }
+    private Task<(long Chat, long[] Users)> GroupAsync(int players) => app.GroupAsync(players);
 
     private async Task<int?> PlayerIdAsync(long userId)
     {
