@@ -915,6 +915,9 @@ public class TranslationBase
     /// <summary>Label of the button that confirms a submitted tournament score.</summary>
     public string Tournament_Button_Confirm_score => ResourceManager.GetString(nameof(Tournament_Button_Confirm_score), CultureInfo)!;
 
+    /// <summary>Label of the organizer's button that finishes a running tournament.</summary>
+    public string Tournament_Button_Finish => ResourceManager.GetString(nameof(Tournament_Button_Finish), CultureInfo)!;
+
     /// <summary>Label of the tournament status.</summary>
     public string Tournament_Info_Status => ResourceManager.GetString(nameof(Tournament_Info_Status), CultureInfo)!;
 
