@@ -322,6 +322,7 @@ public class ProfileSettingsAction : ActionsBase
         ]);
 
         var message = translation.Settings_profile_Select_languages;
+        AddDeferred(_botClient.SafeAnswerCallbackQuery(_logger, callbackQuery.Id, cancellationToken: cancellationToken));
         await _botClient.SafeEditMessageText(
             _logger,
             player.TelegramUserId ?? null,
@@ -343,7 +344,6 @@ public class ProfileSettingsAction : ActionsBase
         // The culture is switched before the language list is redrawn, so the refreshed buttons
         // and the answer use the newly chosen language.
         CurrentCultureInfo = player.GetCultureInfo();
-        AddDeferred(_botClient.SafeAnswerCallbackQuery(_logger, callbackQuery.Id, cancellationToken: cancellationToken));
         await ShowProfileLanguagesAsync(callbackQuery, player, cancellationToken);
     }
 

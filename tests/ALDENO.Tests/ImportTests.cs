@@ -398,6 +398,10 @@ public class ImportTests(BotApp app)
         await PressAsync(user, user, messageId, $"ShowProfileLanguage_{player.Id}");
         var list = await app.WaitForAsync(s => Method(s, "editMessageText") && (long?)s["chatId"] == user, after);
         Assert.Contains($"SelectProfileLanguage_{player.Id}_ru", list["replyMarkup"]!.ToJsonString());
+        // Each language in its own name; the press is answered.
+        Assert.Contains(Strings(list["replyMarkup"]), t => t.Contains("Русский (ru)"));
+        Assert.Contains(Strings(list["replyMarkup"]), t => t.Contains("Polski (pl)"));
+        await app.WaitForAsync(s => Method(s, "answerCallbackQuery"), after);
 
         after = await app.LastSeqAsync();
         await PressAsync(user, user, messageId, $"SelectProfileLanguage_{player.Id}_ru");
@@ -409,6 +413,11 @@ public class ImportTests(BotApp app)
         await PressAsync(user, user, messageId, $"ShowProfileSettings_{player.Id}");
         var back = await app.WaitForAsync(s => Method(s, "editMessageText") && (long?)s["chatId"] == user, after);
         Assert.Contains($"LinkRTTF_{player.Id}", back["replyMarkup"]!.ToJsonString());
+        // The bot now speaks Russian to the player.
+        Assert.Contains("Настройки", (string)back["text"]!);
+        after = await app.LastSeqAsync();
+        await app.SendAsync(user, user, "/help");
+        await app.WaitForAsync(s => Says(s, user, "Как записать игру"), after);
     }
 
     /// <summary>Every string in the JSON, e.g. the texts of a keyboard's buttons.</summary>
