@@ -274,7 +274,7 @@ public class RevertAction : ActionsBase, IRevertAction, IAldenoAction
 				hand.ToHistoryLink(BotName),
 				Helper.FormatPlayerRating(hand, -ratingDelta));
 
-			AddDeferred(_customTitle.UpdateCustomTitleAsync(message.Chat.Id, hand.PlayerId, cancellationToken));
+			AddDeferred(_customTitle.UpdateCustomTitleAsync(discardingDialog.OriginalIds.ChatId, hand.PlayerId, cancellationToken));
 		}
 		await _botClient.RespondInChat(overrideResponseIds ?? discardingDialog.OriginalIds, msg, cancellationToken: cancellationToken);
 	}

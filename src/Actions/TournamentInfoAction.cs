@@ -3,6 +3,7 @@ using System.Net;
 using Microsoft.Extensions.Logging;
 using Telegram.Bot;
 using Telegram.Bot.Types;
+using Telegram.Bot.Types.ReplyMarkups;
 using ALDENO.Actions.Abstractions;
 using ALDENO.Core;
 using ALDENO.DataProviders.Abstractions;
@@ -15,24 +16,30 @@ namespace ALDENO.Actions;
 
 /// <summary>
 /// /tournament: the tournament with its state, participants, matches and standings, in reply to
-/// the message. Also writes the match lines the other tournament actions post.
+/// the message, with a Finish button for the organizer of a running tournament. Also writes the
+/// match lines the other tournament actions post.
 /// </summary>
 public class TournamentInfoAction : ActionsBase, ITournamentInfoAction
 {
+    /// <summary>Callback data of the finish button: "TournamentFinish_{tournamentId}".</summary>
+    public const string FINISH = "TournamentFinish";
+
     /// <summary>Most matches listed in one message; the rest is on the tournament page.</summary>
     internal const int MaxListedMatches = 60;
 
     private readonly ILogger<TournamentInfoAction> _logger;
     private readonly ITelegramBotClient _botClient;
     private readonly ITournamentRepository _tournamentRepository;
+    private readonly ITournamentService _tournamentService;
 
     public TournamentInfoAction(ILogger<TournamentInfoAction> logger, IDbService database, BotSettings botSettings,
-        ITelegramBotClient botClient, ITournamentRepository tournamentRepository)
+        ITelegramBotClient botClient, ITournamentRepository tournamentRepository, ITournamentService tournamentService)
         : base(logger, database, botSettings)
     {
         _logger = logger;
         _botClient = botClient;
         _tournamentRepository = tournamentRepository;
+        _tournamentService = tournamentService;
     }
 
     public async Task ShowTournamentAsync(Message message, int tournamentId, CancellationToken cancellationToken)
@@ -94,9 +101,38 @@ public class TournamentInfoAction : ActionsBase, ITournamentInfoAction
         lines.Add(string.Format(translation.Tournament_Announcement_Link,
             $"{_botSettings.Configuration.WebAppUrl.TrimEnd('/')}/tournaments/{tournament.Id}"));
 
-        await _botClient.RespondInChat(message, string.Join("\n", lines), cancellationToken: cancellationToken);
+        var player = await message.From!.GetOrCreatePlayerAsync(_database, message.Chat.Id, cancellationToken);
+        var finish = tournament.Status == TournamentStatus.Active && IsOrganizer(tournament, player)
+            ? new InlineKeyboardMarkup(InlineKeyboardButton.WithCallbackData(translation.Tournament_Button_Finish, $"{FINISH}_{tournament.Id}"))
+            : null;
+        await _botClient.RespondInChat(message, string.Join("\n", lines), finish, cancellationToken);
         _logger.LogInformation("Tournament {TournamentId} shown in chat {ChatId}.", tournament.Id, message.Chat.Id);
     }
+
+    /// <summary>
+    /// The organizer's press finishes the tournament: the service rates its games and posts the
+    /// report. Anyone else's press, or one while matches are open, is refused with an alert.
+    /// </summary>
+    public async Task HandleFinishCallbackAsync(CallbackQuery callback, int tournamentId, CancellationToken cancellationToken)
+    {
+        var translation = Translation();
+        var player = await callback.From.GetOrCreatePlayerAsync(_database, callback.Message?.Chat.Id ?? callback.From.Id, cancellationToken);
+        var tournament = await _tournamentRepository.GetTournamentAsync(tournamentId, cancellationToken: cancellationToken);
+        var error = tournament == null ? TournamentServiceError.TournamentNotFound
+            : !IsOrganizer(tournament, player) ? TournamentServiceError.Forbidden
+            : (await _tournamentService.FinishTournamentAsync(tournamentId, player.Id, cancellationToken)).Error;
+        if (error is { } refusal)
+        {
+            _logger.LogInformation("Player {PlayerId} could not finish tournament {TournamentId}: {Error}.", player.Id, tournamentId, refusal);
+            await _botClient.SafeAnswerCallbackQuery(_logger, callback.Id, translation.TournamentError(refusal), true, nameof(TournamentInfoAction), cancellationToken);
+            return;
+        }
+
+        _logger.LogInformation("Tournament {TournamentId} finished by player {PlayerId}.", tournamentId, player.Id);
+        await _botClient.SafeAnswerCallbackQuery(_logger, callback.Id, cancellationToken: cancellationToken);
+    }
+
+    private bool IsOrganizer(TournamentModel tournament, PlayerModel player) => tournament.OrganizerId == player.Id || IsSuperAdmin(player);
 
     /// <summary>
     /// "Ann – Bob 3:1": the players, the first one's games first, and the score once there is one;

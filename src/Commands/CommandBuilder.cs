@@ -98,7 +98,7 @@ public class CommandBuilder(IServiceProvider services, IChatService chatService,
             "tournament" => Run<ITournamentInfoAction>(culture, async (action, ct) =>
                 await action.ShowTournamentAsync(message, await TournamentIdAsync(message, arguments, ct), ct)),
             "addchat" => new AddChatCommand(message, chatService, services.GetRequiredService<IDbService>(),
-                services.GetRequiredService<ITelegramBotClient>(), logger),
+                services.GetRequiredService<ITelegramBotClient>(), logger, botSettings, Helper.GetTranslation(culture)),
             _ => null!,
         };
     }
@@ -137,11 +137,15 @@ public class CommandBuilder(IServiceProvider services, IChatService chatService,
                 Run<ProfileSettingsAction>(culture, (action, ct) => action.SelectProfileLanguageAsync(callbackQuery, player!, ct)),
             _ when data.StartsWith(ProfileSettingsAction.SHOW_PROFILE_SETTINGS + "_") =>
                 Run<ProfileSettingsAction>(culture, (action, ct) => action.ShowPersonalSettingsFromCallbackAsync(callbackQuery, player!, ct)),
-            // Tournaments: the announcement's "TournamentRegister_{tournamentId}", and the
+            // Tournaments: the announcement's "TournamentRegister_{tournamentId}", the organizer's
+            // "TournamentFinish_{tournamentId}" under /tournament, and the
             // "TournamentConfirm_{tournamentId}_{participantId}" under a submitted score.
             _ when data.StartsWith(TournamentRegisterAction.REGISTER + "_") &&
                    int.TryParse(data[(TournamentRegisterAction.REGISTER.Length + 1)..], NumberStyles.None, CultureInfo.InvariantCulture, out var tournamentId) =>
                 Run<ITournamentRegisterAction>(culture, (action, ct) => action.HandleRegisterCallbackAsync(callbackQuery, tournamentId, ct)),
+            _ when data.StartsWith(TournamentInfoAction.FINISH + "_") &&
+                   int.TryParse(data[(TournamentInfoAction.FINISH.Length + 1)..], NumberStyles.None, CultureInfo.InvariantCulture, out var finishTournamentId) =>
+                Run<ITournamentInfoAction>(culture, (action, ct) => action.HandleFinishCallbackAsync(callbackQuery, finishTournamentId, ct)),
             _ when Helper.TryParseCallbackLink<int>(data, TournamentConfirmAction.CONFIRM_SCORE, out var confirmTournamentId, out var participantId) =>
                 Run<ITournamentConfirmAction>(culture, (action, ct) => action.HandleConfirmCallbackAsync(callbackQuery, confirmTournamentId, participantId, ct)),
             _ => null!,

@@ -289,6 +289,15 @@ public class UpdateHandler : IUpdateHandler
             return;
 
         await _cacheProvider.ResetPermissionsCacheAsync(_botSettings.Type, chatMember.Chat.Id);
+
+        // A member who is no administrator any more loses the stored admin row.
+        if (chatMember.OldChatMember is ChatMemberAdministrator or ChatMemberOwner &&
+            chatMember.NewChatMember is not (ChatMemberAdministrator or ChatMemberOwner) &&
+            chatMember.NewChatMember.User.Id != botClient.BotId)
+        {
+            var player = await chatMember.NewChatMember.User.GetOrCreatePlayerAsync(_database, chatMember.Chat.Id, CancellationToken.None);
+            await _chatService.RemoveChatAdministratorAsync(chatMember.Chat.Id, player.Id);
+        }
         _logger.LogInformation(
             "Changed {_botSettings.Name} permissions for {chatMember.NewChatMember.User} in {chatMember.Chat.Id}.",
             _botSettings.Name, chatMember.NewChatMember.User, chatMember.Chat.Id);

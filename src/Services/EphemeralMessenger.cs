@@ -23,12 +23,18 @@ public class EphemeralMessenger(ITelegramBotClient botClient, ILogger<EphemeralM
             () => botClient.RespondInChat(sourceMessage, text, replyMarkup, cancellationToken));
 
     public Task<EphemeralResult> SendPhotoAsync(Message sourceMessage, InputFile photo, string? caption, EphemeralFallback fallback,
-        CancellationToken cancellationToken, long? receiverUserId = null) =>
-        DeliverAsync(sourceMessage, fallback, receiverUserId, null, cancellationToken,
-            chatId => botClient.SendPhoto(chatId, photo, caption, ParseMode.Html, cancellationToken: cancellationToken),
-            () => botClient.SendPhoto(sourceMessage.Chat.Id, photo, caption, ParseMode.Html, messageThreadId: sourceMessage.GetTopicId(),
+        CancellationToken cancellationToken, long? receiverUserId = null)
+    {
+        // A sent upload closes its stream, so each attempt sends its own copy of the bytes.
+        InputFile Copy() => photo is InputFileStream { Content: MemoryStream memory } upload
+            ? InputFile.FromStream(new MemoryStream(memory.ToArray()), upload.FileName)
+            : photo;
+        return DeliverAsync(sourceMessage, fallback, receiverUserId, null, cancellationToken,
+            chatId => botClient.SendPhoto(chatId, Copy(), caption, ParseMode.Html, cancellationToken: cancellationToken),
+            () => botClient.SendPhoto(sourceMessage.Chat.Id, Copy(), caption, ParseMode.Html, messageThreadId: sourceMessage.GetTopicId(),
                 replyParameters: new ReplyParameters { MessageId = sourceMessage.Id, AllowSendingWithoutReply = true },
                 cancellationToken: cancellationToken));
+    }
 
     /// <summary>
     /// Sends in private to the receiver (the sender of the source message by default); a source

@@ -14,6 +14,9 @@ public class TournamentStandingsCalculator
             : null;
         List <TournamentStandingEntry> standings;
         TournamentStage overallStage;
+        // The consolation formats carry no flags, yet they are brackets whose matches award places.
+        var consolation = tournament.TournamentType is TournamentType.ConsolationShort or TournamentType.ConsolationLong
+            or TournamentType.ConsolationMixed;
 
         // The order of the checks matters. A groups format with no bracket matches yet is ranked
         // as groups, even if it also has bracket flags.
@@ -25,7 +28,7 @@ public class TournamentStandingsCalculator
                 standings = CalculateGroupPhaseOverall(tournament);
                 overallStage = TournamentStage.Groups;
             }
-            else if (f is { Bracket: true } or { Two: true })
+            else if (f is { Bracket: true } or { Two: true } || consolation)
             {
                 standings = CalculateConsolation(tournament);
                 overallStage = TournamentStage.Bracket;
@@ -49,6 +52,9 @@ public class TournamentStandingsCalculator
                     standings = CalculateSingleElimination(tournament);
                     overallStage = TournamentStage.Bracket;
                     break;
+                case TournamentType.ConsolationShort:
+                case TournamentType.ConsolationLong:
+                case TournamentType.ConsolationMixed:
                 case TournamentType.Swiss:
                 case TournamentType.DoubleElimination:
                 case TournamentType.CadetDoubleElim:
@@ -334,6 +340,8 @@ public class TournamentStandingsCalculator
         var participants = tournament.Participants.Where(p => !p.RemovedAt.HasValue).ToList();
         var stats = BuildBracketStats(tournament);
         var placeByParticipant = new Dictionary<int, int>();
+        // The latest bracket round each participant lost in, for those no match places.
+        var wentOutInRound = new Dictionary<int, int>();
 
         void Record(int? participantId, int place)
         {
@@ -348,6 +356,8 @@ public class TournamentStandingsCalculator
         {
             var winnerId = ResolveWinner(match);
             var loserId = ResolveLoser(match);
+            if (loserId is { } lost && !GroupRoundCoding.IsGroupRound(match.Round))
+                wentOutInRound[lost] = Math.Max(wentOutInRound.GetValueOrDefault(lost), match.Round ?? 0);
 
             // The final fixes places 1 and 2 directly, whatever PlaceAwarded says.
             if (match.Bracket == BracketKind.Final)
@@ -375,9 +385,11 @@ public class TournamentStandingsCalculator
         }
 
         // Participants without an awarded place get int.MaxValue, so they sort after all placed
-        // ones. The stat keys, then the id, order them among themselves.
+        // ones. The round they went out in, the latest first, then the stat keys and the id order
+        // them among themselves.
         var ordered = participants
             .OrderBy(p => placeByParticipant.TryGetValue(p.Id, out var pl) ? pl : int.MaxValue)
+            .ThenByDescending(p => wentOutInRound.GetValueOrDefault(p.Id))
             .ThenByDescending(p => Stat(p.Id).RankingPoints)
             .ThenByDescending(p => Stat(p.Id).SetsWon - Stat(p.Id).SetsLost)
             .ThenByDescending(p => Stat(p.Id).SetsWon)

@@ -140,6 +140,8 @@ public class GameTests(BotApp app)
         await PressAsync(chat, bob, (int)(long)card["messageId"]!, "MatchConfirmedAll");
         await BotApp.UntilAsync(async () => (await GamesAsync(chat)).Count(g => g.IsValuable) == 2);
         Assert.False((await GamesAsync(chat))[2].IsConfirmed2);
+        // New players are in qualification: the card of the games read back says so.
+        await app.WaitForAsync(s => Method(s, "editMessageText") && (long?)s["chatId"] == chat && ((string)s["text"]!).Contains("qualifying game"), after);
 
         after = await app.LastSeqAsync();
         await PostResultAsync(chat, ann, $"@user{bob} 1:3");
@@ -230,6 +232,10 @@ public class GameTests(BotApp app)
     public async Task AdminRevertsAConfirmedGameAndAMemberIsRefused()
     {
         var (chat, ann, bob) = await GroupAsync();
+        // The bot may set member tags once the chat's next member change clears its cached rights.
+        await app.PostTestAsync("/test/members", new { chatId = chat, userId = BotApp.BotId, status = "administrator", canManageTags = true });
+        var database = app.Get<IDbService>();
+        await database.ImportRatingAsync((await database.GetOrCreatePlayerHandAsync(bob, $"user{bob}", "Bob", chat, "en", HandType.Strong)).Id, 1100, 5, "Elo", 0, "");
         var card = await CardAsync(chat, ann, $"@user{bob} 3:1");
         await PressAsync(chat, bob, card, "MatchConfirmed");
         await BotApp.UntilAsync(async () => (await GamesAsync(chat))[0].IsValuable);
@@ -263,7 +269,10 @@ public class GameTests(BotApp app)
         await PressAsync(ann, ann, selection, "RevertConfirmed");
 
         await BotApp.UntilAsync(async () => (await GamesAsync(chat))[0].DiscardedById != null);
-        Assert.All(new[] { ann, bob }, user => Assert.Equal(1000, HandsAsync(user).Result!.Hands.Single().Rating));
+        Assert.Equal(new[] { 1000, 1100 }, new[] { ann, bob }.Select(user => HandsAsync(user).Result!.Hands.Single().Rating));
+        // The group's member tags follow the reverted ratings.
+        await app.WaitForAsync(s => Method(s, "setChatMemberTag") && (long?)s["chatId"] == chat
+            && (long?)s["parameters"]!["user_id"] == bob && s["parameters"]!.ToJsonString().Contains("1100"), after);
         await app.WaitForAsync(s => Method(s, "sendMessage") && (long?)s["chatId"] == bob && ((string)s["text"]!).Contains("reverted"), after);
     }
 
@@ -300,17 +309,27 @@ public class GameTests(BotApp app)
         Assert.False((await GamesAsync(chat)).Last().IsConfirmed2);
     }
 
-    private async Task PromoteAsync(long chat, long user)
+    /// <summary>
+    /// Makes the user an admin of the chat, or with <paramref name="demote"/> a plain member again,
+    /// which the chat tells the bot.
+    /// </summary>
+    private async Task PromoteAsync(long chat, long user, bool demote = false)
     {
-        await app.PostTestAsync("/test/members", new { chatId = chat, userId = user, status = "administrator" });
+        await app.PostTestAsync("/test/members", new { chatId = chat, userId = user, status = demote ? "member" : "administrator" });
+        object member = new { user = new { id = demote ? user : app.NewId(), is_bot = false, first_name = "U" }, status = "member" };
         await app.PostAsync(new
         {
             chat_member = new
             {
                 chat = new { id = chat, type = "supergroup", title = "Club" },
                 from = new { id = BotApp.SuperAdmin, is_bot = false, first_name = "Owner" },
-                old_chat_member = new { user = new { id = app.NewId(), is_bot = false, first_name = "U" }, status = "left" },
-                new_chat_member = new { user = new { id = app.NewId(), is_bot = false, first_name = "U" }, status = "member" },
+                old_chat_member = demote
+                    ? new { user = new { id = user, is_bot = false, first_name = "U" }, status = "administrator", can_be_edited = false,
+                        is_anonymous = false, can_manage_chat = true, can_delete_messages = true, can_manage_video_chats = false, can_restrict_members = false,
+                        can_promote_members = false, can_change_info = false, can_invite_users = true, can_post_stories = false, can_edit_stories = false,
+                        can_delete_stories = false }
+                    : (object)new { user = new { id = app.NewId(), is_bot = false, first_name = "U" }, status = "left" },
+                new_chat_member = member,
             },
         });
         await Task.Delay(300);
@@ -344,8 +363,12 @@ public class GameTests(BotApp app)
     {
         var (chat, ann, bob) = await GroupAsync();
         await PromoteAsync(chat, ann);
-        var after = await app.LastSeqAsync();
+        await using (var context = app.Get<TTRatingDB>())
+        {
+            await context.Players.Where(p => p.TelegramUserId == bob).ExecuteUpdateAsync(s => s.SetProperty(p => p.LanguageCode, "ru"));
+        }
 
+        var after = await app.LastSeqAsync();
         await app.SendAsync(chat, ann, "/refreshcommands");
         await app.SendAsync(chat, bob, "/refreshcommands");
         await BotApp.UntilAsync(async () => (await app.SentAsync(after)).Count(s => Method(s, "setMyCommands")) == 2);
@@ -354,12 +377,18 @@ public class GameTests(BotApp app)
         Assert.Contains("recalculaterating", lists[ann]);
         Assert.DoesNotContain("recalculaterating", lists[bob]);
         Assert.Contains("faq", lists[bob]);
+        // Each in the user's language.
+        Assert.Contains("Help on using the bot", lists[ann]);
+        Assert.Contains("Помощь по использованию бота", Regex.Unescape(lists[bob]));
 
         await app.SendAsync(chat, ann, "/removekeyboard");
         await app.WaitForAsync(s => s["replyMarkup"]?.ToJsonString().Contains("remove_keyboard") == true, after);
         await app.SendAsync(chat, ann, "/status");
         var status = await app.WaitForAsync(s => Method(s, "sendMessage") && ((string)s["text"]!).Contains("Players:"), after);
         Assert.Matches(@"Players: [1-9]", (string)status["text"]!);
+        // /addchat is the super admin's only.
+        await app.SendAsync(chat, ann, "/addchat");
+        await app.WaitForAsync(s => Method(s, "sendMessage") && ((string)s["text"]!).Contains("not allowed"), after);
 
         await PostResultAsync(chat, bob, $"@user{ann} well played");
         var question = await app.WaitForAsync(s => Method(s, "sendMessage") && ((string)s["text"]!).Contains("/cancel"), after);
@@ -370,6 +399,12 @@ public class GameTests(BotApp app)
         });
         await app.SendAsync(chat, bob, "/cancel");
         await app.WaitForAsync(s => Method(s, "deleteMessage") && (long?)s["messageId"] == (long)question["messageId"]!, after);
+
+        // Ann is made a plain member again: the admin commands are no longer hers.
+        await PromoteAsync(chat, ann, demote: true);
+        after = await app.LastSeqAsync();
+        await app.SendAsync(chat, ann, "/status");
+        await app.WaitForAsync(s => Method(s, "sendMessage") && ((string)s["text"]!).Contains("not allowed"), after);
     }
 
     [Fact]

@@ -152,6 +152,9 @@ public class TelegramTests(BotApp app)
 
         var answer = await app.WaitForAsync(s => (string?)s["method"] == "sendMessage" && (long?)s["chatId"] == userId, after);
         Assert.True(((string)answer["text"]!).Length > 40);
+        // Only commands the bot handles are named.
+        Assert.DoesNotContain("/myinfo", (string)answer["text"]!);
+        Assert.DoesNotContain("/location", (string)answer["text"]!);
     }
 
     [Fact]
@@ -167,6 +170,12 @@ public class TelegramTests(BotApp app)
         var photo = await app.WaitForAsync(s => (string?)s["method"] == "sendPhoto", after);
         Assert.Equal(userId, (long)photo["chatId"]!);
         Assert.DoesNotContain(await app.SentAsync(after), s => (string?)s["method"] == "sendMessage");
+
+        // A user the bot can't write to in private gets the picture in the group.
+        await app.PostTestAsync($"/test/users/{userId}/blocked", new { blocked = true });
+        after = await app.LastSeqAsync();
+        await app.SendAsync(chatId, userId, "/customtitlesscreen");
+        await app.WaitForAsync(s => (string?)s["method"] == "sendPhoto" && (long?)s["chatId"] == chatId && (bool?)s["ok"] == true, after);
     }
 
     [Fact]

@@ -180,6 +180,36 @@ public class TournamentChatTests(BotApp app)
     }
 
     [Fact]
+    public async Task OrganizerFinishesTheTournamentWithTheButtonOnceNoMatchIsOpen()
+    {
+        var (chat, users) = await GroupAsync(3);
+        var id = await RegisteredAsync(chat, users, 2);
+        var (bob, carol) = (users[1], users[2]);
+        await SayAsync(chat, users[0], "/starttournament 1 roundrobin", "has started");
+        var shown = await SayAsync(chat, users[0], $"/tournament #{id}", $"TournamentFinish_{id}");
+        var (card, finish) = ((int)(long)shown["messageId"]!, $"TournamentFinish_{id}");
+        Assert.Null((await SayAsync(chat, bob, $"/tournament #{id}"))["replyMarkup"]);
+
+        Assert.Contains("not over yet", (string)(await PressForAnswerAsync(chat, users[0], card, finish))["text"]!);
+        await app.Get<TournamentMatchTimer>().InvokeAsync(default);
+        var submitted = await SayAsync(chat, bob, "/score 3:1", "please confirm");
+        await PressAsync(chat, carol, (int)(long)submitted["messageId"]!, Regex.Match(submitted["replyMarkup"]!.ToJsonString(), @"TournamentConfirm_\d+_\d+").Value);
+        await BotApp.UntilAsync(async () => (await TournamentAsync(id)).Matches.Single().Status == TournamentMatchStatus.Completed);
+        Assert.Contains("Only the organizer", (string)(await PressForAnswerAsync(chat, bob, card, finish))["text"]!);
+        Assert.Equal(TournamentStatus.Active, (await TournamentAsync(id)).Status);
+
+        var after = await app.LastSeqAsync();
+        await PressAsync(chat, users[0], card, finish);
+        await ReplyAsync(chat, after, "is over");
+        Assert.Equal(TournamentStatus.Finished, (await TournamentAsync(id)).Status);
+        await BotApp.UntilAsync(async () =>
+        {
+            await using var context = app.Get<TTRatingDB>();
+            return await context.Hands.AnyAsync(h => h.Player.TelegramUserId == bob && h.Games == 1 && h.Rating > 1000);
+        });
+    }
+
+    [Fact]
     public async Task MatchTimerCallsTheNextMatchToAFreeTableAndAlertsTheOrganizerOfANoShow()
     {
         var (chat, users) = await GroupAsync(4);

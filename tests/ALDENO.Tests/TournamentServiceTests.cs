@@ -345,6 +345,52 @@ public class TournamentServiceTests(BotApp app) : IAsyncLifetime
         Assert.Equal(4, bracket.SelectMany(m => new[] { m.Participant1Id, m.Participant2Id }).Count(id => id != null));
     }
 
+    /// <summary>
+    /// Plays every match once both its players are known, the first one winning, by 3:2 in the first
+    /// round and 3:0 after it, so that an early loser has the better sets; the places by player.
+    /// </summary>
+    private async Task<(List<TournamentMatchModel> Matches, Func<int?, int> PlaceOf)> PlayedOutAsync(TournamentModel tournament)
+    {
+        while ((await MatchesAsync(tournament.Id)).FirstOrDefault(m => m.Status is TournamentMatchStatus.Scheduled or TournamentMatchStatus.Called
+                   && m.Participant1Id != null && m.Participant2Id != null) is { } match)
+        {
+            await PlayAsync(tournament, match, 3, match.Round == 1 ? 2 : 0);
+        }
+
+        var players = (await StoredAsync(tournament.Id)).Participants.ToDictionary(p => p.Id, p => p.PlayerId);
+        var places = (await Repository.CalculateStandingsAsync(tournament.Id)).ToDictionary(s => s.PlayerId, s => s.Place);
+        Assert.Equal(players.Count, places.Values.Distinct().Count());
+        return (await MatchesAsync(tournament.Id), participantId => places[players[participantId!.Value]]);
+    }
+
+    [Fact]
+    public async Task SingleEliminationStandingsFollowTheRoundsThePlayersWentOutIn()
+    {
+        var (tournament, _, _) = await StartedAsync(5, TournamentType.SingleElimination);
+        var (matches, placeOf) = await PlayedOutAsync(tournament);
+
+        var final = matches.Single(m => m.Bracket == BracketKind.Final);
+        Assert.Equal((1, 2), (placeOf(final.Participant1Id), placeOf(final.Participant2Id)));
+        Assert.Equal([3, 4], matches.Where(m => m.Round == final.Round - 1).Select(m => placeOf(m.Participant2Id)).Order());
+        Assert.Equal(5, placeOf(matches.Single(m => m.Round == 1 && m.Status == TournamentMatchStatus.Completed).Participant2Id));
+    }
+
+    [Fact]
+    public async Task ConsolationStandingsAreThePlacesTheMatchesAward()
+    {
+        var (tournament, _, _) = await StartedAsync(6, TournamentType.ConsolationShort);
+        var (matches, placeOf) = await PlayedOutAsync(tournament);
+
+        var final = matches.Single(m => m.Bracket == BracketKind.Final);
+        Assert.Equal((1, 2), (placeOf(final.Participant1Id), placeOf(final.Participant2Id)));
+        foreach (var match in matches.Where(m => m.Bracket != BracketKind.Final && m.PlaceAwarded != null && m.NextMatchId == null))
+        {
+            Assert.Equal(match.PlaceAwarded, placeOf(match.Participant1Id ?? match.WalkoverWinnerId));
+            if (match.Status == TournamentMatchStatus.Completed)
+                Assert.Equal(match.PlaceAwarded + 1, placeOf(match.Participant2Id));
+        }
+    }
+
     [Fact]
     public async Task TablesCallMoveUnassignResizeAndTheFreedTableCallsTheNextMatch()
     {

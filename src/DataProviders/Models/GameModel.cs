@@ -40,8 +40,7 @@ public class GameModel
     public ExternalTournamentModel? ExternalTournament { get; set; }
     public int? TournamentId { get; set; }
     public TournamentModel? Tournament { get; set; }
-    /// <summary>Set when the confirmation brings a hand up to the qualification threshold; not stored.</summary>
-    [NotMapped]
+    /// <summary>Set when the game is rated while a hand is still in qualification; stored with the game.</summary>
     public bool IsQualifying { get; set; }
     /// <summary>The first player as the cards show it; derived from the hand, not stored.</summary>
     [NotMapped]

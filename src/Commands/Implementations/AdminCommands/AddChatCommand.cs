@@ -4,6 +4,7 @@ using Telegram.Bot;
 using Telegram.Bot.Types;
 using Telegram.Bot.Types.Enums;
 using ALDENO.Commands.Abstractions;
+using ALDENO.Core;
 using ALDENO.DataProviders.Abstractions;
 using ALDENO.Extensions;
 
@@ -11,12 +12,19 @@ namespace ALDENO.Commands.Implementations.AdminCommands;
 
 /// <summary>
 /// /addchat: connects the group it is sent in and shows the sender the connected chats in
-/// private; nothing is written in the group.
+/// private; nothing is written in the group. For the super admin only.
 /// </summary>
-public class AddChatCommand(Message message, IChatService chatService, IDbService database, ITelegramBotClient botClient, ILogger logger) : AbstractCommand
+public class AddChatCommand(Message message, IChatService chatService, IDbService database, ITelegramBotClient botClient, ILogger logger,
+    BotSettings botSettings, TranslationBase translation) : AbstractCommand
 {
     public override async Task ExecuteAsync(CancellationToken cancellationToken)
     {
+        if (message.From?.Id != botSettings.Configuration.SuperAdmin)
+        {
+            await botClient.RespondInChat(message, translation.Not_allowed_user, cancellationToken: cancellationToken);
+            return;
+        }
+
         if (message.Chat.Type is ChatType.Group or ChatType.Supergroup)
         {
             var link = message.Chat.Username != null ? $"https://t.me/{message.Chat.Username}" : string.Empty;
