@@ -101,8 +101,8 @@ public class TournamentInfoAction : ActionsBase, ITournamentInfoAction
         lines.Add(string.Format(translation.Tournament_Announcement_Link,
             $"{_botSettings.Configuration.WebAppUrl.TrimEnd('/')}/tournaments/{tournament.Id}"));
 
-        var player = await message.From!.GetOrCreatePlayerAsync(_database, message.Chat.Id, cancellationToken);
-        var finish = tournament.Status == TournamentStatus.Active && IsOrganizer(tournament, player)
+        var finish = tournament.Status == TournamentStatus.Active
+                     && IsOrganizer(tournament, await message.From!.GetOrCreatePlayerAsync(_database, message.Chat.Id, cancellationToken))
             ? new InlineKeyboardMarkup(InlineKeyboardButton.WithCallbackData(translation.Tournament_Button_Finish, $"{FINISH}_{tournament.Id}"))
             : null;
         await _botClient.RespondInChat(message, string.Join("\n", lines), finish, cancellationToken);
