@@ -604,6 +604,9 @@ public class ConfirmAction : ActionsBase, IConfirmAction
 
                 AddDeferred(_client.SafeAnswerCallbackQuery(_logger, callbackQuery.Id, Translation().Confirmation_accepted, cancellationToken: cancellationToken));
 
+                // A press on a personal card comes from the private chat: the congratulation and
+                // the member tags go to the group chat of the batch's games.
+                var groupGame = games.FirstOrDefault(g => g.Chat != null);
                 foreach (var unqualifiedPlayer in unqualified)
                 {
                     // The hand is reloaded from the database, because the in-memory copy holds the
@@ -611,13 +614,13 @@ public class ConfirmAction : ActionsBase, IConfirmAction
                     var reloaded = await _database.GetHandAsync(unqualifiedPlayer.Id, false);
                     if (reloaded.QualificationPoints >= AldenoConfiguration.EloQualificationPoints)
                     {
-                        SendQualificationCongrats(ids.ChatId, ids.TopicId, reloaded, chatLanguage, cancellationToken);
+                        SendQualificationCongrats(groupGame?.Chat?.TelegramChatId, groupGame?.TelegramTopicId, reloaded, chatLanguage, cancellationToken);
                     }
                 }
 
                 foreach (var player in players)
                 {
-                    AddDeferred(_customTitle.UpdateCustomTitleAsync(message.Chat.Id, player.PlayerId, cancellationToken));
+                    AddDeferred(_customTitle.UpdateCustomTitleAsync(groupGame?.Chat?.TelegramChatId, player.PlayerId, cancellationToken));
                 }
 
                 break;

@@ -77,10 +77,23 @@ namespace ALDENO.Actions
             }
 
             // There is one semaphore per chat, so tag writes within a chat are serialized while
-            // different chats proceed in parallel.
-            var semaphore = _locks.GetOrAdd(chatId, _ => new SemaphoreSlim(1, 1));
+            // different chats proceed in parallel. A semaphore whose entry was dropped while this
+            // caller waited for it is let go, and the chat's current one is taken instead.
+            SemaphoreSlim semaphore;
+            while (true)
+            {
+                semaphore = _locks.GetOrAdd(chatId, _ => new SemaphoreSlim(1, 1));
+                await semaphore.WaitAsync(cancellationToken);
+                lock (_locks)
+                {
+                    if (_locks.TryGetValue(chatId, out var current) && current == semaphore)
+                    {
+                        break;
+                    }
+                }
 
-            await semaphore.WaitAsync(cancellationToken);
+                semaphore.Release();
+            }
 
             try
             {
@@ -123,10 +136,14 @@ namespace ALDENO.Actions
 
                 // A count of 1 means no other caller holds the semaphore, so its dictionary entry
                 // is dropped. Without this, the dictionary would keep one entry for every chat
-                // ever seen.
-                if (semaphore.CurrentCount == 1)
+                // ever seen. The check and the removal run under the lock that the taking side
+                // checks its entry under, and only this semaphore's entry is removed.
+                lock (_locks)
                 {
-                    _locks.TryRemove(chatId, out _);
+                    if (semaphore.CurrentCount == 1)
+                    {
+                        _locks.TryRemove(new KeyValuePair<long, SemaphoreSlim>(chatId, semaphore));
+                    }
                 }
             }
         }

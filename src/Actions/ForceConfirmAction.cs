@@ -111,7 +111,7 @@ public class ForceConfirmAction : ActionsBase
         // else are ignored without a callback answer.
         if (fromId != command.InitiatorId)
         {
-            _logger.LogWarning("Unexpected confirming person: {message.From.Id}.", message.From!.Id);
+            _logger.LogWarning("Unexpected confirming person: {fromId}.", fromId);
             return;
         }
 

@@ -604,11 +604,19 @@ public class UpdateHandler : IUpdateHandler
             _logger.LogDebug("Command execution exceeded 5s - sending excuse message - CommandType: {CommandType}",
                 command.GetType().Name);
             var translation = player.GetTranslation();
-            excuse = await ephemeral.SendAsync(
-                message,
-                translation.Delay_excuse,
-                EphemeralFallback.VisibleWithNotice,
-                cancellationToken);
+            try
+            {
+                excuse = await ephemeral.SendAsync(
+                    message,
+                    translation.Delay_excuse,
+                    EphemeralFallback.VisibleWithNotice,
+                    cancellationToken);
+            }
+            catch (Exception ex)
+            {
+                // The command is still awaited below, whether or not the apology went out.
+                _logger.LogWarning("Unable to send the delay apology: {Message}", ex.Message);
+            }
         }
 
         Exception? execException = null;

@@ -569,10 +569,10 @@ IGameRepository
         var pastNonZero = await GetPastNotZeroWinsCountAsync(context, winner.Id, looser.Id, untilDate - aldenoConfiguration.QualificationTimeout, untilDate);
         // The game being reverted is still confirmed in the database and is not excluded from the
         // count. A non-zero-score win therefore counts itself once, and points were granted only
-        // when the count is at most 1. A zero-score win does not match the non-zero filter, so the
-        // limit stays 0. This mirrors the limit of 0 used when points are added, where the game is
-        // excluded.
-        var minPastNonZero = score2 > 0 ? 1 : 0;
+        // when the count is at most 1. A zero-score win or a draw does not match the non-zero win
+        // filter, so the limit stays 0. This mirrors the limit of 0 used when points are added,
+        // where the game is excluded.
+        var minPastNonZero = score2 > 0 && score1 != score2 ? 1 : 0;
         if (pastNonZero <= minPastNonZero)
         {
             // apply zero score win logic only if was first zero loss

@@ -147,7 +147,7 @@ internal class TournamentRepository(
         {
             query = query.Where(t =>
                 t.Status != TournamentStatus.Cancelled ||
-                t.Participants.Any());
+                t.Participants.Any(p => p.RemovedAt == null));
         }
 
         // The total is counted before paging and before the match includes, so it reflects all

@@ -111,8 +111,8 @@ public class TournamentMatchTimer(IServiceScopeFactory serviceScopeFactory, ILog
 						or TournamentMatchStatus.Active or TournamentMatchStatus.InProgress);
 
 				// With no match left and none pending or running, the alert fires for every free
-				// table, once per table per run.
-				if (!anyPending)
+				// table, once per table, until the all-completed notice records that it was sent.
+				if (!anyPending && tournament.AllCompletedNotifiedAt is null)
 				{
 					await push.SendTableFreeAlertAsync(tournament.OrganizerId, tournament.Id, tournament.Name, table, ct);
 				}
@@ -203,9 +203,9 @@ public class TournamentMatchTimer(IServiceScopeFactory serviceScopeFactory, ILog
 
 		log.LogInformation("All matches completed in tournament {TournamentId}, notifying organizer", tournament.Id);
 
-		// The send is not awaited, so a failure cannot stop the timestamp from being saved; such a
-		// failure is neither observed nor logged here.
-		_ = push.SendNoShowAlertAsync(
+		// The send is awaited only after the timestamp is saved, so a failure cannot stop it from
+		// being saved; such a failure is logged by the sweep.
+		var alert = push.SendNoShowAlertAsync(
 			tournament.OrganizerId,
 			tournament.Id,
 			tournament.Name,
@@ -214,5 +214,6 @@ public class TournamentMatchTimer(IServiceScopeFactory serviceScopeFactory, ILog
 
 		tournament.AllCompletedNotifiedAt = DateTime.UtcNow;
 		await repo.UpdateTournamentAsync(tournament, ct);
+		await alert;
 	}
 }

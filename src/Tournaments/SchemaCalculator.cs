@@ -166,13 +166,14 @@ public static class SchemaCalculator
         {
             int best = capMax;
             bool have = false;
-            // Looks for the fewest tables that meet the target. If none do, capMax is used.
+            // Looks for the fewest tables that meet the target. If none do, capMax is used. Tables
+            // that meet it are raised to one for every four players, up to capMax.
             for (int t = 1; t <= capMax; t++)
             {
                 int total = totalFor(t);
                 if (total <= target) { best = t; have = true; break; }
             }
-            recommended = have ? Math.Clamp(Math.Max(best, (int)Math.Ceiling(n / 4.0)), 1, best) : Math.Clamp(best, 1, capMax);
+            recommended = have ? Math.Clamp(Math.Max(best, (int)Math.Ceiling(n / 4.0)), 1, capMax) : Math.Clamp(best, 1, capMax);
         }
 
         int matchCount = stages.Sum(s => s.Matches);

@@ -582,11 +582,15 @@ public class TournamentService : ITournamentService
         if (match.Status != TournamentMatchStatus.InProgress)
             return (null, TournamentServiceError.MatchNotWaitingConfirmation);
 
+        // The opponent of the one who submitted the score, or the organizer, confirms it.
         var isParticipant = match.Participant1?.PlayerId == playerId || match.Participant2?.PlayerId == playerId;
-        if (!isParticipant && !isOrganizer)
+        if ((!isParticipant || match.SubmittedById == playerId) && !isOrganizer)
             return (null, TournamentServiceError.Forbidden);
 
         var tournament = await _tournamentRepository.GetTournamentAsync(tournamentId, cancellationToken: ct);
+        if (tournament is { Status: not TournamentStatus.Active })
+            return (null, TournamentServiceError.TournamentNotActive);
+
         var now = _timeProvider.GetUtcNow().UtcDateTime;
 
         match.Status = TournamentMatchStatus.Completed;

@@ -466,7 +466,7 @@ public class TournamentStandingsCalculator
         var stats = BuildBracketStats(tournament);
 
         var eliminatedInRound = new Dictionary<int, int>();
-        var maxRound = tournament.Matches.Max(m => m.Round ?? 0);
+        var maxRound = tournament.Matches.Select(m => m.Round ?? 0).DefaultIfEmpty().Max();
 
         foreach (var match in tournament.Matches.Where(m =>
                      m.Status == TournamentMatchStatus.Completed || m.Status == TournamentMatchStatus.Walkover))

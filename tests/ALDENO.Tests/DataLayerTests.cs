@@ -66,6 +66,27 @@ public class DataLayerTests(Database db)
     }
 
     [Fact]
+    public async Task RevertedDrawTakesBackNoQualificationPointsItDidNotGive()
+    {
+        var dbService = db.Get<IDbService>();
+        var games = db.Get<IGameRepository>();
+        var chat = await AddChatAsync();
+        var hand1 = await dbService.GetOrCreatePlayerHandAsync(NewTelegramId(), "p1", "P1", chat.TelegramChatId, "en", HandType.Strong);
+        var hand2 = await dbService.GetOrCreatePlayerHandAsync(NewTelegramId(), "p2", "P2", chat.TelegramChatId, "en", HandType.Strong);
+        var win = await games.RegisterNewUnconfirmedGameAsync(hand1, hand2, 1, 3, true, false, new TelegramIds(chat.TelegramChatId, 20));
+        await games.ConfirmAndUpdateRatingAsync(win.Id, hand2.PlayerId, 1000, 1000, -5, 5, false);
+        var points = (await dbService.GetHandAsync(hand1.Id)).QualificationPoints;
+
+        // After that win of the second player, the draw gives no points, and its revert takes none.
+        var draw = await games.RegisterNewUnconfirmedGameAsync(hand1, hand2, 2, 2, true, false, new TelegramIds(chat.TelegramChatId, 21));
+        await games.ConfirmAndUpdateRatingAsync(draw.Id, hand2.PlayerId, 995, 1005, 1, -1, false);
+        await games.RevertGameAsync(draw.Id, hand2.PlayerId);
+
+        Assert.True(points > 0);
+        Assert.Equal(points, (await dbService.GetHandAsync(hand1.Id)).QualificationPoints);
+    }
+
+    [Fact]
     public async Task ExternalTournamentIsFoundByLinkAndRefusedTwice()
     {
         var tournaments = db.Get<IExternalTournamentRepository>();

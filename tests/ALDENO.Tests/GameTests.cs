@@ -177,6 +177,32 @@ public class GameTests(BotApp app)
         await app.WaitForAsync(s => Method(s, "sendMessage") && (long?)s["chatId"] == chat && ((string)s["text"]!).Contains("Congratulations"), after);
     }
 
+    [Fact]
+    public async Task BatchConfirmedOnAPersonalCardCongratulatesAndTagsInTheGroup()
+    {
+        var (chat, ann, bob) = await GroupAsync();
+        // The bot may set member tags once the chat's next member change clears its cached rights.
+        await PromoteAsync(chat, BotApp.BotId);
+        await app.PostTestAsync("/test/members", new { chatId = chat, userId = BotApp.BotId, status = "administrator", canManageTags = true });
+        var after = await app.LastSeqAsync();
+        await app.SendAsync(bob, bob, "hi");
+        // The bot's answer in private stands for Bob's personal card of the batch.
+        var personal = (int)(long)(await app.WaitForAsync(s => Method(s, "sendMessage") && (long?)s["chatId"] == bob, after))["messageId"]!;
+        await CardAsync(chat, ann, $"@user{bob} 3:1\n@user{bob} 3:2");
+        await using (var context = app.Get<TTRatingDB>())
+        {
+            var points = AldenoConfiguration.EloQualificationPoints - 1;
+            await context.Hands.Where(h => h.Player.TelegramUserId == ann).ExecuteUpdateAsync(s => s.SetProperty(h => h.QualificationPoints, points));
+            await context.Games.Where(g => g.Chat!.TelegramChatId == chat).ExecuteUpdateAsync(s => s.SetProperty(g => g.Player2MessageId, personal));
+        }
+
+        after = await app.LastSeqAsync();
+        await PressAsync(bob, bob, personal, "MatchConfirmedAll");
+
+        await app.WaitForAsync(s => Method(s, "sendMessage") && (long?)s["chatId"] == chat && ((string)s["text"]!).Contains("Congratulations"), after);
+        await app.WaitForAsync(s => Method(s, "setChatMemberTag") && (long?)s["chatId"] == chat && (long?)s["parameters"]!["user_id"] == ann, after);
+    }
+
     /// <summary>Posts results and returns the card the bot answered with.</summary>
     private async Task<int> CardAsync(long chat, long from, string text)
     {

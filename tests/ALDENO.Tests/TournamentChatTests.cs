@@ -170,9 +170,13 @@ public class TournamentChatTests(BotApp app)
         var match = tournament.Matches.Single();
         var bobFirst = tournament.Participants.Single(p => p.Id == match.Participant1Id).Player!.TelegramUserId == bob;
         Assert.Equal((TournamentMatchStatus.Completed, bobFirst ? 3m : 1m, bobFirst ? 1m : 3m), (match.Status, match.Score1, match.Score2));
-        // Every match is over: the match timer's next run tells the organizer, once.
+        // Every match is over: the match timer's next run tells the organizer, once, and that the
+        // table is free, once.
+        var token = await TokenAsync(users[0]);
         await app.Get<TournamentMatchTimer>().InvokeAsync(default);
         Assert.NotNull((await TournamentAsync(id)).AllCompletedNotifiedAt);
+        await app.Get<TournamentMatchTimer>().InvokeAsync(default);
+        Assert.Single(await PushesAsync(token, "TournamentTableFree"));
         var shown = (string)(await SayAsync(chat, carol, $"/tournament #{id}", "Spring Cup"))["text"]!;
         Assert.Contains("Running", shown);
         Assert.Contains("✅", shown);

@@ -132,6 +132,9 @@ public class TournamentEngineTests
 
         Assert.Equal(new[] { (1, 1), (2, 2), (3, 3), (4, 3) },
             standings.Select(s => (s.PlayerId, s.Place)).OrderBy(x => x.PlayerId));
+        // Before any match is drawn, the players share the first place.
+        tournament.Matches = [];
+        Assert.All(new TournamentStandingsCalculator().Calculate(tournament), s => Assert.Equal(1, s.Place));
     }
 
     [Fact]

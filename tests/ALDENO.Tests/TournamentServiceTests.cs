@@ -268,6 +268,8 @@ public class TournamentServiceTests(BotApp app) : IAsyncLifetime
         var submitted = await Service.SubmitScoreAsync(match.Id, tournament.Id, p1, 3, 1, isOrganizer: false);
         Assert.Equal(TournamentMatchStatus.InProgress, submitted.Match!.Status);
         Assert.Equal(TournamentServiceError.Forbidden, (await Service.ConfirmScoreAsync(match.Id, tournament.Id, (await ClubAsync(1)).Hands[0].PlayerId, false)).Error);
+        // The one who submitted the score does not confirm it.
+        Assert.Equal(TournamentServiceError.Forbidden, (await Service.ConfirmScoreAsync(match.Id, tournament.Id, p1, false)).Error);
         var confirmed = await Service.ConfirmScoreAsync(match.Id, tournament.Id, p2, isOrganizer: false);
 
         Assert.Equal(TournamentMatchStatus.Completed, confirmed.Match!.Status);
