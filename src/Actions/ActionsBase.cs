@@ -82,6 +82,9 @@ public abstract class ActionsBase(ILogger logger, IDbService database, BotSettin
 
     protected bool IsSuperAdmin(User user) => user.Id == _botSettings.Configuration.SuperAdmin;
 
+    /// <summary>The tournament's organizer, or the super admin, may start and finish it.</summary>
+    protected bool IsOrganizer(TournamentModel tournament, PlayerModel player) => tournament.OrganizerId == player.Id || IsSuperAdmin(player);
+
     /// <summary>
     /// A private message to the hand's player, when the player has a Telegram account.
     /// </summary>

@@ -132,8 +132,6 @@ public class TournamentInfoAction : ActionsBase, ITournamentInfoAction
         await _botClient.SafeAnswerCallbackQuery(_logger, callback.Id, cancellationToken: cancellationToken);
     }
 
-    private bool IsOrganizer(TournamentModel tournament, PlayerModel player) => tournament.OrganizerId == player.Id || IsSuperAdmin(player);
-
     /// <summary>
     /// "Ann – Bob 3:1": the players, the first one's games first, and the score once there is one;
     /// a player not known yet is "?".

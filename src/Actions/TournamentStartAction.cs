@@ -82,7 +82,7 @@ public class TournamentStartAction : ActionsBase, ITournamentStartAction
         // requester to its callers.
         var tournament = await _tournamentRepository.GetTournamentAsync(command.TournamentId!.Value, cancellationToken: cancellationToken);
         var refusal = tournament?.Chat?.TelegramChatId != message.Chat.Id ? TournamentServiceError.TournamentNotFound
-            : tournament.OrganizerId != player.Id && !IsSuperAdmin(player) ? TournamentServiceError.Forbidden
+            : !IsOrganizer(tournament, player) ? TournamentServiceError.Forbidden
             : (TournamentServiceError?)null;
         var type = command.TournamentType ?? tournament?.TournamentType ?? TournamentType.RoundRobin;
         var shortfall = (Count: 0, Minimum: 0);
