@@ -26,7 +26,7 @@ public partial class ImportAction
     public async Task ImportTournamentAsync(Message message, PlayerModel owner, ImportCommandData model, CancellationToken cancellationToken)
     {
         var translation = Translation(null);
-        if (!await ValidateAllowedGroupAsync(bdk, message, bdm, bdt, translation.Import_Private_not_allowed, cancellationToken))
+        if (!await ValidateAllowedGroupAsync(_botClient, message, _chatService, _ephemeralMessenger, translation.Import_Private_not_allowed, cancellationToken))
         {
             return;
         }
@@ -57,36 +57,36 @@ public partial class ImportAction
         // Answers go to the chat and topic of the command, not as replies: in the dialog the
         // user's reply is removed.
         var idsWithoutMessageId = new TelegramIds(message.Chat.Id, null, message.GetTopicId());
-        var existing = await bdi.GetExternalTournamentByLinkAsync(normalizedUrl);
+        var existing = await _externalTournamentRepository.GetExternalTournamentByLinkAsync(normalizedUrl);
         if (existing != null)
         {
             await RespondTournamentExistsAsync(existing, owner, model, translation, idsWithoutMessageId, cancellationToken);
             return;
         }
 
-        await bdk.SendChatAction(message.Chat.Id, ChatAction.Typing, message.GetTopicId(), cancellationToken: cancellationToken);
+        await _botClient.SendChatAction(message.Chat.Id, ChatAction.Typing, message.GetTopicId(), cancellationToken: cancellationToken);
         ExternalTournament tournament;
         try
         {
-            tournament = await bdq.LoadAsync(new Uri(normalizedUrl), cancellationToken);
+            tournament = await _externalTournamentProvider.LoadAsync(new Uri(normalizedUrl), cancellationToken);
         }
         catch (HttpRequestException ex) when (ex.StatusCode == HttpStatusCode.NotFound)
         {
-            bdh.LogInformation("The site has no tournament {Link}.", normalizedUrl);
+            _logger.LogInformation("The site has no tournament {Link}.", normalizedUrl);
             await RespondNotLinkAsync(message, owner, model, linkText, translation, cancellationToken);
             return;
         }
         catch (Exception ex) when (ex is HttpRequestException || (ex is TaskCanceledException && !cancellationToken.IsCancellationRequested))
         {
-            bdh.LogWarning("Tournament {Link} could not be loaded: {Error}", normalizedUrl, ex.Message);
-            await bdk.RespondInChat(idsWithoutMessageId, translation.Settings_profile_RTTF_Error_UnavailableUri, cancellationToken: cancellationToken);
+            _logger.LogWarning("Tournament {Link} could not be loaded: {Error}", normalizedUrl, ex.Message);
+            await _botClient.RespondInChat(idsWithoutMessageId, translation.Settings_profile_RTTF_Error_UnavailableUri, cancellationToken: cancellationToken);
             return;
         }
 
         ExternalTournamentModel dbTournament;
         try
         {
-            dbTournament = await bdi.RegisterNewExternalTournamentAsync(normalizedUrl, tournament.Name, tournament.Date, owner,
+            dbTournament = await _externalTournamentRepository.RegisterNewExternalTournamentAsync(normalizedUrl, tournament.Name, tournament.Date, owner,
                                                                         tournament.Status == TournamentStatus.Completed, idsWithoutMessageId);
         }
         catch (TournamentAllreadyRegisteredException ex)
@@ -97,15 +97,15 @@ public partial class ImportAction
         }
         catch (TournamentExpiredException)
         {
-            bdh.LogInformation("Tournament {Link} of {Date} is too old to import.", normalizedUrl, tournament.Date);
+            _logger.LogInformation("Tournament {Link} of {Date} is too old to import.", normalizedUrl, tournament.Date);
             var expired = string.Format(translation.Import_Tournament_expired, owner.ToUserLink(), WebUtility.HtmlEncode(tournament.Name),
                                         tournament.Uri.AbsoluteUri, (int)_botSettings.Configuration.TournamentImportTimeout.TotalDays);
-            await bdk.RespondInChat(idsWithoutMessageId, expired, cancellationToken: cancellationToken);
+            await _botClient.RespondInChat(idsWithoutMessageId, expired, cancellationToken: cancellationToken);
             return;
         }
 
         tournament.DbId = dbTournament.Id;
-        bdh.LogInformation("Tournament {Link} ({Status}) stored as {DbId} by player {PlayerId}.", normalizedUrl, tournament.Status,
+        _logger.LogInformation("Tournament {Link} ({Status}) stored as {DbId} by player {PlayerId}.", normalizedUrl, tournament.Status,
                            dbTournament.Id, owner.Id);
 
         if (tournament.Status == TournamentStatus.Completed)
@@ -118,8 +118,8 @@ public partial class ImportAction
         // whose chat and topic TournamentsTimer registers the games later.
         var text = string.Format(translation.Import_Tournament_not_finished, owner.ToUserLink(), WebUtility.HtmlEncode(tournament.Name),
                                  tournament.Uri.AbsoluteUri);
-        var announcement = await bdk.RespondInChat(idsWithoutMessageId, text, cancellationToken: cancellationToken);
-        await bdi.UpdateExternalTournamentDataAsync(tournament.DbId, announcement.GetTelegramIds(), null, cancellationToken);
+        var announcement = await _botClient.RespondInChat(idsWithoutMessageId, text, cancellationToken: cancellationToken);
+        await _externalTournamentRepository.UpdateExternalTournamentDataAsync(tournament.DbId, announcement.GetTelegramIds(), null, cancellationToken);
     }
 
     /// <summary>
@@ -130,10 +130,10 @@ public partial class ImportAction
                                            TranslationBase translation, CancellationToken cancellationToken)
     {
         var replyText = string.Format(translation.Import_Not_link, owner.ToUserLink(), WebUtility.HtmlEncode(linkText)) + translation.Dialog_cancel_advice;
-        var reply = await bdk.RespondInChat(message.GetTelegramIds(), replyText, TOURNAMET_LINK_SAMPLE, cancellationToken);
+        var reply = await _botClient.RespondInChat(message.GetTelegramIds(), replyText, TOURNAMENT_LINK_SAMPLE, cancellationToken);
         model.Uri = null;
         model.DialogRespondId = reply.Id;
-        await bdn.UpdateAsync(message.GetTelegramIds(), reply.Id, model, owner.Id);
+        await _dialog.UpdateAsync(message.GetTelegramIds(), reply.Id, model, owner.Id);
     }
 
     /// <summary>

@@ -22,47 +22,46 @@ using ALDENO.RatingSystems;
 using ALDENO.Services;
 using ALDENO.Services.Abstractions;
 using ALDENO.Translations;
-using PostLink = ALDENO.Helpers.Helper;
 using ALDENO.Helpers.Messages;
 
 namespace ALDENO.Actions;
 
 public partial class ImportAction : ActionsBase,  IImportAction
 {
-    private ILogger<ImportAction>         bdh;
-    private IExternalTournamentRepository bdi;
-    private IRttfRepository               bdj;
-    private ITelegramBotClient            bdk;
-    private IGameRepository               bdl;
-    private IChatService                  bdm;
-    private Dialog                        bdn;
-    private CustomTitle                   bdo;
-    private GameMessageGenerator          bdp;
-    private IExternalTournamentProvider   bdq;
-    private IExternalProfileProvider      bdr;
-    private IRatingCalculator             bds;
-    private IEphemeralMessenger           bdt;
-    private const string TOURNAMET_LINK_SAMPLE = "https://rttf.ru/tournaments/98275";
+    private ILogger<ImportAction>         _logger;
+    private IExternalTournamentRepository _externalTournamentRepository;
+    private IRttfRepository               _rttfRepository;
+    private ITelegramBotClient            _botClient;
+    private IGameRepository               _gameRepository;
+    private IChatService                  _chatService;
+    private Dialog                        _dialog;
+    private CustomTitle                   _customTitle;
+    private GameMessageGenerator          _gameMessageGenerator;
+    private IExternalTournamentProvider   _externalTournamentProvider;
+    private IExternalProfileProvider      _externalProfileProvider;
+    private IRatingCalculator             _ratingCalculator;
+    private IEphemeralMessenger           _ephemeralMessenger;
+    private const string TOURNAMENT_LINK_SAMPLE = "https://rttf.ru/tournaments/98275";
 
-    public ImportAction(ILogger<ImportAction> bdh, IDbService database, BotSettings botSettings, IExternalTournamentRepository bdi,
-        IRttfRepository bdj, ITelegramBotClient bdk, IGameRepository bdl, IChatService bdm, Dialog bdn, CustomTitle bdo,
-        GameMessageGenerator bdp, IExternalTournamentProvider bdq, IExternalProfileProvider bdr, IRatingCalculator bds,
-        IEphemeralMessenger bdt)
-        : base(bdh, database, botSettings)
+    public ImportAction(ILogger<ImportAction> logger, IDbService database, BotSettings botSettings, IExternalTournamentRepository externalTournamentRepository,
+        IRttfRepository rttfRepository, ITelegramBotClient botClient, IGameRepository gameRepository, IChatService chatService, Dialog dialog, CustomTitle customTitle,
+        GameMessageGenerator gameMessageGenerator, IExternalTournamentProvider externalTournamentProvider, IExternalProfileProvider externalProfileProvider, IRatingCalculator ratingCalculator,
+        IEphemeralMessenger ephemeralMessenger)
+        : base(logger, database, botSettings)
     {
-        this.bdh = bdh;
-        this.bdi = bdi;
-        this.bdj = bdj;
-        this.bdk = bdk;
-        this.bdl = bdl;
-        this.bdm = bdm;
-        this.bdn = bdn;
-        this.bdo = bdo;
-        this.bdp = bdp;
-        this.bdq = bdq;
-        this.bdr = bdr;
-        this.bds = bds;
-        this.bdt = bdt;
+        _logger = logger;
+        _externalTournamentRepository = externalTournamentRepository;
+        _rttfRepository = rttfRepository;
+        _botClient = botClient;
+        _gameRepository = gameRepository;
+        _chatService = chatService;
+        _dialog = dialog;
+        _customTitle = customTitle;
+        _gameMessageGenerator = gameMessageGenerator;
+        _externalTournamentProvider = externalTournamentProvider;
+        _externalProfileProvider = externalProfileProvider;
+        _ratingCalculator = ratingCalculator;
+        _ephemeralMessenger = ephemeralMessenger;
     }
 
     public async Task RegisterTournamentGamesAsync(ExternalTournament tournament, TelegramIds idsWithoutMessageId, PlayerModel owner,
@@ -74,7 +73,7 @@ public partial class ImportAction : ActionsBase,  IImportAction
             throw new ArgumentException(@"DbId should be specified", nameof(tournament));
         }
         
-        string chatLanguage = await bdm.GetChatLanguage(idsWithoutMessageId.ChatId);
+        string chatLanguage = await _chatService.GetChatLanguage(idsWithoutMessageId.ChatId);
         var    translation  = Translation(CultureInfoHelper.GetCultureInfo(chatLanguage));
 
         // сохраняем игры без привязки к сообщению
@@ -85,13 +84,13 @@ public partial class ImportAction : ActionsBase,  IImportAction
 
         // пишем пост
         var msg = await SendTournamentHeaderAsync(owner, idsWithoutMessageId, tournament, translation, cancellationToken);
-        await bdk.SendChatAction(msg.Chat.Id, ChatAction.Typing, msg.GetTopicId(), cancellationToken: cancellationToken);
+        await _botClient.SendChatAction(msg.Chat.Id, ChatAction.Typing, msg.GetTopicId(), cancellationToken: cancellationToken);
 
         // пересчитываем рейтинги игроков и игр
         tournament.TelegramIds = msg.GetTelegramIds(false);
         // The tournament is bound to the header post before the ratings are calculated. The
         // private notifications later build their post link from these TelegramIds.
-        await bdi.UpdateExternalTournamentDataAsync(tournament.DbId, tournament.TelegramIds, true, cancellationToken);
+        await _externalTournamentRepository.UpdateExternalTournamentDataAsync(tournament.DbId, tournament.TelegramIds, true, cancellationToken);
 
         // The players who were not yet qualified are captured before any rating is recalculated.
         // The congratulation step later compares this snapshot with the reloaded hands to find the
@@ -107,11 +106,11 @@ public partial class ImportAction : ActionsBase,  IImportAction
         }
 
         // wait for hard job to be completed (calculate game rating) 
-        games = await bdi.GetExternalTournamentGamesAsync(tournament.DbId);
+        games = await _externalTournamentRepository.GetExternalTournamentGamesAsync(tournament.DbId);
 
         if (games.Count == 0)
         {
-            await bdk.SendMessage(
+            await _botClient.SendMessage(
                         idsWithoutMessageId.ChatId, 
                         translation.Import_Tournament_no_imported_games + translation.Import_External_players_hint, 
                         ParseMode.Html,
@@ -129,12 +128,12 @@ public partial class ImportAction : ActionsBase,  IImportAction
             // A full page has MaxGamesPerMessage games and the last page holds the remainder; with
             // 23 games and 10 per page the ranges are 0+10, 10+10 and 20+3. The remainder branch
             // is reached only when fewer than a full page is left, so it is never zero.
-            var lenght = start + _botSettings.Configuration.MaxGamesPerMessage <= games.Count
+            var length = start + _botSettings.Configuration.MaxGamesPerMessage <= games.Count
                              ? _botSettings.Configuration.MaxGamesPerMessage
                              : games.Count % _botSettings.Configuration.MaxGamesPerMessage;
             // Every page after the first is published without a header, so the chat shows one
             // header followed by continuation messages.
-            await PublishGamesAsync(idsWithoutMessageId, games.GetRange(start, lenght), chatLanguage, i > 0, cancellationToken);
+            await PublishGamesAsync(idsWithoutMessageId, games.GetRange(start, length), chatLanguage, i > 0, cancellationToken);
         }
 
         // hands is a deferred query over the reloaded games and only contains club players. It is
@@ -144,7 +143,7 @@ public partial class ImportAction : ActionsBase,  IImportAction
                          .Distinct(new HandModelIdComparer());
         foreach (var hand in hands)
         {
-            await bdo.UpdateCustomTitleAsync(idsWithoutMessageId.ChatId, hand.PlayerId, cancellationToken);
+            await _customTitle.UpdateCustomTitleAsync(idsWithoutMessageId.ChatId, hand.PlayerId, cancellationToken);
             // The notification is deferred and not awaited, so a failure to send a private message
             // does not stop the remaining players from being processed.
             SendPmNotification(tournament, games, hands, hand, cancellationToken);
@@ -154,10 +153,10 @@ public partial class ImportAction : ActionsBase,  IImportAction
         {
             // A player is congratulated only if they were unqualified before this import and the
             // reloaded hand now meets the threshold.
-            var fhand = hands.FirstOrDefault(h => h.Id == hand.Id && h.QualificationPoints >= AldenoConfiguration.EloQualificationPoints);
-            if (fhand != null)
+            var qualifiedHand = hands.FirstOrDefault(h => h.Id == hand.Id && h.QualificationPoints >= AldenoConfiguration.EloQualificationPoints);
+            if (qualifiedHand != null)
             {
-                SendQualificationCongrats(idsWithoutMessageId.ChatId, idsWithoutMessageId.TopicId, fhand, chatLanguage, cancellationToken);
+                SendQualificationCongrats(idsWithoutMessageId.ChatId, idsWithoutMessageId.TopicId, qualifiedHand, chatLanguage, cancellationToken);
             }
         }
     }
@@ -168,7 +167,7 @@ public partial class ImportAction : ActionsBase,  IImportAction
         {
             // The provider signals a link it does not recognise by throwing ArgumentException, and
             // that exception is turned into a false result here.
-            normalizedUrl = bdq.GetNormalizedUri(uri).AbsoluteUri;
+            normalizedUrl = _externalTournamentProvider.GetNormalizedUri(uri).AbsoluteUri;
             return true;
         }
         catch (ArgumentException)
@@ -181,7 +180,7 @@ public partial class ImportAction : ActionsBase,  IImportAction
     private async Task RespondTournamentExistsAsync(ExternalTournamentModel tournament, PlayerModel owner, ImportCommandData model,
                                                     TranslationBase         translation, TelegramIds idsWithoutMessageId, CancellationToken cancellationToken)
     {
-        bdh.LogWarning($@"Tournament {tournament.Link} exists, id: {tournament.Id}.");
+        _logger.LogWarning($@"Tournament {tournament.Link} exists, id: {tournament.Id}.");
 
         string message;
         // A finished tournament reply also echoes the link the user submitted, while an unfinished
@@ -202,13 +201,13 @@ public partial class ImportAction : ActionsBase,  IImportAction
                         tournament.TelegramPostLink);
         }
 
-        await bdk.RespondInChat(idsWithoutMessageId, message, cancellationToken: cancellationToken);
+        await _botClient.RespondInChat(idsWithoutMessageId, message, cancellationToken: cancellationToken);
     }
 
     private void SendQualificationCongrats(long chatId, int? topicId, HandModel player, string chatLanguage, CancellationToken cancellationToken)
     {
-        var message = bdp.QualificationCongrats(player, chatLanguage);
-        AddDeferred(bdk.RespondInChat(chatId, topicId, message, cancellationToken: cancellationToken));
+        var message = _gameMessageGenerator.QualificationCongrats(player, chatLanguage);
+        AddDeferred(_botClient.RespondInChat(chatId, topicId, message, cancellationToken: cancellationToken));
     }
     
     private void SendPmNotification(ExternalTournament tournament, List<GameModel> games, IEnumerable<HandModel> hands, HandModel hand,
@@ -216,7 +215,7 @@ public partial class ImportAction : ActionsBase,  IImportAction
     {
         if (!hand.IsPMAllowed || !hand.TelegramUserId.HasValue)
         {
-            bdh.LogInformation($@"Can't send tournament info to user {hand.Player} as PM is not allowed.");
+            _logger.LogInformation($@"Can't send tournament info to user {hand.Player} as PM is not allowed.");
             return;
         }
                     
@@ -226,17 +225,15 @@ public partial class ImportAction : ActionsBase,  IImportAction
         var text = string.Empty;
         foreach (var playerGame in playerGames)
         {
-            text += bdp.NewConfirmedGameShort(playerGame, cultureInfo, hands);
+            text += _gameMessageGenerator.NewConfirmedGameShort(playerGame, cultureInfo, hands);
         }
 
         var message = string.Format(translation.Import_new_game_PM_notification, System.Net.WebUtility.HtmlEncode(tournament.Name), tournament.Uri.AbsoluteUri, tournament.TelegramIds.ToPostLink(), text);
-        AddDeferred(bdk.SafeRespondPersonalMessage(bdh, _database, hand.TelegramUserId.Value, message, cancellationToken));
+        AddDeferred(_botClient.SafeRespondPersonalMessage(_logger, _database, hand.TelegramUserId.Value, message, cancellationToken));
     }
 
     private async Task<GameModel> CalculateGameRatingAsync(ExternalTournament tournament, GameModel game, CancellationToken cancellationToken)
     {
-        HandModel hand;
-
         // External players take their rating from the tournament data, while club players are
         // reloaded so the calculator works on their current stored rating.
         if (game.PlayerHand1.Player.IsExternal)
@@ -246,8 +243,7 @@ public partial class ImportAction : ActionsBase,  IImportAction
         }
         else
         {
-            hand = await _database.GetHandAsync(game.PlayerHand1Id);
-            game.PlayerHand1 = hand;
+            game.PlayerHand1 = await _database.GetHandAsync(game.PlayerHand1Id);
         }
 
         if (game.PlayerHand2.Player.IsExternal)
@@ -257,11 +253,10 @@ public partial class ImportAction : ActionsBase,  IImportAction
         }
         else
         {
-            hand = await _database.GetHandAsync(game.PlayerHand2Id);
-            game.PlayerHand2 = hand;
+            game.PlayerHand2 = await _database.GetHandAsync(game.PlayerHand2Id);
         }
 
-        return await bds.ConfirmTournamentGameAndUpdateRatingAsync(game);
+        return await _ratingCalculator.ConfirmTournamentGameAndUpdateRatingAsync(game);
     }
 
     internal async Task<HandModel> SetExternalPlayerRatingAsync(ExternalTournament tournament, HandModel hand, int rttfId,
@@ -279,33 +274,33 @@ public partial class ImportAction : ActionsBase,  IImportAction
         {
             // Qualification is all or nothing: a player with 5 or fewer external tournaments gets
             // 0 points, and anyone with more gets 10.
-            hand.QualificationPoints = tournaments <= 5 ? 0 : 10;
+            hand.QualificationPoints = tournaments <= 5 ? 0 : AldenoConfiguration.EloQualificationPoints;
         }
         else
         {
-            bdh.LogDebug("Loading profile for RTTF player {rttfId}.", rttfId);
-            var (profile, error) = await bdr.TryLoadProfileAsync(rttfId, cancellationToken);
+            _logger.LogDebug("Loading profile for RTTF player {rttfId}.", rttfId);
+            var (profile, error) = await _externalProfileProvider.TryLoadProfileAsync(rttfId, cancellationToken);
             if (profile != null)
             {
                 // A profile without an entry for this hand type counts as 0 tournaments, which
                 // leaves the player unqualified.
                 var externalTournaments = profile.RatingInfo.TryGetValue(hand.HandType, out var info) ? info.Tournaments : 0;
-                hand.QualificationPoints = externalTournaments <= 5 ? 0 : 10;
+                hand.QualificationPoints = externalTournaments <= 5 ? 0 : AldenoConfiguration.EloQualificationPoints;
                 tournament.PlayerTournamentsCount[rttfId] = externalTournaments;
                 // The stored count never goes down and grows by at least one for this tournament.
                 // For example, with a profile showing 3 and a stored value of 4, the new count is
                 // 5.
-                var ett = Math.Max(externalTournaments, hand.ExternalTournamentsCount + 1);
-                await bdj.UpdateHandAsync(hand, ett);
+                var externalTournamentsCount = Math.Max(externalTournaments, hand.ExternalTournamentsCount + 1);
+                await _rttfRepository.UpdateHandAsync(hand, externalTournamentsCount);
             }
             else
             {
-                bdh.LogError(
+                _logger.LogError(
                             "Failed to load RTTF player profile {rttfId}: {error}, force setting qualification passed.",
                             rttfId, error);
                 // When the profile cannot be loaded, the player is treated as qualified so the
                 // import can still go ahead.
-                hand.QualificationPoints = 10;
+                hand.QualificationPoints = AldenoConfiguration.EloQualificationPoints;
             }
         }
 
@@ -314,7 +309,7 @@ public partial class ImportAction : ActionsBase,  IImportAction
 
     public async Task CheckTournamentLinkAsync(Message message, PlayerModel player, ImportCommandData model, CancellationToken cancellationToken)
     {
-        if (!await ValidateAllowedChats(bdk, message, bdm, bdt, cancellationToken))
+        if (!await ValidateAllowedChats(_botClient, message, _chatService, _ephemeralMessenger, cancellationToken))
         {
             return;
         }
@@ -323,7 +318,7 @@ public partial class ImportAction : ActionsBase,  IImportAction
 
         if (message.Chat.Type == ChatType.Private)
         {
-            await bdk.RespondInChat(message, translation.Import_Private_not_allowed, cancellationToken: cancellationToken);
+            await _botClient.RespondInChat(message, translation.Import_Private_not_allowed, cancellationToken: cancellationToken);
             return;
         }
 
@@ -334,24 +329,24 @@ public partial class ImportAction : ActionsBase,  IImportAction
 
         // Both the prompt and the user's answer are removed whatever the outcome, so the chat does
         // not keep the dialog messages.
-        AddDeferred(bdk.TryRemoveMessage(bdh, ids, cancellationToken));
-        AddDeferred(bdk.TryRemoveMessage(bdh, message, cancellationToken));
+        AddDeferred(_botClient.TryRemoveMessage(_logger, ids, cancellationToken));
+        AddDeferred(_botClient.TryRemoveMessage(_logger, message, cancellationToken));
 
         if (model.TrySetUri(message.Text))
         {
-            await bdn.CompleteAsync(ids, message.Id, model, player.Id);
+            await _dialog.CompleteAsync(ids, message.Id, model, player.Id);
             await ImportTournamentAsync(message, player, model, cancellationToken);
         }
         else
         {
             var replyText = string.Format(translation.Import_Not_link, player.ToUserLink(), System.Net.WebUtility.HtmlEncode(message.Text)) + translation.Dialog_cancel_advice;
-            var replyMessage = await bdk.SendMessage(
+            var replyMessage = await _botClient.SendMessage(
                                 chatId:    message.Chat.Id, 
                                 text:      replyText, 
                                 parseMode: ParseMode.Html, 
                                 replyMarkup: new ForceReplyMarkup
                                             {
-                                                InputFieldPlaceholder = TOURNAMET_LINK_SAMPLE, 
+                                                InputFieldPlaceholder = TOURNAMENT_LINK_SAMPLE, 
                                                 Selective = true
                                             },
                                 messageThreadId: message.GetTopicId(),
@@ -359,14 +354,14 @@ public partial class ImportAction : ActionsBase,  IImportAction
             // The new prompt becomes the dialog anchor, so the user's next reply is matched to
             // this message.
             model.DialogRespondId = replyMessage.Id;
-            await bdn.UpdateAsync(ids, replyMessage.Id, model, player.Id);
+            await _dialog.UpdateAsync(ids, replyMessage.Id, model, player.Id);
         }
     }
     
     private async Task PublishGamesAsync(TelegramIds ids, List<GameModel> games, string chatLanguage, bool noHeader, CancellationToken cancellationToken)
     {
-        var message = bdp.Confirmation(games, chatLanguage, out var markup, noHeader);
-        var botMsg = await bdk.SendMessage(
+        var message = _gameMessageGenerator.Confirmation(games, chatLanguage, out var markup, noHeader);
+        var botMsg = await _botClient.SendMessage(
                     chatId:    ids.ChatId, 
                     text:      message,
                     messageThreadId:  ids.TopicId,
@@ -379,7 +374,7 @@ public partial class ImportAction : ActionsBase,  IImportAction
         {
             // Every game on this page is linked to the message that shows it. The updates run in
             // parallel and are awaited together.
-            tasks.Add(bdl.UpdateGameMessageIdAsync(game.Id, botMsg.Id));
+            tasks.Add(_gameRepository.UpdateGameMessageIdAsync(game.Id, botMsg.Id));
         }
 
         await Task.WhenAll(tasks);
@@ -388,9 +383,9 @@ public partial class ImportAction : ActionsBase,  IImportAction
     private async Task<ImportCommandData> AskUrlAsync(Message message, PlayerModel owner, ImportCommandData model, TranslationBase translation, CancellationToken cancellationToken)
     {
         var messageText = string.Format(translation.Import_Tournament_Ask_link, owner.ToUserLink()) + translation.Dialog_cancel_advice;
-        var reply = await bdk.RespondInChat(message.GetTelegramIds(true), messageText, TOURNAMET_LINK_SAMPLE, cancellationToken);
+        var reply = await _botClient.RespondInChat(message.GetTelegramIds(true), messageText, TOURNAMENT_LINK_SAMPLE, cancellationToken);
         model.DialogRespondId = reply.Id;
-        await bdn.UpdateAsync(message.GetTelegramIds(), reply.Id, model, owner.Id);
+        await _dialog.UpdateAsync(message.GetTelegramIds(), reply.Id, model, owner.Id);
         return model;
     }
 
@@ -412,7 +407,7 @@ public partial class ImportAction : ActionsBase,  IImportAction
             text += translation.Import_External_players_hint;
         }
 
-        return await bdk.RespondInChat(ids, text, cancellationToken: cancellationToken);
+        return await _botClient.RespondInChat(ids, text, cancellationToken: cancellationToken);
     }
 
     private async Task<(ExternalTournament, List<GameModel>)> RegisterUnratedGamesAsync(
@@ -425,27 +420,27 @@ public partial class ImportAction : ActionsBase,  IImportAction
         var games = new List<GameModel>();
         foreach (var game in tournament.Games)
         {
-            bdh.LogInformation($@"Registering game {game}.");
+            _logger.LogInformation($@"Registering game {game}.");
 
             // Games that only have a win or loss result and no score are skipped.
             if (game.Score1 == null || game.Score2 == null)
             {
-                bdh.LogDebug($@"Ignoring W/L game {game}");
+                _logger.LogDebug($@"Ignoring W/L game {game}");
                 continue;
             }
 
-            var hand1 = await bdj.GetOrCreateRttfPlayerHandAsync(game.Player1RttfId, game.Player1HandType, game.Player1Name, cancellationToken).ConfigureAwait(true);
-            var hand2 = await bdj.GetOrCreateRttfPlayerHandAsync(game.Player2RttfId, game.Player2HandType, game.Player2Name, cancellationToken).ConfigureAwait(true);
+            var hand1 = await _rttfRepository.GetOrCreateRttfPlayerHandAsync(game.Player1RttfId, game.Player1HandType, game.Player1Name, cancellationToken).ConfigureAwait(true);
+            var hand2 = await _rttfRepository.GetOrCreateRttfPlayerHandAsync(game.Player2RttfId, game.Player2HandType, game.Player2Name, cancellationToken).ConfigureAwait(true);
 
             // A game between two external players does not affect any club rating, so it is not
             // stored.
             if (hand1.IsExternal && hand2.IsExternal)
             {
-                bdh.LogDebug($@"Ignoring a game with both external players {game}");
+                _logger.LogDebug($@"Ignoring a game with both external players {game}");
                 continue;
             }
 
-            var gameModel = await bdl.RegisterExternalTournamentGameAsync(hand1, hand2, game.Score1.Value, game.Score2.Value, ids, tournament.DbId)
+            var gameModel = await _gameRepository.RegisterExternalTournamentGameAsync(hand1, hand2, game.Score1.Value, game.Score2.Value, ids, tournament.DbId)
                                      .ConfigureAwait(true);
 
             games.Add(gameModel);
