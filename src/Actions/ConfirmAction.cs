@@ -242,17 +242,17 @@ public class ConfirmAction : ActionsBase, IConfirmAction
                 var games = await _gameRepository.GetAllGamesAsync(new TelegramIds(game));
 
                 string chatMessage;
-                InlineKeyboardMarkup? pressBtn;
+                InlineKeyboardMarkup? keyboard;
                 if (games.Count > 1)
                 {
-                    chatMessage = _gameMessageGenerator.Confirmation(games, chatLanguage, out pressBtn);
+                    chatMessage = _gameMessageGenerator.Confirmation(games, chatLanguage, out keyboard);
                 }
                 else
                 {
-                    chatMessage = _gameMessageGenerator.Confirmation(game, null, chatLanguage, out pressBtn);
+                    chatMessage = _gameMessageGenerator.Confirmation(game, null, chatLanguage, out keyboard);
                 }
 
-                AddDeferred(_client.SafeEditMessageText(_logger, game.Chat.TelegramChatId, game.TelegramMessageId.Value, chatMessage, ParseMode.Html, linkPreviewOptions: LinkPreviewOptions.Disabled, replyMarkup: pressBtn, cancellationToken: cancellationToken));
+                AddDeferred(_client.SafeEditMessageText(_logger, game.Chat.TelegramChatId, game.TelegramMessageId.Value, chatMessage, ParseMode.Html, linkPreviewOptions: LinkPreviewOptions.Disabled, replyMarkup: keyboard, cancellationToken: cancellationToken));
             }
         }
 
@@ -261,20 +261,20 @@ public class ConfirmAction : ActionsBase, IConfirmAction
             if (game.PlayerCard1.TelegramUserId.HasValue)
             {
                 string message;
-                InlineKeyboardMarkup? pressBtn;
+                InlineKeyboardMarkup? keyboard;
 
                 // A player who has confirmed sees the card with a discard option. A player who has
                 // not still gets the confirm buttons.
                 if (game.IsConfirmed1)
                 {
-                    message = _gameMessageGenerator.ConfirmationDiscard(game, game.PlayerCard1.GetCultureInfo(chatLanguage), chatLanguage, out pressBtn);
+                    message = _gameMessageGenerator.ConfirmationDiscard(game, game.PlayerCard1.GetCultureInfo(chatLanguage), chatLanguage, out keyboard);
                 }
                 else
                 {
-                    message = _gameMessageGenerator.Confirmation(game, game.PlayerCard1.GetCultureInfo(chatLanguage), chatLanguage, out pressBtn, game.PlayerCard1);
+                    message = _gameMessageGenerator.Confirmation(game, game.PlayerCard1.GetCultureInfo(chatLanguage), chatLanguage, out keyboard, game.PlayerCard1);
                 }
 
-                AddDeferred(_client.SafeEditMessageText(_logger, game.PlayerCard1.TelegramUserId.Value, game.Player1MessageId.Value, message, ParseMode.Html, linkPreviewOptions: LinkPreviewOptions.Disabled, replyMarkup: pressBtn, cancellationToken: cancellationToken));
+                AddDeferred(_client.SafeEditMessageText(_logger, game.PlayerCard1.TelegramUserId.Value, game.Player1MessageId.Value, message, ParseMode.Html, linkPreviewOptions: LinkPreviewOptions.Disabled, replyMarkup: keyboard, cancellationToken: cancellationToken));
             }
         }
         if (game.Player2MessageId.HasValue)
@@ -282,18 +282,18 @@ public class ConfirmAction : ActionsBase, IConfirmAction
             if (game.PlayerCard2.TelegramUserId.HasValue)
             {
                 string message;
-                InlineKeyboardMarkup? pressBtn;
+                InlineKeyboardMarkup? keyboard;
 
                 if (game.IsConfirmed2)
                 {
-                    message = _gameMessageGenerator.ConfirmationDiscard(game, game.PlayerCard2.GetCultureInfo(chatLanguage), chatLanguage, out pressBtn);
+                    message = _gameMessageGenerator.ConfirmationDiscard(game, game.PlayerCard2.GetCultureInfo(chatLanguage), chatLanguage, out keyboard);
                 }
                 else
                 {
-                    message = _gameMessageGenerator.Confirmation(game, game.PlayerCard2.GetCultureInfo(chatLanguage), chatLanguage, out pressBtn, game.PlayerCard2);
+                    message = _gameMessageGenerator.Confirmation(game, game.PlayerCard2.GetCultureInfo(chatLanguage), chatLanguage, out keyboard, game.PlayerCard2);
                 }                
                 
-                AddDeferred(_client.SafeEditMessageText(_logger, game.PlayerCard2.TelegramUserId.Value, game.Player2MessageId.Value, message, ParseMode.Html, linkPreviewOptions: LinkPreviewOptions.Disabled, replyMarkup: pressBtn, cancellationToken: cancellationToken));
+                AddDeferred(_client.SafeEditMessageText(_logger, game.PlayerCard2.TelegramUserId.Value, game.Player2MessageId.Value, message, ParseMode.Html, linkPreviewOptions: LinkPreviewOptions.Disabled, replyMarkup: keyboard, cancellationToken: cancellationToken));
             }
         }
     }
@@ -324,19 +324,19 @@ public class ConfirmAction : ActionsBase, IConfirmAction
                 var games = await _gameRepository.GetAllGamesAsync(new TelegramIds(game));
 
                 string chatMessage;
-                InlineKeyboardMarkup? pressBtn;
+                InlineKeyboardMarkup? keyboard;
                 if (games.Count > 1)
                 {
-                    chatMessage = _gameMessageGenerator.Confirmation(games, chatLanguage, out pressBtn);
+                    chatMessage = _gameMessageGenerator.Confirmation(games, chatLanguage, out keyboard);
                 }
                 else
                 {
                     chatMessage = _gameMessageGenerator.NewConfirmedGame(game, game.GetCultureInfo(chatLanguage));
                     // A single fully confirmed game keeps no buttons on its group card.
-                    pressBtn = null;
+                    keyboard = null;
                 }
 
-                AddDeferred(_client.SafeEditMessageText(_logger, game.Chat.TelegramChatId, game.TelegramMessageId.Value, chatMessage, ParseMode.Html, linkPreviewOptions: LinkPreviewOptions.Disabled, replyMarkup: pressBtn, cancellationToken: cancellationToken));
+                AddDeferred(_client.SafeEditMessageText(_logger, game.Chat.TelegramChatId, game.TelegramMessageId.Value, chatMessage, ParseMode.Html, linkPreviewOptions: LinkPreviewOptions.Disabled, replyMarkup: keyboard, cancellationToken: cancellationToken));
             }
         }
         
@@ -391,14 +391,14 @@ public class ConfirmAction : ActionsBase, IConfirmAction
         }
     }
 
-    private void SendConfirmationPMtoOpponent(GameModel game, int fromId, string chatLanguage, CancellationToken cancellationToken)
+    private void SendConfirmationPMtoOpponent(GameModel game, int confirmerId, string chatLanguage, CancellationToken cancellationToken)
     {
         HandModel confirmationPlayer;
         HandModel matchPlayer;
 
-        // fromId is a player id and is compared with PlayerId. Any id that is not hand 1's falls
+        // confirmerId is a player id and is compared with PlayerId. Any id that is not hand 1's falls
         // through to hand 2.
-        if (fromId == game.PlayerHand1.PlayerId)
+        if (confirmerId == game.PlayerHand1.PlayerId)
         {
             confirmationPlayer = game.PlayerHand1;
             matchPlayer = game.PlayerHand2;
@@ -412,10 +412,10 @@ public class ConfirmAction : ActionsBase, IConfirmAction
         SendConfirmationNotification(matchPlayer, confirmationPlayer, chatLanguage, cancellationToken);
     }
 
-    private void SendConfirmationNotification(HandModel reciever, HandModel confirmer, string chatLanguage, CancellationToken cancellationToken)
+    private void SendConfirmationNotification(HandModel receiver, HandModel confirmer, string chatLanguage, CancellationToken cancellationToken)
     {
-        var message = string.Format(Translation(reciever.GetCultureInfo(chatLanguage)).Player_confirmed_match, confirmer.ToHistoryLink(BotName));
-        AddDeferred(SafeRespondPersonalMessage(_client, reciever, message, cancellationToken));
+        var message = string.Format(Translation(receiver.GetCultureInfo(chatLanguage)).Player_confirmed_match, confirmer.ToHistoryLink(BotName));
+        AddDeferred(SafeRespondPersonalMessage(_client, receiver, message, cancellationToken));
     }
     
     /// <summary>
@@ -595,11 +595,11 @@ public class ConfirmAction : ActionsBase, IConfirmAction
                 var terminalCardPlayers = await GetTerminalCardPlayersAsync(ids);
 
                 // Send notification to opponents of players who confirmed the match themselves
-                foreach (var (reciever, confirmedBy) in partialOpponents.Values.Concat(finishedOpponents
+                foreach (var (receiver, confirmedBy) in partialOpponents.Values.Concat(finishedOpponents
                     .Where(kv => !partialOpponents.ContainsKey(kv.Key) && !terminalCardPlayers.Contains(kv.Key))
                     .Select(kv => kv.Value)))
                 {
-                    SendConfirmationNotification(reciever, confirmedBy, chatLanguage, cancellationToken);
+                    SendConfirmationNotification(receiver, confirmedBy, chatLanguage, cancellationToken);
                 }
 
                 AddDeferred(_client.SafeAnswerCallbackQuery(_logger, callbackQuery.Id, Translation().Confirmation_accepted, cancellationToken: cancellationToken));

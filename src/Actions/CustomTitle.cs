@@ -16,7 +16,7 @@ namespace ALDENO.Actions
     public class CustomTitle
     {
         private ITelegramBotClient _botClient;
-        private IPlayerRepository _playerService;
+        private IPlayerRepository _playerRepository;
 
         private readonly ILogger<CustomTitle> _logger;
         private readonly ICacheProvider _cache;
@@ -26,13 +26,13 @@ namespace ALDENO.Actions
 
         public CustomTitle(
             ILogger<CustomTitle> logger,
-            ITelegramBotClient _botClient,
+            ITelegramBotClient botClient,
             ICacheProvider cache,
-            IPlayerRepository _playerService,
+            IPlayerRepository playerRepository,
             BotSettings botSettings)
         {
-            this._botClient = _botClient;
-            this._playerService = _playerService;
+            _botClient = botClient;
+            _playerRepository = playerRepository;
 
             _logger = logger;
             _cache = cache;
@@ -50,7 +50,7 @@ namespace ALDENO.Actions
                 return false;
             }
             
-            var player = await _playerService.GetPlayerAsync(playerId, true, false);
+            var player = await _playerRepository.GetPlayerAsync(playerId, true, false);
 
             if (player == null)
             {
@@ -152,12 +152,12 @@ namespace ALDENO.Actions
         /// Matches an administrator whose rights go no further than what the given permissions
         /// allow, with chat management added and no moderation, editing, promotion or anonymity.
         /// </summary>
-        internal static bool JustCustomTitle(ChatMember member, ChatPermissions permissions) => member is ChatMemberAdministrator apermissions
-            && apermissions.CanBeEdited && apermissions.CanChangeInfo == permissions.CanChangeInfo && !apermissions.CanDeleteMessages
-            && !apermissions.CanRestrictMembers && apermissions.CanPinMessages == permissions.CanPinMessages
-            && apermissions.CanManageTopics == permissions.CanManageTopics
-            && !apermissions.CanManageVideoChats && !apermissions.IsAnonymous && !apermissions.CanPromoteMembers
-            && !apermissions.CanEditMessages && apermissions.CanManageChat;
+        internal static bool JustCustomTitle(ChatMember member, ChatPermissions permissions) => member is ChatMemberAdministrator administrator
+            && administrator.CanBeEdited && administrator.CanChangeInfo == permissions.CanChangeInfo && !administrator.CanDeleteMessages
+            && !administrator.CanRestrictMembers && administrator.CanPinMessages == permissions.CanPinMessages
+            && administrator.CanManageTopics == permissions.CanManageTopics
+            && !administrator.CanManageVideoChats && !administrator.IsAnonymous && !administrator.CanPromoteMembers
+            && !administrator.CanEditMessages && administrator.CanManageChat;
 
         private bool IsCustomTitleAlreadyUsed(long chatId, long userId, string title)
             => _cache.IsSameTitle(_botSettings.Type, chatId, userId, title);

@@ -235,8 +235,8 @@ namespace ALDENO.Actions
                 // Notify Player1
                 if (discardedGame.Player1MessageId != null && discardedGame.PlayerCard1.TelegramUserId != null)
                 {
-                    var confirmationMessage = CreateDiscardMessage(discardedGame, CultureInfoHelper.GetCultureInfo(discardedGame.PlayerCard1, chatLanguage));
-                    AddDeferred(_botClient.SafeEditMessageText(_logger, discardedGame.PlayerCard1.TelegramUserId.Value, discardedGame.Player1MessageId.Value, confirmationMessage,
+                    discardMessage = CreateDiscardMessage(discardedGame, CultureInfoHelper.GetCultureInfo(discardedGame.PlayerCard1, chatLanguage));
+                    AddDeferred(_botClient.SafeEditMessageText(_logger, discardedGame.PlayerCard1.TelegramUserId.Value, discardedGame.Player1MessageId.Value, discardMessage,
                         ParseMode.Html, linkPreviewOptions: LinkPreviewOptions.Disabled, cancellationToken: cancellationToken));
                 }
 
@@ -255,23 +255,23 @@ namespace ALDENO.Actions
                 || (discardedGame.IsConfirmed2 && discarder.Id == player1.PlayerId))
             {
                 HandModel awaiting;
-                HandModel discarded;
+                HandModel discarderHand;
 
                 // The discarder's hand is used as the link in the opponent's message, and the
                 // other hand receives it.
                 if (discarder.Id == discardedGame.PlayerHand1.PlayerId)
                 {
-                    discarded = player1;
+                    discarderHand = player1;
                     awaiting = player2;
                 }
                 else
                 {
-                    discarded = player2;
+                    discarderHand = player2;
                     awaiting = player1;
                 }
 
                 var translation = Translation(CultureInfoHelper.GetCultureInfo(awaiting, chatLanguage));
-                discardMessage = string.Format(translation.Your_opponent_trying_to_discard_a_match_results, discarded.ToHistoryLink(BotName));
+                discardMessage = string.Format(translation.Your_opponent_trying_to_discard_a_match_results, discarderHand.ToHistoryLink(BotName));
                 // The personal message is awaited, while the push notification is deferred with
                 // the other side effects.
                 await SafeRespondPersonalMessage(_botClient, awaiting, discardMessage, cancellationToken);

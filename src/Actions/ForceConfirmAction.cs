@@ -78,15 +78,14 @@ public class ForceConfirmAction : ActionsBase
             OriginalIds = ids
         };
 
-        var lang = translation;
         var keyboard = new InlineKeyboardMarkup(new InlineKeyboardButton[]
         {
-            new InlineKeyboardButton(lang.ButtonYes) { CallbackData = FORCE_CONFIRMED },
-            new InlineKeyboardButton(lang.ButtonNo) { CallbackData = FORCE_DISCARDED }
+            new InlineKeyboardButton(translation.ButtonYes) { CallbackData = FORCE_CONFIRMED },
+            new InlineKeyboardButton(translation.ButtonNo) { CallbackData = FORCE_DISCARDED }
         });
 
         var confirmationMessage = await _botClient.RespondInChat(
-            message.GetReplyToMessage(), lang.ForceConfirm_ask_confirmation, keyboard, cancellationToken);
+            message.GetReplyToMessage(), translation.ForceConfirm_ask_confirmation, keyboard, cancellationToken);
         // The dialog is keyed by the confirmation message, so the callback handlers can reload
         // this command from the pressed button's message.
         await _dialog.UpdateAsync(ids, confirmationMessage.Id, data, player.Id);
@@ -162,10 +161,10 @@ public class ForceConfirmAction : ActionsBase
 
                 var newGame = await ConfirmAndRecalculateRatingAsync(game, ids);
                 // One text built with the game's culture goes to both players.
-                var messageHand1 = _gameMessageGenerator.NewConfirmedGame(
+                var confirmedMessage = _gameMessageGenerator.NewConfirmedGame(
                     newGame, newGame.GetCultureInfo(chatLanguage));
-                AddDeferred(SafeRespondPersonalMessage(_botClient, newGame.PlayerHand1, messageHand1, cancellationToken));
-                AddDeferred(SafeRespondPersonalMessage(_botClient, newGame.PlayerHand2, messageHand1, cancellationToken));
+                AddDeferred(SafeRespondPersonalMessage(_botClient, newGame.PlayerHand1, confirmedMessage, cancellationToken));
+                AddDeferred(SafeRespondPersonalMessage(_botClient, newGame.PlayerHand2, confirmedMessage, cancellationToken));
             }
         }
 
@@ -232,7 +231,7 @@ public class ForceConfirmAction : ActionsBase
             throw new InvalidOperationException($"Unable to force confirm {game}.");
 
         _logger.LogInformation($"Game {newGame.Id} from batch {ids} has been forcibly confirmed.");
-        return newGame ?? game;
+        return newGame;
     }
 
     private void SendForceConfirmPmNotification(GameModel game, PlayerModel player, TranslationBase translation, CancellationToken cancellationToken)

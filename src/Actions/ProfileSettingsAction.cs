@@ -22,11 +22,11 @@ namespace ALDENO.Actions;
 public class ProfileSettingsAction : ActionsBase
 {
     private ILogger<ProfileSettingsAction> _logger;
-    private IRttfRepository _personalRepository;
+    private IRttfRepository _rttfRepository;
     private ITelegramBotClient _botClient;
     private Dialog _dialog;
     private IExternalProfileProvider _externalProfileProvider;
-    private IPlayerRepository _playerService;
+    private IPlayerRepository _playerRepository;
     public const string LINK_RTTF = "LinkRTTF";
     public const string USE_RTTF_NAME = "UseRTTFName";
     public const string CHECK_PROFILE = "CheckRTTFProfile";
@@ -35,16 +35,16 @@ public class ProfileSettingsAction : ActionsBase
     public const string SHOW_PROFILE_SETTINGS = "ShowProfileSettings";
 
     public ProfileSettingsAction(ILogger<ProfileSettingsAction> logger, IDbService database, BotSettings botSettings,
-        IRttfRepository personalRepository, ITelegramBotClient botClient, Dialog dialog, IExternalProfileProvider externalProfileProvider,
-        IPlayerRepository playerService)
+        IRttfRepository rttfRepository, ITelegramBotClient botClient, Dialog dialog, IExternalProfileProvider externalProfileProvider,
+        IPlayerRepository playerRepository)
         : base(logger, database, botSettings)
     {
         _logger = logger;
-        _personalRepository = personalRepository;
+        _rttfRepository = rttfRepository;
         _botClient = botClient;
         _dialog = dialog;
         _externalProfileProvider = externalProfileProvider;
-        _playerService = playerService;
+        _playerRepository = playerRepository;
     }
 
     /// <summary> Показать настройки профиля пользователя </summary>
@@ -87,8 +87,7 @@ public class ProfileSettingsAction : ActionsBase
         }
 
         var name = player.GetDisplayName();
-        var result = string.Format(translation.Settings_profile, player.ToUserLink(name), profileText);
-        return result;
+        return string.Format(translation.Settings_profile, player.ToUserLink(name), profileText);
     }
 
     private static InlineKeyboardMarkup GenerateProfileKeyboard(
@@ -150,17 +149,16 @@ public class ProfileSettingsAction : ActionsBase
             }
         ]);
 
-        var result = new InlineKeyboardMarkup(buttons);
-        return result;
+        return new InlineKeyboardMarkup(buttons);
     }
 
-    public async Task AskLinkWithRTTFAsync(CallbackQuery? _callbackQuery, PlayerModel player, CancellationToken cancellationToken)
+    public async Task AskLinkWithRTTFAsync(CallbackQuery? callbackQuery, PlayerModel player, CancellationToken cancellationToken)
     {
         var translation = Translation();
-        if (_callbackQuery != null)
+        if (callbackQuery != null)
         {
-            AddDeferred(_botClient.TryRemoveMessage(_logger, _callbackQuery.Message, cancellationToken));
-            AddDeferred(_botClient.SafeAnswerCallbackQuery(_logger, _callbackQuery.Id, cancellationToken: cancellationToken));
+            AddDeferred(_botClient.TryRemoveMessage(_logger, callbackQuery.Message, cancellationToken));
+            AddDeferred(_botClient.SafeAnswerCallbackQuery(_logger, callbackQuery.Id, cancellationToken: cancellationToken));
         }
 
         var message = translation.Settings_profile_Ask_RTTF + translation.Dialog_cancel_advice;
@@ -202,7 +200,7 @@ public class ProfileSettingsAction : ActionsBase
             // The dialog is closed before the profile is stored, so a later reply is not routed to
             // this dialog again.
             await _dialog.CompleteAsync(ids, message.Id, model, player.Id);
-            player = await _personalRepository.UpdateRttfProfileAsync(player.Id, profile.Id, profile.Name);
+            player = await _rttfRepository.UpdateRttfProfileAsync(player.Id, profile.Id, profile.Name);
             await ShowPersonalSettingsAsync(message, player, cancellationToken);
         }
         else
@@ -257,7 +255,7 @@ public class ProfileSettingsAction : ActionsBase
 
         AddDeferred(_botClient.SafeAnswerCallbackQuery(_logger, callbackQuery.Id, cancellationToken: cancellationToken));
         // Only the name preference is passed, so other profile fields are left as they are.
-        player = await _personalRepository.UpdateRttfProfileAsync(player.Id, useRttfName: useRttfName);
+        player = await _rttfRepository.UpdateRttfProfileAsync(player.Id, useRttfName: useRttfName);
         var translation = Translation();
         var profileText = GenerateProfileText(player, translation);
         var keyboard = GenerateProfileKeyboard(player, translation);
@@ -325,7 +323,7 @@ public class ProfileSettingsAction : ActionsBase
         AddDeferred(_botClient.SafeAnswerCallbackQuery(_logger, callbackQuery.Id, cancellationToken: cancellationToken));
         await _botClient.SafeEditMessageText(
             _logger,
-            player.TelegramUserId ?? null,
+            player.TelegramUserId,
             callbackQuery.Message!.Id,
             message,
             ParseMode.Html,
@@ -340,7 +338,7 @@ public class ProfileSettingsAction : ActionsBase
             throw new ArgumentException("Unable to parse callback data: " + callbackQuery.Data, nameof(callbackQuery));
         }
 
-        player = await _playerService.SetPreferredLanguageAsync(player.Id, code.ToString(), cancellationToken);
+        player = await _playerRepository.SetPreferredLanguageAsync(player.Id, code.ToString(), cancellationToken);
         // The culture is switched before the language list is redrawn, so the refreshed buttons
         // and the answer use the newly chosen language.
         CurrentCultureInfo = player.GetCultureInfo();
@@ -358,7 +356,7 @@ public class ProfileSettingsAction : ActionsBase
         AddDeferred(_botClient.SafeAnswerCallbackQuery(_logger, callbackQuery.Id, cancellationToken: cancellationToken));
         await _botClient.SafeEditMessageText(
             _logger,
-            player.TelegramUserId ?? null,
+            player.TelegramUserId,
             callbackQuery.Message!.Id,
             text,
             ParseMode.Html,

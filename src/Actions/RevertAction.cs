@@ -195,9 +195,7 @@ public class RevertAction : ActionsBase, IRevertAction, IAldenoAction
 
 	private async Task RevertSelectedAsync(CallbackQuery callbackQuery, PlayerModel player, bool revertAll, CancellationToken cancellationToken)
 	{
-		_ = callbackQuery.From.Username;
 		long fromId = callbackQuery.From.Id;
-		_ = callbackQuery.From;
 		Message message = callbackQuery.Message!;
 		TelegramIds ids = message.GetTelegramIds();
 
@@ -217,13 +215,13 @@ public class RevertAction : ActionsBase, IRevertAction, IAldenoAction
 
 		// With revertAll the selection comes from the database, not the dialog: every game tied to
 		// the original message that is not already discarded. Otherwise only the games toggled on
-		// (Item2 true) in the dialog are used. Either branch is a deferred query, so each Any,
+		// (isSelected true) in the dialog are used. Either branch is a deferred query, so each Any,
 		// Count and foreach below enumerates it again.
 		IEnumerable<int> selectedGames = revertAll
 		? (await _gameRepository.GetAllGamesAsync(discardingDialog.OriginalIds))
 			.Where(g => !g.IsDiscarded())
 			.Select(g => g.Id)
-		: discardingDialog.Games.Where(g => g.Value.Item2).Select(g => g.Key);
+		: discardingDialog.Games.Where(g => g.Value.isSelected).Select(g => g.Key);
 
 		// The confirmation alert is only shown when there is something to revert.
 		if (selectedGames.Any())
@@ -279,11 +277,11 @@ public class RevertAction : ActionsBase, IRevertAction, IAldenoAction
 		await _botClient.RespondInChat(overrideResponseIds ?? discardingDialog.OriginalIds, msg, cancellationToken: cancellationToken);
 	}
 
-	public async Task<GameModel?> RevertGameAsync(int gameId, int userId, CancellationToken cancellationToken)
+	public async Task<GameModel?> RevertGameAsync(int gameId, int playerId, CancellationToken cancellationToken)
 	{
-		// The repository performs the revert on behalf of userId and returns the game with its
+		// The repository performs the revert on behalf of playerId and returns the game with its
 		// rating deltas, which the notices below reverse.
-		GameModel? game = await _gameRepository.RevertGameAsync(gameId, userId);
+		GameModel? game = await _gameRepository.RevertGameAsync(gameId, playerId);
 
 		if (game is null) return null;
 

@@ -75,8 +75,7 @@ public class TournamentConfirmAction : ActionsBase, ITournamentConfirmAction
             }
             else
             {
-                var confirmed = await _tournamentService.ConfirmScoreAsync(match.Id, tournamentId, player.Id, isOrganizer, cancellationToken);
-                (match, error) = confirmed;
+                (match, error) = await _tournamentService.ConfirmScoreAsync(match.Id, tournamentId, player.Id, isOrganizer, cancellationToken);
             }
         }
 

@@ -146,7 +146,7 @@ public partial class UnclassifiedAction
         }
 
         await using var context = contextFactory();
-        var database = await context.Database.CanConnectAsync(cancellationToken) ? "OK" : "unavailable";
+        var databaseStatus = await context.Database.CanConnectAsync(cancellationToken) ? "OK" : "unavailable";
         string botApi;
         try
         {
@@ -157,7 +157,7 @@ public partial class UnclassifiedAction
             botApi = WebUtility.HtmlEncode(ex.Message);
         }
 
-        await botClient.RespondInChat(message, string.Format(Translation().Test_report, database, botApi), cancellationToken: cancellationToken);
+        await botClient.RespondInChat(message, string.Format(Translation().Test_report, databaseStatus, botApi), cancellationToken: cancellationToken);
     }
 
     /// <summary>

@@ -24,7 +24,7 @@ public interface IRevertAction : IAldenoAction
 	/// </summary>
 	/// <param name="gameId">Id of the game to cancel</param>
 	/// <param name="cancellationToken">CancellationToken</param>
-	Task<GameModel> RevertGameAsync(int gameId, int userId, CancellationToken cancellationToken);
+	Task<GameModel> RevertGameAsync(int gameId, int playerId, CancellationToken cancellationToken);
 	
 	/// <summary>
 	/// Reverts all games imported from one external tournament together.
