@@ -20,7 +20,7 @@ public abstract class SqlServicesBase(ILoggerFactory loggerFactory, string conne
     /// <summary>
     /// The current UTC time of the injected clock.
     /// </summary>
-    protected DateTime _now() => _timeProvider.GetUtcNow().UtcDateTime;
+    protected readonly Func<DateTime> _now = () => timeProvider.GetUtcNow().UtcDateTime;
 
     /// <summary>
     /// The chat with the Telegram id, tracked by the context; throws KeyNotFoundException when the
