@@ -13,10 +13,10 @@ internal class ExternalTournamentRepository : SqlServicesBase, IExternalTourname
 {
     private AldenoConfiguration _aldenoConfiguration;
 
-    public ExternalTournamentRepository(ILoggerFactory loggerFactory, string connectionString, AldenoConfiguration _aldenoConfiguration, TimeProvider timeProvider)
+    public ExternalTournamentRepository(ILoggerFactory loggerFactory, string connectionString, AldenoConfiguration aldenoConfiguration, TimeProvider timeProvider)
         : base(loggerFactory, connectionString, timeProvider)
     {
-        this._aldenoConfiguration = _aldenoConfiguration;
+        _aldenoConfiguration = aldenoConfiguration;
     }
 
     public async Task<ExternalTournamentModel> RegisterNewExternalTournamentAsync(string normalizedUrl, string name, DateTime tournamentDate, PlayerModel importedBy, bool isFinished, TelegramIds ids)
@@ -67,41 +67,35 @@ internal class ExternalTournamentRepository : SqlServicesBase, IExternalTourname
     {
         using TTRatingDB context = GetContext();
 
-        ExternalTournamentModel? tournament = await context
+        return await context
             .ExternalTournaments
             .Include(t => t.Chat)
             .Include(t => t.ImportedBy)
             .AsNoTracking()
             .FirstOrDefaultAsync(t => t.Id == tournamentId);
-
-        return tournament;
     }
 
     public async Task<ExternalTournamentModel?> GetExternalTournamentByTelegramIdsAsync(TelegramIds ids)
     {
         using TTRatingDB context = GetContext();
 
-        ExternalTournamentModel? tournament = await context
+        return await context
             .ExternalTournaments
             .Include(t => t.Chat)
             .Include(t => t.ImportedBy)
             .AsNoTracking()
             .FirstOrDefaultAsync(t => t.Chat != null && t.Chat.TelegramChatId == ids.ChatId && t.TelegramMessageId == ids.MessageId && t.RevertedById == null);
-
-        return tournament;
     }
 
     public async Task<ExternalTournamentModel?> GetExternalTournamentByLinkAsync(string normalizedUrl)
     {
         using TTRatingDB context = GetContext();
 
-        ExternalTournamentModel? tournament = await context
+        return await context
             .ExternalTournaments
             .Include(t => t.Chat)
             .AsNoTracking()
             .FirstOrDefaultAsync(t => t.Link == normalizedUrl && t.RevertedById == null);
-
-        return tournament;
     }
 
     public async Task<List<GameModel>> GetExternalTournamentGamesAsync(int tournamentId)
@@ -110,15 +104,13 @@ internal class ExternalTournamentRepository : SqlServicesBase, IExternalTourname
 
         // Games are tied to the tournament id only, so reverting the tournament leaves them in
         // place and they are still returned here.
-        List<GameModel> games = await context.Games
+        return await context.Games
             .Where(g => g.ExternalTournamentId == tournamentId)
             .Include(g => g.PlayerHand1)
                 .ThenInclude(h => h.Player)
             .Include(g => g.PlayerHand2)
                 .ThenInclude(h => h.Player)
             .ToListAsync();
-
-        return games;
     }
 
     public async Task<ExternalTournamentModel> RevertExternalTournamentAsync(int tournamentId, int revertedById)
@@ -148,15 +140,13 @@ internal class ExternalTournamentRepository : SqlServicesBase, IExternalTourname
     {
         using TTRatingDB context = GetContext();
 
-        List<ExternalTournamentModel> tournaments = await context
+        return await context
             .ExternalTournaments
             .Where(t => t.IsFinished == false)
             .Where(t => onlyNotExpired == false || t.ImportDate > _now() - _aldenoConfiguration.TournamentImportTimeout)
             .Include(t => t.ImportedBy)
             .Include(t => t.Chat)
             .ToListAsync(cancellationToken);
-
-        return tournaments;
     }
 
     public async Task<ExternalTournamentModel> UpdateExternalTournamentDataAsync(int tournamentId, TelegramIds? ids = null, bool? isFinished = null, CancellationToken cancellationToken = default)

@@ -11,11 +11,10 @@ using ALDENO.Types;
 
 namespace ALDENO.DataProviders;
 
-internal class GameRepository(ILoggerFactory loggerFactory, string connectionString, AldenoConfiguration _aldenoConfiguration, TimeProvider timeProvider) :
+internal class GameRepository(ILoggerFactory loggerFactory, string connectionString, AldenoConfiguration aldenoConfiguration, TimeProvider timeProvider) :
 SqlServicesBase(loggerFactory, connectionString, timeProvider),
 IGameRepository
 {
-    private AldenoConfiguration aldenoConfiguration = _aldenoConfiguration;
     private readonly ILogger<GameRepository> _logger = loggerFactory.CreateLogger<GameRepository>();
 
     /// <summary>Load all of the games matching the confirmation ids.</summary>
@@ -184,7 +183,7 @@ IGameRepository
     private async Task<GameModel> RegisterTournamentGameCoreAsync(HandModel hand1, HandModel hand2, decimal score1, decimal score2, TelegramIds confirmationIds, int? externalTournamentId, int? tournamentId)
     {
         await using var context = GetContext();
-        var tournamentDate = _now();
+        var submitDate = _now();
 
         ChatModel? chat = null;
         // ChatId 0 means the game was not posted to a chat, so no chat is linked and locations
@@ -216,7 +215,7 @@ IGameRepository
             PlayerHand2Id = hand2.Id,
             Score1 = score1,
             Score2 = score2,
-            SubmitDate = tournamentDate,
+            SubmitDate = submitDate,
             IsConfirmed1 = true,
             IsConfirmed2 = false,
             ExternalTournamentId = externalTournamentId,
@@ -563,10 +562,10 @@ IGameRepository
         }
     }
 
-    private async Task DecreaseQualificationPointsAsync(TTRatingDB context, HandModel winner, HandModel looser, decimal score1, decimal score2, DateTime untilDate)
+    private async Task DecreaseQualificationPointsAsync(TTRatingDB context, HandModel winner, HandModel loser, decimal score1, decimal score2, DateTime untilDate)
     {
         // decrease points only if there wasn't zero win pastNonZero games
-        var pastNonZero = await GetPastNotZeroWinsCountAsync(context, winner.Id, looser.Id, untilDate - aldenoConfiguration.QualificationTimeout, untilDate);
+        var pastNonZero = await GetPastNotZeroWinsCountAsync(context, winner.Id, loser.Id, untilDate - aldenoConfiguration.QualificationTimeout, untilDate);
         // The game being reverted is still confirmed in the database and is not excluded from the
         // count. A non-zero-score win therefore counts itself once, and points were granted only
         // when the count is at most 1. A zero-score win or a draw does not match the non-zero win
@@ -576,17 +575,17 @@ IGameRepository
         if (pastNonZero <= minPastNonZero)
         {
             // apply zero score win logic only if was first zero loss
-            if (score2 > 0 || HasAnyPastLoss(context, winner.Id, looser.Id, untilDate))
+            if (score2 > 0 || HasAnyPastLoss(context, winner.Id, loser.Id, untilDate))
             {
                 if (score1 != score2)
                 {
-                    winner.QualificationPoints -= GetWinnerQualificationPoints(looser, score1, score2);
-                    looser.QualificationPoints -= GetLooserQualificationPoints(winner, score1, score2);
+                    winner.QualificationPoints -= GetWinnerQualificationPoints(loser, score1, score2);
+                    loser.QualificationPoints -= GetLoserQualificationPoints(winner, score1, score2);
                 }
                 else
                 {
-                    winner.QualificationPoints -= GetEqualsQualificationPoints(looser, score1, score2);
-                    looser.QualificationPoints -= GetEqualsQualificationPoints(winner, score1, score2);
+                    winner.QualificationPoints -= GetEqualsQualificationPoints(loser, score1, score2);
+                    loser.QualificationPoints -= GetEqualsQualificationPoints(winner, score1, score2);
                 }
             }
         }
@@ -661,8 +660,8 @@ IGameRepository
         // StartIndex 20 and PageSize 10, start comes from index 29 and end from index 19. An
         // import dated after start and up to end falls within this page. On a page that is not
         // full, start is DateTime.MinValue.
-        var afterPreviousGame = await gamesFilter.Skip(pageInfo.StartIndex + pageInfo.PageSize - 1).FirstOrDefaultAsync(cancellationToken);
-        DateTime start = afterPreviousGame?.ConfirmDate ?? DateTime.MinValue;
+        var lastGameOnPage = await gamesFilter.Skip(pageInfo.StartIndex + pageInfo.PageSize - 1).FirstOrDefaultAsync(cancellationToken);
+        DateTime start = lastGameOnPage?.ConfirmDate ?? DateTime.MinValue;
         DateTime end;
         if (pageInfo.StartIndex == 0)
         {
@@ -671,13 +670,12 @@ IGameRepository
         }
         else
         {
-            var beforeGame = await gamesFilter.Skip(pageInfo.StartIndex - 1).FirstOrDefaultAsync(cancellationToken);
-            end = beforeGame?.ConfirmDate ?? DateTime.MaxValue;
+            var gameBeforePage = await gamesFilter.Skip(pageInfo.StartIndex - 1).FirstOrDefaultAsync(cancellationToken);
+            end = gameBeforePage?.ConfirmDate ?? DateTime.MaxValue;
         }
 
         // At most one import is returned, even if several fall within the window.
-        var import = await context.Imports.AsNoTracking().FirstOrDefaultAsync(i => i.HandId == handId && start < i.Date && i.Date <= end, cancellationToken);
-        return import;
+        return await context.Imports.AsNoTracking().FirstOrDefaultAsync(i => i.HandId == handId && start < i.Date && i.Date <= end, cancellationToken);
     }
 
     public async Task<List<GameModel>> GetGamesForBothAsync(int hand1Id, int hand2Id, DateTime untilDate, int limit = 100)
@@ -692,10 +690,10 @@ IGameRepository
             .ToListAsync();
     }
 
-    public async Task<List<GameModel>> GetGamesForBothAsync(int rating1Id, PlayerModel player2, PageInfo pageInfo, CancellationToken cancellationToken = default)
+    public async Task<List<GameModel>> GetGamesForBothAsync(int handId, PlayerModel player2, PageInfo pageInfo, CancellationToken cancellationToken = default)
     {
         await using var context = GetContext();
-        var gamesFilter = QueryGamesForBoth(context, player2, [rating1Id]);
+        var gamesFilter = QueryGamesForBoth(context, player2, [handId]);
         var total = await gamesFilter.CountAsync(cancellationToken);
         var games = await gamesFilter
             .OrderByDescending(g => g.ConfirmDate)
@@ -856,10 +854,10 @@ IGameRepository
     }
 
     /// <summary>Increase hands qualification points (if it is qualifying one).</summary>
-    private async Task IncreaseQualificationPointsAsync(TTRatingDB context, HandModel winner, HandModel looser, decimal score1, decimal score2, DateTime untilDate, int excludeGameId = 0)
+    private async Task IncreaseQualificationPointsAsync(TTRatingDB context, HandModel winner, HandModel loser, decimal score1, decimal score2, DateTime untilDate, int excludeGameId = 0)
     {
         // inscrease points only if there wasn't past win of the two
-        var pastNonZero = await GetPastNotZeroWinsCountAsync(context, winner.Id, looser.Id, untilDate - aldenoConfiguration.QualificationTimeout, untilDate, excludeGameId);
+        var pastNonZero = await GetPastNotZeroWinsCountAsync(context, winner.Id, loser.Id, untilDate - aldenoConfiguration.QualificationTimeout, untilDate, excludeGameId);
         // excludeGameId leaves this game out of the count, so replaying the rating of an already
         // confirmed game does not find itself as a previous win.
         var minPastNonZero = 0;
@@ -867,17 +865,17 @@ IGameRepository
         {
             // Same rule as the decrease path: a zero-score win counts only if the loser has scored
             // against the winner before.
-            if (score2 > 0 || HasAnyPastLoss(context, winner.Id, looser.Id, untilDate))
+            if (score2 > 0 || HasAnyPastLoss(context, winner.Id, loser.Id, untilDate))
             {
                 if (score1 != score2)
                 {
-                    winner.QualificationPoints += GetWinnerQualificationPoints(looser, score1, score2);
-                    looser.QualificationPoints += GetLooserQualificationPoints(winner, score1, score2);
+                    winner.QualificationPoints += GetWinnerQualificationPoints(loser, score1, score2);
+                    loser.QualificationPoints += GetLoserQualificationPoints(winner, score1, score2);
                 }
                 else
                 {
-                    winner.QualificationPoints += GetEqualsQualificationPoints(looser, score1, score2);
-                    looser.QualificationPoints += GetEqualsQualificationPoints(winner, score1, score2);
+                    winner.QualificationPoints += GetEqualsQualificationPoints(loser, score1, score2);
+                    loser.QualificationPoints += GetEqualsQualificationPoints(winner, score1, score2);
                 }
             }
         }
@@ -888,11 +886,11 @@ IGameRepository
     /// against one that is not. For example, 6:5 is 11 in total, so it is a long game and is worth
     /// 4 against a qualified loser.
     /// </summary>
-    private static int GetWinnerQualificationPoints(HandModel looser, decimal score1, decimal score2)
+    private static int GetWinnerQualificationPoints(HandModel loser, decimal score1, decimal score2)
     {
         var isLongGame = IsLongGame(score1, score2);
 
-        if (!looser.IsNotQualified())
+        if (!loser.IsNotQualified())
         {
             return isLongGame ? 4 : 2;
         }
@@ -903,7 +901,7 @@ IGameRepository
     /// <summary>
     /// Same scale as for the winner, but based on whether the winner is qualified.
     /// </summary>
-    private static int GetLooserQualificationPoints(HandModel winner, decimal score1, decimal score2)
+    private static int GetLoserQualificationPoints(HandModel winner, decimal score1, decimal score2)
     {
         var isLongGame = IsLongGame(score1, score2);
 
@@ -942,27 +940,25 @@ IGameRepository
     {
         // Only wins of hand1 over hand2 in which hand2 scored more than 0 are counted, within
         // fromDate..untilDate inclusive.
-        var pastWonNonZero = await QueryAllGamesForBoth(context, hand1Id, hand2Id, fromDate, untilDate)
+        return await QueryAllGamesForBoth(context, hand1Id, hand2Id, fromDate, untilDate)
             .CountAsync(g => g.Id != excludeGameId &&
                 ((g.PlayerHand1Id == hand1Id && g.Score1 > g.Score2 && g.Score2 > 0) ||
                 (g.PlayerHand2Id == hand1Id && g.Score2 > g.Score1 && g.Score1 > 0)));
-        return pastWonNonZero;
     }
 
     private static bool HasAnyPastLoss(TTRatingDB context, int hand1Id, int hand2Id, DateTime untilDate)
     {
         // Checks whether hand2 ever scored against hand1 in a confirmed game up to untilDate, with
         // no lower date bound.
-        var any = QueryAllGamesForBoth(context, hand1Id, hand2Id, untilDate: untilDate)
+        return QueryAllGamesForBoth(context, hand1Id, hand2Id, untilDate: untilDate)
             .Any(g => (g.PlayerHand1Id == hand1Id && g.Score2 > 0) ||
                     (g.PlayerHand2Id == hand1Id && g.Score1 > 0));
-        return any;
     }
 
-    public async Task<int> GetGamesCountForBothAsync(int rating1Id, PlayerModel player2)
+    public async Task<int> GetGamesCountForBothAsync(int handId, PlayerModel player2)
     {
         await using var context = GetContext();
-        return await QueryGamesForBoth(context, player2, [rating1Id]).CountAsync();
+        return await QueryGamesForBoth(context, player2, [handId]).CountAsync();
     }
 
     public async Task<Dictionary<int, int>> GetGamesCountForBothByHandAsync(PlayerModel player1, PlayerModel player2, CancellationToken cancellationToken = default)
@@ -1117,18 +1113,18 @@ IGameRepository
         context.SaveChanges();
     }
 
-    public async Task<decimal> GetScoreCountAsync(int ratingId, DateTime fromDate)
+    public async Task<decimal> GetScoreCountAsync(int handId, DateTime fromDate)
     {
         await using var context = GetContext();
-        return await GetScoreCountAsync(context, ratingId, fromDate);
+        return await GetScoreCountAsync(context, handId, fromDate);
     }
 
-    internal virtual async Task<decimal> GetScoreCountAsync(TTRatingDB context, int ratingId, DateTime fromDate)
+    internal virtual async Task<decimal> GetScoreCountAsync(TTRatingDB context, int handId, DateTime fromDate)
     {
         // Games are counted from the moment they are submitted, confirmed or not, unless
         // discarded. The lower bound is exclusive.
         return await context.Games.AsNoTracking()
-            .Where(g => g.SubmitDate > fromDate && g.DiscardedById == null && (g.PlayerHand1Id == ratingId || g.PlayerHand2Id == ratingId))
+            .Where(g => g.SubmitDate > fromDate && g.DiscardedById == null && (g.PlayerHand1Id == handId || g.PlayerHand2Id == handId))
             .SumAsync(g => g.Score1 + g.Score2);
     }
 
