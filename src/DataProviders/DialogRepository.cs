@@ -73,12 +73,12 @@ internal class DialogRepository(ILoggerFactory loggerFactory, string connectionS
         return await context.Dialogs.AsNoTracking().Where(d => !d.IsCompleted && d.Expires < now).ToListAsync();
     }
 
-    public async Task<DialogModel?> FindLatestActiveDialogAsync(long chatId, int? topicId, int playerId)
+    public async Task<DialogModel?> FindLatestActiveDialogAsync(long telegramChatId, int? topicId, int playerId)
     {
         await using var context = GetContext();
         var now = _now();
         return await context.Dialogs.AsNoTracking()
-            .Where(d => !d.IsCompleted && d.Expires >= now && d.TelegramChatId == chatId && d.TelegramTopicId == topicId && d.PlayerId == playerId)
+            .Where(d => !d.IsCompleted && d.Expires >= now && d.TelegramChatId == telegramChatId && d.TelegramTopicId == topicId && d.PlayerId == playerId)
             .OrderByDescending(d => d.UpdatedAt)
             .FirstOrDefaultAsync();
     }

@@ -160,10 +160,10 @@ internal class PlayerRepository(ILoggerFactory loggerFactory, string connectionS
         await context.FcmTokens.Where(t => t.PlayerId == playerId && t.Token == token).ExecuteDeleteAsync(cancellationToken);
     }
 
-    public async Task<PlayerModel> UpdateVersionInformationAsync(int userId, Version version, CancellationToken cancellationToken)
+    public async Task<PlayerModel> UpdateVersionInformationAsync(int playerId, Version version, CancellationToken cancellationToken)
     {
         await using var context = GetContext();
-        var player = await context.Players.FirstAsync(p => p.Id == userId, cancellationToken);
+        var player = await context.Players.FirstAsync(p => p.Id == playerId, cancellationToken);
         player.ClientVersion = version.ToString();
         await context.SaveChangesAsync(cancellationToken);
         return player;

@@ -707,15 +707,14 @@ internal class TournamentRepository(
             .FirstOrDefaultAsync(t => t.Id == tournamentId, cancellationToken);
         if (tournament?.Schema is { } schema
             && TournamentFormatCatalog.GetFlags(schema.Type ?? string.Empty) is { Groups: true }
-            && tournament.Matches.Where(m => GroupRoundCoding.IsGroupRound(m.Round)).ToList() is { Count: > 0 } gm
+            && tournament.Matches.Where(m => GroupRoundCoding.IsGroupRound(m.Round)).ToList() is { Count: > 0 } groupMatches
             && !tournament.Matches.Any(m => !GroupRoundCoding.IsGroupRound(m.Round))
-            && gm.All(m => m.Status is TournamentMatchStatus.Completed or TournamentMatchStatus.Walkover))
+            && groupMatches.All(m => m.Status is TournamentMatchStatus.Completed or TournamentMatchStatus.Walkover))
         {
             List<TournamentParticipantModel> active =
                 [.. tournament.Participants.Where(p => p.RemovedAt == null)];
-            List<TournamentMatchModel> grMatches = [.. gm];
             List<TournamentMatchModel> secondStageMatches = SecondStageBuilder.Build(
-                schema, tournamentId, active, grMatches, tournament.WalkoverScore);
+                schema, tournamentId, active, groupMatches, tournament.WalkoverScore);
             if (secondStageMatches.Count > 0)
             {
                 DateTime assignedAt = _now();
@@ -785,7 +784,7 @@ internal class TournamentRepository(
             .ToHashSet();
 
         // Eligible = scheduled, both participants known and neither of them currently playing.
-        var participants = await context.TournamentMatches
+        var eligibleMatches = await context.TournamentMatches
             .Where(m => m.TournamentId == tournamentId
                         && m.Status == TournamentMatchStatus.Scheduled
                         && m.Participant1Id != null && m.Participant2Id != null
@@ -796,7 +795,7 @@ internal class TournamentRepository(
             .AsNoTracking()
             .ToListAsync(cancellationToken);
 
-        if (participants.Count == 0)
+        if (eligibleMatches.Count == 0)
         {
             return null; // all matches played or in progress
         }
@@ -805,9 +804,9 @@ internal class TournamentRepository(
         var fairnessContext = TableQueuePlanner.FairnessContext.Build(signalMatches, _now());
         // Ordering is fully delegated to the planner's comparer; List.Sort is not stable, so ties
         // the comparer leaves equal may come out in any order.
-        participants.Sort((a, b) => TableQueuePlanner.Compare(a, b, fairnessContext));
+        eligibleMatches.Sort((a, b) => TableQueuePlanner.Compare(a, b, fairnessContext));
 
-        return participants[0];
+        return eligibleMatches[0];
     }
 
     public async Task<List<TournamentStandingEntry>> CalculateStandingsAsync(int tournamentId, CancellationToken cancellationToken = default)

@@ -34,9 +34,9 @@ public interface IDialogRepository
     /// Finds the most recent active dialog for a player in the specified chat and topic context.
     /// Used by notification reply buttons to route to the existing dialog instead of creating a new one.
     /// </summary>
-    /// <param name="chatId">The chat ID our ALDENO knows (not Telegram ID)</param>
+    /// <param name="telegramChatId">The Telegram chat id</param>
     /// <param name="topicId">The topic ID, or null for ChatType.Private/ChatType.Standard chats / for chat - less messages</param>
     /// <param name="playerId">The player who must own the dialog</param>
     /// <returns>The matching dialog, or null if none found</returns>
-    Task<DialogModel?> FindLatestActiveDialogAsync(long chatId, int? topicId, int playerId);
+    Task<DialogModel?> FindLatestActiveDialogAsync(long telegramChatId, int? topicId, int playerId);
 }

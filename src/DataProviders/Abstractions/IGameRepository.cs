@@ -77,9 +77,9 @@ public interface IGameRepository
     /// <param name="includeImages">Indicates whether to include the opposing player's avatar image. Defaults to true</param>
     /// <param name="cancellationToken">CancellationToken</param>
     /// <returns>
-    /// List of the games and player info
+    /// List of the games and the import within the page's dates
     /// </returns>
-    Task<(List<GameModel> games, ImportModel player)> GetLatestGamesAsync(int handId, PageInfo pageInfo,
+    Task<(List<GameModel> games, ImportModel import)> GetLatestGamesAsync(int handId, PageInfo pageInfo,
         bool includeImages = true, CancellationToken cancellationToken = default);
 
     /// <summary>
@@ -92,22 +92,22 @@ public interface IGameRepository
     /// <summary>
     /// Retrieves the list of games available for both players identified by their hand identifiers.
     /// </summary>
-    /// <param name="rating1Id">The unique identifier for the first player's hand.</param>
-    /// <param name="rating2Id">The unique identifier for the second player's hand.</param>
+    /// <param name="hand1Id">The unique identifier for the first player's hand.</param>
+    /// <param name="hand2Id">The unique identifier for the second player's hand.</param>
     /// <param name="untilDate">The date until which the games should be considered for retrieval.</param>
     /// <param name="limit">The maximum number of games to return.</param>
     /// <returns>A task containing a list of game models available for both players.</returns>
-    Task<List<GameModel>> GetGamesForBothAsync(int rating1Id, int rating2Id, DateTime untilDate, int limit = 100);
+    Task<List<GameModel>> GetGamesForBothAsync(int hand1Id, int hand2Id, DateTime untilDate, int limit = 100);
 
     /// <summary>
     /// Retrieves games available for both sides.
     /// </summary>
-    /// <param name="rating1Id">Id of the hand identifier for the first rating</param>
+    /// <param name="handId">Id of the hand identifier for the first rating</param>
     /// <param name="player2">Player we looking for mutual games</param>
     /// <param name="pageInfo">Page information</param>
     /// <param name="cancellationToken">CancellationToken</param>
     /// <returns>List of the games</returns>
-    Task<List<GameModel>> GetGamesForBothAsync(int rating1Id, PlayerModel player2, 
+    Task<List<GameModel>> GetGamesForBothAsync(int handId, PlayerModel player2, 
         PageInfo pageInfo, CancellationToken cancellationToken = default);
 
     /// <summary>
@@ -141,7 +141,7 @@ public interface IGameRepository
     /// <summary>
     /// Count of mutual games between the hand and any hand of the second player.
     /// </summary>
-    Task<int> GetGamesCountForBothAsync(int rating1Id, PlayerModel player2);
+    Task<int> GetGamesCountForBothAsync(int handId, PlayerModel player2);
 
     /// <summary>
     /// Returns count of common games between player1 and player2 by handType
@@ -223,7 +223,7 @@ public interface IGameRepository
     /// <summary>
     /// Sum of scores of the hand since the date; decimal because a draw scores a fraction.
     /// </summary>
-    Task<decimal> GetScoreCountAsync(int ratingId, DateTime fromDate);
+    Task<decimal> GetScoreCountAsync(int handId, DateTime fromDate);
 
     /// <summary>
     /// Validate that the maximum allowed games count for one player per day is not exceeded.

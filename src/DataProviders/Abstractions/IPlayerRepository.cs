@@ -83,7 +83,7 @@ public interface IPlayerRepository {
     /// <summary>
     /// Records the client version the player last connected with.
     /// </summary>
-    Task<PlayerModel> UpdateVersionInformationAsync(int userId, Version version, CancellationToken cancellationToken);
+    Task<PlayerModel> UpdateVersionInformationAsync(int playerId, Version version, CancellationToken cancellationToken);
     /// <summary>
     /// Starts account removal by email and returns a status instead of throwing when the address is
     /// unknown.

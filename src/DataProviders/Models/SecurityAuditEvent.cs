@@ -1,7 +1,7 @@
 namespace ALDENO.DataProviders.Models;
 
 /// <summary>
-/// Values stored in SecurityAuditRecordModel.Event column. Keep numbering stable —
+/// Values stored in SecurityAuditLogModel.Event column. Keep numbering stable —
 /// the DB column holds raw ints and historical rows must keep parsing after new events land.
 /// </summary>
 public enum SecurityAuditEvent {
