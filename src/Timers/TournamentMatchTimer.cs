@@ -64,9 +64,9 @@ public class TournamentMatchTimer(IServiceScopeFactory serviceScopeFactory, ILog
 		foreach (var match in noShowMatches)
 		{
 			// The sweep loads the matches without their players; the alert names them.
-			var players = await repo.GetMatchAsync(match.Id, ct) ?? match;
-			var refusalReason = players.Participant1?.Player?.GetDisplayName() ?? match.Participant1Id.ToString();
-			var message = $"Стол {match.TableNumber}: {refusalReason} vs {players.Participant2?.Player?.GetDisplayName() ?? match.Participant2Id.ToString()}";
+			var loadedMatch = await repo.GetMatchAsync(match.Id, ct) ?? match;
+			var participant1Name = loadedMatch.Participant1?.Player?.GetDisplayName() ?? match.Participant1Id.ToString();
+			var message = $"Стол {match.TableNumber}: {participant1Name} vs {loadedMatch.Participant2?.Player?.GetDisplayName() ?? match.Participant2Id.ToString()}";
 
 			log.LogWarning("No-show timeout for match {MatchId} in tournament {TournamentId}", match.Id, tournament.Id);
 
@@ -140,10 +140,10 @@ public class TournamentMatchTimer(IServiceScopeFactory serviceScopeFactory, ILog
 
 			// Each participant is notified with the opponent's name and hand flag, so the
 			// Participant2 values go to Participant1 and the reverse.
-			var p1Name = next.Participant2?.Player?.GetDisplayName() ?? string.Empty;
-			var p2Name = next.Participant1?.Player?.GetDisplayName() ?? string.Empty;
-			var p1WakTable = next.Participant2?.HandType == HandType.Weak;
-			var p2WakTable = next.Participant1?.HandType == HandType.Weak;
+			var opponentNameP1 = next.Participant2?.Player?.GetDisplayName() ?? string.Empty;
+			var opponentNameP2 = next.Participant1?.Player?.GetDisplayName() ?? string.Empty;
+			var p2Weak = next.Participant2?.HandType == HandType.Weak;
+			var p1Weak = next.Participant1?.HandType == HandType.Weak;
 
 			if (next.Participant1 is not null)
 			{
@@ -153,8 +153,8 @@ public class TournamentMatchTimer(IServiceScopeFactory serviceScopeFactory, ILog
 					next.Id,
 					tournament.Name,
 					table,
-					p1Name,
-					p1WakTable,
+					opponentNameP1,
+					p2Weak,
 					ct);
 			}
 
@@ -166,8 +166,8 @@ public class TournamentMatchTimer(IServiceScopeFactory serviceScopeFactory, ILog
 					next.Id,
 					tournament.Name,
 					table,
-					p2Name,
-					p2WakTable,
+					opponentNameP2,
+					p1Weak,
 					ct);
 			}
 
