@@ -63,8 +63,8 @@ public static class SchemaCalculator
         if (n < 2) n = 2;
         int target = targetDurationMinutes > 0 ? targetDurationMinutes : 180;
         // Unknown or missing types fall back to round-robin flags.
-        FormatFlags flags = TournamentFormatCatalog.GetFlags(schema.Type ?? "RoundRobin")
-            ?? TournamentFormatCatalog.GetFlags("RoundRobin")!.Value;
+        FormatFlags flags = TournamentFormatCatalog.GetFlags(schema.Type ?? TournamentFormatCatalog.RoundRobin)
+            ?? TournamentFormatCatalog.GetFlags(TournamentFormatCatalog.RoundRobin)!.Value;
 
         var stages = new List<Stage>();
         int ppMin, ppMax;
@@ -116,8 +116,8 @@ public static class SchemaCalculator
         {
             // With Carry, results between players from the same group are kept and not replayed.
             // Two groups sending 2 each: C2(4) = 6 minus 2 carried = 4 final matches.
-            int pool = schema.Carry ? adv.Sum(SchemaGeometry.C2) : 0;
-            int finalMatches = Math.Max(0, SchemaGeometry.C2(A) - pool);
+            int carriedMatches = schema.Carry ? adv.Sum(SchemaGeometry.C2) : 0;
+            int finalMatches = Math.Max(0, SchemaGeometry.C2(A) - carriedMatches);
             int finalRounds = Math.Max(0, SchemaGeometry.RrRounds(A) - (schema.Carry ? P - 1 : 0));
             if (finalMatches > 0)
                 stages.Add(new Stage { Key = "final", Label = "Финальный круг", Matches = finalMatches, Sets = schema.SetsBracket, Rounds = finalRounds, Parallel = Math.Max(1, A / 2) });
@@ -241,8 +241,8 @@ public static class SchemaCalculator
 
     public static string SchemaSummary(TournamentSchema schema, int n)
     {
-        FormatFlags flags = TournamentFormatCatalog.GetFlags(schema.Type ?? "RoundRobin")
-            ?? TournamentFormatCatalog.GetFlags("RoundRobin")!.Value;
+        FormatFlags flags = TournamentFormatCatalog.GetFlags(schema.Type ?? TournamentFormatCatalog.RoundRobin)
+            ?? TournamentFormatCatalog.GetFlags(TournamentFormatCatalog.RoundRobin)!.Value;
         var parts = new List<string>();
         if (flags.Groups && n >= 4)
         {
@@ -272,7 +272,7 @@ public static class SchemaCalculator
         return string.Join(" · ", parts);
     }
 
-    public static string SuggestFormat(int n) => n > 10 ? "GroupsBracket" : "RoundRobin";
+    public static string SuggestFormat(int n) => n > 10 ? TournamentFormatCatalog.GroupsBracket : TournamentFormatCatalog.RoundRobin;
 
     public static TournamentSchema DefaultSchemaFor(TournamentType type, int setsInMatch)
     {

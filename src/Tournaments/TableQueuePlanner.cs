@@ -31,8 +31,8 @@ public static class TableQueuePlanner
     private static bool IsFinished(TournamentMatchStatus status)
         => status is TournamentMatchStatus.Completed or TournamentMatchStatus.Walkover;
 
-    // 1.7976931348623157e+308 = double.MaxValue (a participant that has never ended rests forever).
-    private const double NeverRested = 1.7976931348623157e+308;
+    // A participant that has never ended rests forever.
+    private const double NeverRested = double.MaxValue;
 
     /// <summary>
     /// A match with either participant still unknown is never queued or offered.
@@ -152,7 +152,7 @@ public static class TableQueuePlanner
 
         // pending matches with both participants, best first; a participant still
         // playing elsewhere blocks its match
-        var readyEntries = matches
+        var entries = matches
             .Where(pairing => pairing.Status == TournamentMatchStatus.Pending && !HasEmptySlot(pairing))
             .OrderBy(pairing => pairing, Comparer<TournamentMatchModel>.Create((a, b) => Compare(a, b, ctx)))
             .Select(pairing =>
@@ -171,7 +171,7 @@ public static class TableQueuePlanner
             .ToList();
         // Only ready entries can be offered, but the returned Queue also lists blocked ones with
         // their blockers.
-        var queue = readyEntries.Where(e => e.IsReady).ToList();
+        var readyEntries = entries.Where(e => e.IsReady).ToList();
 
         // as many slots as tables, or up to the highest table number in use
         var totalSlots = Math.Max(tablesCount, slotMatches.Keys.DefaultIfEmpty(0).Max());
@@ -187,11 +187,11 @@ public static class TableQueuePlanner
         {
             slotMatches.TryGetValue(number, out var current);
             // a table with a live match gets no next offer
-            var next = current is null ? TakeNextOffer(queue, localGroupLoad, committed) : null;
+            var next = current is null ? TakeNextOffer(readyEntries, localGroupLoad, committed) : null;
             tables.Add(new TableSlot(number, current, next));
         }
 
-        return new Plan(Tables: tables, Queue: readyEntries);
+        return new Plan(Tables: tables, Queue: entries);
     }
 
     // the first ready candidate with the least loaded group whose participants are not

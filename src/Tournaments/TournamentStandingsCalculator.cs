@@ -169,7 +169,7 @@ public class TournamentStandingsCalculator
         int woWinner,
         int woLoser)
     {
-        // Walkover (v1.6): победителят получава rankingPoints 2 и sets_won/lost по WO еквивалент
+        // Walkover: победителят получава rankingPoints 2 и sets_won/lost по WO еквивалент
         if (match.Status == TournamentMatchStatus.Walkover
             && match.WalkoverWinnerId.HasValue
             && match.Participant1Id.HasValue
@@ -496,7 +496,7 @@ public class TournamentStandingsCalculator
             .ToList();
 
         var result = new List<TournamentStandingEntry>();
-        var nextPlace = 1;
+        var place = 1;
         for (var i = 0; i < ordered.Count; i++)
         {
             var participant = ordered[i];
@@ -506,12 +506,12 @@ public class TournamentStandingsCalculator
             if (i > 0 && eliminatedInRound.GetValueOrDefault(ordered[i - 1].Id, maxRound + 1)
                       != eliminatedInRound.GetValueOrDefault(participant.Id, maxRound + 1))
             {
-                nextPlace = i + 1;
+                place = i + 1;
             }
 
             result.Add(WithStats(new TournamentStandingEntry
             {
-                Place = nextPlace,
+                Place = place,
                 PlayerId = participant.PlayerId,
                 PlayerName = participant.Player?.CustomName ?? participant.Player?.Name ?? string.Empty,
                 AvatarPath = GetAvatarPath(participant.Player?.Images)

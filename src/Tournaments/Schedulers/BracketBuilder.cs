@@ -142,7 +142,7 @@ internal static class BracketBuilder
 
   /// <summary>
   /// Rating used for seeding: the participant's rating on the discipline they play.
-  /// Each HandModel maps to a specific TableTennisHandType, so the match key is direct.
+  /// Each HandModel maps to a specific HandType, so the match key is direct.
   /// Players with no rating for this discipline return int.MinValue (sorted last, then by registration order).
   /// </summary>
   public static int ParticipantRating(TournamentParticipantModel p)

@@ -38,18 +38,18 @@ namespace ALDENO.Tournaments.Schedulers
             final.PlaceAwarded = 1;
 
             // Capped at totalRounds - 1 because the final's loser is always second and never needs
-            // a lower match. With 4 rounds and 9 requested, 3 are used and shortStart is 1.
+            // a lower match. With 4 rounds and 9 requested, 3 are used and longStart is 1.
             var longRounds = Math.Clamp(_longRounds, 0, totalRounds - 1);
-            var shortStart = totalRounds - longRounds;
+            var longStart = totalRounds - longRounds;
 
             // With zero long rounds there is no connected lower bracket, so no third-place match
             // is created here.
             if (longRounds > 0)
-                BuildConnectedLowerBracket(byRound, shortStart, tournamentId, sink);
+                BuildConnectedLowerBracket(byRound, longStart, tournamentId, sink);
 
-            // Rounds before shortStart each get their own band. Round r's losers compete for
+            // Rounds before longStart each get their own band. Round r's losers compete for
             // places starting at 2^(totalRounds - r) + 1.
-            for (int r = 1; r < shortStart; r++)
+            for (int r = 1; r < longStart; r++)
                 BuildIsolatedPlacementBand(byRound[r - 1], r, totalRounds, tournamentId, sink);
 
             return sink;
@@ -74,8 +74,8 @@ namespace ALDENO.Tournaments.Schedulers
             var placements = BuildFullPlacement(playerCount, bandBase, tournamentId, sink);
             for (int i = 0; i < losers.Count; i++)
             {
-                var (sink2, slot) = placements[i];
-                losers[i].LoserNextMatch = sink2;
+                var (entryMatch, slot) = placements[i];
+                losers[i].LoserNextMatch = entryMatch;
                 losers[i].LoserNextMatchSlot = slot;
             }
         }
@@ -85,7 +85,7 @@ namespace ALDENO.Tournaments.Schedulers
         /// player, index-aligned with the caller's players. Winners of the base matches recurse on
         /// the upper half of the band and losers on the lower half.
         /// </summary>
-        private static List<(TournamentMatchModel Sink, byte Slot)> BuildFullPlacement(
+        private static List<(TournamentMatchModel Match, byte Slot)> BuildFullPlacement(
             int playerCount,
             int bandBase,
             int tournamentId,
@@ -106,49 +106,49 @@ namespace ALDENO.Tournaments.Schedulers
                 return [(walkover, 1)];
             }
 
-            // pg players go to the winners' sub-band (the odd extra player included) and pw to the
-            // losers' sub-band, which starts pg places lower. For 5 players: pg 3, pw 2.
-            var pg = (playerCount + 1) / 2;
-            var pw = playerCount / 2;
-            var pairs = pw;
-            var freeBases = pairs;
+            // winnersBandSize players go to the winners' sub-band (the odd extra player included)
+            // and losersBandSize to the losers' sub-band, which starts winnersBandSize places lower.
+            // For 5 players: 3 and 2.
+            var winnersBandSize = (playerCount + 1) / 2;
+            var losersBandSize = playerCount / 2;
+            var pairs = losersBandSize;
 
-            var gArmy = BuildFullPlacement(pg, bandBase, tournamentId, sink);
-            var wArmy = BuildFullPlacement(pw, bandBase + pg, tournamentId, sink);
+            var winnersBandEntries = BuildFullPlacement(winnersBandSize, bandBase, tournamentId, sink);
+            var losersBandEntries = BuildFullPlacement(losersBandSize, bandBase + winnersBandSize, tournamentId, sink);
 
-            var frontHalf = new (TournamentMatchModel Sink, byte Slot)[playerCount];
-            int gi = 0, wi = 0;
+            var entries = new (TournamentMatchModel Match, byte Slot)[playerCount];
+            int winnersIndex = 0, losersIndex = 0;
 
-            for (int k = 0; k < freeBases; k++)
+            for (int k = 0; k < pairs; k++)
             {
                 var baseMatch = NewLowerMatch(tournamentId);
                 baseMatch.Round = 1;
 
                 // Players are paired from both ends: first against last, second against
                 // second-last.
-                frontHalf[k] = (baseMatch, 1);
-                frontHalf[playerCount - 1 - k] = (baseMatch, 2);
+                entries[k] = (baseMatch, 1);
+                entries[playerCount - 1 - k] = (baseMatch, 2);
 
-                var (gSink, gSlot) = gArmy[gi++];
-                baseMatch.NextMatch = gSink;
-                baseMatch.NextMatchSlot = gSlot;
+                var (winnersMatch, winnersSlot) = winnersBandEntries[winnersIndex++];
+                baseMatch.NextMatch = winnersMatch;
+                baseMatch.NextMatchSlot = winnersSlot;
 
-                var (wSink, wSlot) = wArmy[wi++];
-                baseMatch.LoserNextMatch = wSink;
-                baseMatch.LoserNextMatchSlot = wSlot;
+                var (losersMatch, losersSlot) = losersBandEntries[losersIndex++];
+                baseMatch.LoserNextMatch = losersMatch;
+                baseMatch.LoserNextMatchSlot = losersSlot;
 
                 sink.Add(baseMatch);
             }
 
             // With an odd count the middle player skips the base round and enters the winners'
-            // sub-band directly, using the one gArmy slot left over.
+            // sub-band directly, using the one winnersBandEntries slot left over.
             if (playerCount % 2 == 1)
             {
-                var (gSink, gSlot) = gArmy[gi++];
-                frontHalf[pairs] = (gSink, gSlot);
+                var (winnersMatch, winnersSlot) = winnersBandEntries[winnersIndex++];
+                entries[pairs] = (winnersMatch, winnersSlot);
             }
 
-            return frontHalf.ToList();
+            return entries.ToList();
         }
 
         private static void BuildConnectedLowerBracket(

@@ -6,9 +6,9 @@ namespace ALDENO.Tournaments.Schedulers
     {
         private readonly TournamentSchema _schema;
 
-        public SchemaBracketScheduler(TournamentSchema _schema)
+        public SchemaBracketScheduler(TournamentSchema schema)
         {
-            this._schema = _schema;
+            _schema = schema;
         }
 
         public List<TournamentMatchModel> GenerateMatches(List<TournamentParticipantModel> participants)
@@ -16,15 +16,15 @@ namespace ALDENO.Tournaments.Schedulers
             if (participants.Count < 2)
                 return new();
 
-            var tourId = participants[0].TournamentId;
-            var ordered = SchemaSeeder.Seed(participants, _schema.Seeding!);
+            var tournamentId = participants[0].TournamentId;
+            var ordered = SchemaSeeder.Seed(participants, _schema.Seeding);
 
             // Full placement uses the consolation bracket with no long rounds, so every finishing
             // position gets its own band.
             if (_schema.Placement == PlacementMode.All)
                 return new ConsolationScheduler(0).GenerateMatches(ordered);
 
-            var byRound = BracketBuilder.BuildSeeded(ordered, tourId);
+            var byRound = BracketBuilder.BuildSeeded(ordered, tournamentId);
 
             var final = byRound[^1][0];
             final.Bracket = BracketKind.Final;
@@ -35,7 +35,7 @@ namespace ALDENO.Tournaments.Schedulers
             // A third-place match is added only when the builder returns one.
             if (_schema.Placement == PlacementMode.Third)
             {
-                var third = BracketBuilder.BuildThirdPlace(byRound, tourId);
+                var third = BracketBuilder.BuildThirdPlace(byRound, tournamentId);
                 if (third != null)
                     sink.Add(third);
             }

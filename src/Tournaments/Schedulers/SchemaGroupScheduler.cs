@@ -6,9 +6,9 @@ namespace ALDENO.Tournaments.Schedulers
         private readonly TournamentSchema _schema;
         private readonly RoundRobinScheduler _roundRobin;
 
-        public SchemaGroupScheduler(TournamentSchema _schema)
+        public SchemaGroupScheduler(TournamentSchema schema)
         {
-            this._schema = _schema;
+            _schema = schema;
             _roundRobin = new();
         }
 
@@ -17,12 +17,12 @@ namespace ALDENO.Tournaments.Schedulers
             if (participants.Count < 2)
                 return new();
 
-            var ordered = SchemaSeeder.Seed(participants, _schema.Seeding!);
+            var ordered = SchemaSeeder.Seed(participants, _schema.Seeding);
 
             // Participants are seeded before they are split, so distribution can rely on rating
             // order.
-            var groupSizes = SchemaGeometry.GroupSplit(ordered.Count, _schema.GroupBy!, _schema.GroupCount, _schema.GroupSize);
-            var groups = SchemaSeeder.DistributeIntoGroups(ordered, groupSizes, _schema.Seeding!);
+            var groupSizes = SchemaGeometry.GroupSplit(ordered.Count, _schema.GroupBy, _schema.GroupCount, _schema.GroupSize);
+            var groups = SchemaSeeder.DistributeIntoGroups(ordered, groupSizes, _schema.Seeding);
 
             var sink = new List<TournamentMatchModel>();
 

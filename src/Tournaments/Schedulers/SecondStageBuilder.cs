@@ -20,7 +20,7 @@ internal static class SecondStageBuilder
         string walkoverScore)
     {
         // A null schema type falls back to "GroupsBracket".
-        var flags = TournamentFormatCatalog.GetFlags(schema.Type ?? "GroupsBracket");
+        var flags = TournamentFormatCatalog.GetFlags(schema.Type ?? TournamentFormatCatalog.GroupsBracket);
         if (flags is not { Groups: true }) return [];
 
         var (woWinner, woLoser) = ParseWalkoverScore(walkoverScore);
@@ -73,7 +73,7 @@ internal static class SecondStageBuilder
         return new SchemaBracketScheduler(schema).GenerateMatches(advancers);
     }
 
-    /// <summary>1T places2: пришедших — в сетку с матчем за 3-е место; остальные участники групп —
+    /// <summary>Пришедших — в сетку с матчем за 3-е место; остальные участники групп —
     /// нижняя сетка. Финальный матч нижней не присуждает место.</summary>
     private static List<TournamentMatchModel> BuildTwoFinals(
         TournamentSchema schema, int tournamentId,
@@ -93,8 +93,8 @@ internal static class SecondStageBuilder
 
         // With fewer than two leftover players no lower bracket is built.
         if (lowerFed.Count >= 2) {
-            var lowerScheme = schema with { Placement = PlacementMode.None };
-            var lower = new SchemaBracketScheduler(lowerScheme).GenerateMatches(lowerFed);
+            var lowerSchema = schema with { Placement = PlacementMode.None };
+            var lower = new SchemaBracketScheduler(lowerSchema).GenerateMatches(lowerFed);
             foreach (var m in lower) {
                 // финальный матч нижней не присуждает место
                 if (m.Bracket == BracketKind.Final) {
