@@ -23,9 +23,9 @@ public class RatingCalculator(IGameRepository gameRepository, IRatingSystem rati
             return await gameRepository.ConfirmGameAsync(gameId, playerId);
         }
 
-        var (delta1, delta2, multiplier) = await CalculateAsync(game);
+        var (delta1, delta2, multiplierApplied) = await CalculateAsync(game);
         return await gameRepository.ConfirmAndUpdateRatingAsync(gameId, playerId, game.PlayerHand1.Rating, game.PlayerHand2.Rating,
-            delta1, delta2, multiplier);
+            delta1, delta2, multiplierApplied);
     }
 
     /// <summary>
@@ -34,9 +34,9 @@ public class RatingCalculator(IGameRepository gameRepository, IRatingSystem rati
     /// </summary>
     public async Task<GameModel> ConfirmTournamentGameAndUpdateRatingAsync(GameModel game)
     {
-        var (delta1, delta2, multiplier) = await CalculateAsync(game);
+        var (delta1, delta2, multiplierApplied) = await CalculateAsync(game);
         return await gameRepository.ConfirmTournamentGameAndUpdateRatingAsync(game.Id, game.PlayerHand2.PlayerId,
-            game.PlayerHand1.Rating, game.PlayerHand2.Rating, delta1, delta2, multiplier);
+            game.PlayerHand1.Rating, game.PlayerHand2.Rating, delta1, delta2, multiplierApplied);
     }
 
     public Task<GameModel> RecoverTournamentGameRatingAsync(GameModel game)
@@ -60,18 +60,18 @@ public class RatingCalculator(IGameRepository gameRepository, IRatingSystem rati
     /// multiplier once per pair within the qualification window; a player 400 or more above the
     /// other gains again only after the last such game lowered the rating.
     /// </summary>
-    private async Task<(int delta1, int delta2, bool multiplier)> CalculateAsync(GameModel game)
+    private async Task<(int delta1, int delta2, bool multiplierApplied)> CalculateAsync(GameModel game)
     {
         var hand1 = game.PlayerHand1;
         var hand2 = game.PlayerHand2;
-        var multiplier = (hand1.IsNotQualified() || hand2.IsNotQualified())
+        var multiplierApplied = (hand1.IsNotQualified() || hand2.IsNotQualified())
                          && !await gameRepository.IsQualifyingMultiplierAppliedAsync(hand1.Id, hand2.Id);
         var canIncrease400 = Math.Abs(hand1.Rating - hand2.Rating) < 400
                              || await gameRepository.CanIncreaseRating400Async(
                                  hand1.Rating > hand2.Rating ? hand1.Id : hand2.Id,
                                  hand1.Rating > hand2.Rating ? hand2.Id : hand1.Id,
                                  game.Id);
-        ratingSystem.CalculateNewRating(hand1, hand2, game.Score1, game.Score2, out var rating1, out var rating2, !multiplier, canIncrease400);
-        return (rating1 - hand1.Rating, rating2 - hand2.Rating, multiplier);
+        ratingSystem.CalculateNewRating(hand1, hand2, game.Score1, game.Score2, out var rating1, out var rating2, !multiplierApplied, canIncrease400);
+        return (rating1 - hand1.Rating, rating2 - hand2.Rating, multiplierApplied);
     }
 }

@@ -10,10 +10,10 @@ public class BracketProgression
     private readonly ILogger<BracketProgression> _logger;
     private readonly ITournamentRepository _tournamentRepository;
 
-    public BracketProgression(ILogger<BracketProgression> _logger, ITournamentRepository _tournamentRepository)
+    public BracketProgression(ILogger<BracketProgression> logger, ITournamentRepository tournamentRepository)
     {
-        this._logger = _logger;
-        this._tournamentRepository = _tournamentRepository;
+        _logger = logger;
+        _tournamentRepository = tournamentRepository;
     }
 
     /// <summary>

@@ -87,7 +87,7 @@ public interface ITournamentService
     /// schema (the type's default schema when none is given). With too few participants the count
     /// and the minimum come back.
     /// </summary>
-    Task<(TournamentModel? Plan, TournamentServiceError? Error, int ShortfallCount, int MinParticipants)> StartTournamentAsync(
+    Task<(TournamentModel? Tournament, TournamentServiceError? Error, int ShortfallCount, int MinParticipants)> StartTournamentAsync(
         int tournamentId, int requesterId, byte tablesCount, TournamentType tournamentType, TournamentSchema? schema,
         CancellationToken ct = default);
 

@@ -50,37 +50,37 @@ public class TournamentService : ITournamentService
     private const byte MaxTablesCount = 50;
 
     public TournamentService(
-        ILogger<TournamentService> _logger,
-        ITournamentRepository _tournamentRepository,
-        BracketProgression _bracketProgression,
-        IDbService _database,
-        IRatingCalculator _ratingCalculator,
-        IFcmNotificationService _pushService,
-        ITelegramBotClient _botClient,
-        IChatService _chatService,
-        BotSettings _botSettings,
-        TimeProvider _timeProvider,
-        IEnumerable<INotificationService> _notificationServices,
-        IServiceScopeFactory _scopeFactory,
-        GameMessageGenerator _messageGenerator,
-        IGameRepository _gameRepository,
-        ITournamentRefreshDebouncer _refreshDebouncer)
+        ILogger<TournamentService> logger,
+        ITournamentRepository tournamentRepository,
+        BracketProgression bracketProgression,
+        IDbService database,
+        IRatingCalculator ratingCalculator,
+        IFcmNotificationService pushService,
+        ITelegramBotClient botClient,
+        IChatService chatService,
+        BotSettings botSettings,
+        TimeProvider timeProvider,
+        IEnumerable<INotificationService> notificationServices,
+        IServiceScopeFactory scopeFactory,
+        GameMessageGenerator messageGenerator,
+        IGameRepository gameRepository,
+        ITournamentRefreshDebouncer refreshDebouncer)
     {
-        this._logger = _logger;
-        this._tournamentRepository = _tournamentRepository;
-        this._bracketProgression = _bracketProgression;
-        this._database = _database;
-        this._ratingCalculator = _ratingCalculator;
-        this._pushService = _pushService;
-        this._botClient = _botClient;
-        this._chatService = _chatService;
-        this._botSettings = _botSettings;
-        this._timeProvider = _timeProvider;
-        this._notificationServices = _notificationServices;
-        this._scopeFactory = _scopeFactory;
-        this._messageGenerator = _messageGenerator;
-        this._gameRepository = _gameRepository;
-        this._refreshDebouncer = _refreshDebouncer;
+        _logger = logger;
+        _tournamentRepository = tournamentRepository;
+        _bracketProgression = bracketProgression;
+        _database = database;
+        _ratingCalculator = ratingCalculator;
+        _pushService = pushService;
+        _botClient = botClient;
+        _chatService = chatService;
+        _botSettings = botSettings;
+        _timeProvider = timeProvider;
+        _notificationServices = notificationServices;
+        _scopeFactory = scopeFactory;
+        _messageGenerator = messageGenerator;
+        _gameRepository = gameRepository;
+        _refreshDebouncer = refreshDebouncer;
     }
 
     private enum TournamentNotificationKind { Invited, Registered }
@@ -173,8 +173,8 @@ public class TournamentService : ITournamentService
 
         if (tournament.MaxParticipants.HasValue)
         {
-            var count = await _tournamentRepository.GetActiveParticipantsAsync(tournamentId, ct);
-            if (count.Count >= tournament.MaxParticipants.Value)
+            var activeParticipants = await _tournamentRepository.GetActiveParticipantsAsync(tournamentId, ct);
+            if (activeParticipants.Count >= tournament.MaxParticipants.Value)
                 return (null, null, TournamentServiceError.TournamentFull);
         }
 
@@ -441,13 +441,13 @@ public class TournamentService : ITournamentService
             tournament.Plan = validation.Schema;
         }
 
-        var (updated, changedMatchIds) = await _tournamentRepository.UpdateTournamentWithConfirmationResetAsync(tournament, shouldResetParticipants, ct);
+        var (updated, clearedPlayerIds) = await _tournamentRepository.UpdateTournamentWithConfirmationResetAsync(tournament, shouldResetParticipants, ct);
 
         // Per-player notification that the confirmation was reset because the tournament
         // details changed. Sent after the save, without awaiting delivery.
-        foreach (var participantId in changedMatchIds)
+        foreach (var playerId in clearedPlayerIds)
         {
-            _pushService.SendParticipationResetNotificationAsync(participantId, updated.Id, updated.Name, ct);
+            _pushService.SendParticipationResetNotificationAsync(playerId, updated.Id, updated.Name, ct);
         }
 
         // Announcement: a new post on Draft→Registration; an edit when an announced field
@@ -456,7 +456,7 @@ public class TournamentService : ITournamentService
         {
             await AnnounceRegistrationOpenedAsync(updated.Id, ct);
         }
-        else if (announcedFieldChanged || changedMatchIds.Count > 0)
+        else if (announcedFieldChanged || clearedPlayerIds.Count > 0)
         {
             await RefreshAnnouncementAsync(updated.Id, ct);
         }
@@ -616,7 +616,7 @@ public class TournamentService : ITournamentService
         return (match, null);
     }
 
-    public async Task<(TournamentModel? Plan, TournamentServiceError? Error, int ShortfallCount, int MinParticipants)> StartTournamentAsync(int tournamentId, int requesterId, byte tablesCount, Types.TournamentType tournamentType, TournamentSchema? schema, CancellationToken ct = default)
+    public async Task<(TournamentModel? Tournament, TournamentServiceError? Error, int ShortfallCount, int MinParticipants)> StartTournamentAsync(int tournamentId, int requesterId, byte tablesCount, Types.TournamentType tournamentType, TournamentSchema? schema, CancellationToken ct = default)
     {
         var tournament = await _tournamentRepository.GetTournamentAsync(tournamentId, true, cancellationToken: ct);
         if (tournament == null)
@@ -723,8 +723,8 @@ public class TournamentService : ITournamentService
 
         var finished = await _tournamentRepository.FinishTournamentAsync(tournamentId, ct);
 
-        var groupStandingsRaw = await _tournamentRepository.CalculateStandingsAsync(tournamentId, ct);
-        var standingsByPlayer = groupStandingsRaw
+        var standings = await _tournamentRepository.CalculateStandingsAsync(tournamentId, ct);
+        var standingsByPlayer = standings
             .Where(s => s.GroupNumber is null)
             .ToDictionary(s => s.PlayerId);
 
@@ -1168,13 +1168,13 @@ public class TournamentService : ITournamentService
             return (match, knockoutExists ? ScoreEditImpact.WinnerChangesCompletedDownstream : ScoreEditImpact.NoDownstreamEffect, null);
         }
 
-        var winner = await _bracketProgression.ReadvanceChainAsync(match.NextMatchId, match.NextMatchSlot, oldWinnerId, newWinnerId, allMatches, ct);
-        var loser = await _bracketProgression.ReadvanceChainAsync(match.LoserNextMatchId, match.LoserNextMatchSlot, oldLoserId, newLoserId, allMatches, ct);
+        var winnerChain = await _bracketProgression.ReadvanceChainAsync(match.NextMatchId, match.NextMatchSlot, oldWinnerId, newWinnerId, allMatches, ct);
+        var loserChain = await _bracketProgression.ReadvanceChainAsync(match.LoserNextMatchId, match.LoserNextMatchSlot, oldLoserId, newLoserId, allMatches, ct);
 
         NotifyDataChanged(tournamentId, TournamentChange.Score);
-        var impact = winner.Item2 || loser.Item2
+        var impact = winnerChain.blocked || loserChain.blocked
             ? ScoreEditImpact.WinnerChangesCompletedDownstream
-            : winner.Item1 || loser.Item1
+            : winnerChain.refilled || loserChain.refilled
                 ? ScoreEditImpact.KnockoutChainUpdated
                 : ScoreEditImpact.NoDownstreamEffect;
         return (match, impact, null);
@@ -1565,7 +1565,7 @@ public class TournamentService : ITournamentService
 
     private async Task SendTournamentCompletionReportAsync(TournamentModel tournament, IDictionary<int, TournamentStandingEntry> standingsByPlayer, List<GameModel> games, CancellationToken ct)
     {
-        var chatInaccessibleProblem = 0;
+        var chatNotFound = false;
         try
         {
             if (tournament.ChatId == null || tournament.Chat == null || tournament.Chat.IsInaccessible)
@@ -1608,14 +1608,14 @@ public class TournamentService : ITournamentService
         }
         catch (ApiRequestException ex) when (ex.IsChatNotFound())
         {
-            chatInaccessibleProblem = 1;
+            chatNotFound = true;
         }
         catch (Exception ex)
         {
             _logger.LogWarning(ex, "Failed to send tournament completion report for tournament {TournamentId}", tournament.Id);
         }
 
-        if (chatInaccessibleProblem == 1 && tournament.Chat != null)
+        if (chatNotFound && tournament.Chat != null)
             await _chatService.SetChatInaccessibleAsync(tournament.Chat.TelegramChatId, true);
     }
 

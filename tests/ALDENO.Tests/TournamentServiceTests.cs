@@ -71,7 +71,7 @@ public class TournamentServiceTests(BotApp app) : IAsyncLifetime
         var (tournament, hands, _) = await RegisteredAsync(players, set);
         var started = await Service.StartTournamentAsync(tournament.Id, tournament.OrganizerId, tables, type, schema);
         Assert.Null(started.Error);
-        return (started.Plan!, hands, await MatchesAsync(tournament.Id));
+        return (started.Tournament!, hands, await MatchesAsync(tournament.Id));
     }
 
     private async Task<List<TournamentMatchModel>> MatchesAsync(int tournamentId) =>
