@@ -89,7 +89,7 @@ public partial class ImportAction
             dbTournament = await _externalTournamentRepository.RegisterNewExternalTournamentAsync(normalizedUrl, tournament.Name, tournament.Date, owner,
                                                                         tournament.Status == TournamentStatus.Completed, idsWithoutMessageId);
         }
-        catch (TournamentAllreadyRegisteredException ex)
+        catch (TournamentAlreadyRegisteredException ex)
         {
             // Another import of the same link was stored after the check above.
             await RespondTournamentExistsAsync(ex.Tournament, owner, model, translation, idsWithoutMessageId, cancellationToken);

@@ -30,7 +30,7 @@ internal class ExternalTournamentRepository : SqlServicesBase, IExternalTourname
 
         if (tournament is not null)
         {
-            throw new TournamentAllreadyRegisteredException(tournament);
+            throw new TournamentAlreadyRegisteredException(tournament);
         }
 
         // The age is measured against the tournament's own date, not the import time: with a

@@ -97,7 +97,7 @@ public class DataLayerTests(Database db)
         var stored = await tournaments.RegisterNewExternalTournamentAsync(link, "Cup", DateTime.UtcNow.AddDays(-1), owner, true, new TelegramIds(chat.TelegramChatId, 5));
 
         Assert.Equal(stored.Id, (await tournaments.GetExternalTournamentByLinkAsync(link))!.Id);
-        await Assert.ThrowsAsync<TournamentAllreadyRegisteredException>(() =>
+        await Assert.ThrowsAsync<TournamentAlreadyRegisteredException>(() =>
             tournaments.RegisterNewExternalTournamentAsync(link, "Cup", DateTime.UtcNow, owner, true, new TelegramIds(chat.TelegramChatId, 6)));
         await Assert.ThrowsAsync<TournamentExpiredException>(() =>
             tournaments.RegisterNewExternalTournamentAsync(link + "0", "Old", DateTime.UtcNow.AddDays(-30), owner, true, new TelegramIds(chat.TelegramChatId, 7)));
