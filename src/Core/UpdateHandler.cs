@@ -42,25 +42,25 @@ public class UpdateHandler : IUpdateHandler
     ///     Конструктор с внедрением зависимостей.
     /// </summary>
     public UpdateHandler(
-        ILogger<UpdateHandler> _logger,
-        IDbService _database,
-        IChatService _chatService,
-        CustomTitle _customTitle,
-        ICacheProvider _cacheProvider,
-        IErrorReporting _errorReporting,
-        IUnclassifiedAction _unclassifiedAction,
-        IServiceScopeFactory _serviceScopeFactory,
-        BotSettings _botSettings)
+        ILogger<UpdateHandler> logger,
+        IDbService database,
+        IChatService chatService,
+        CustomTitle customTitle,
+        ICacheProvider cacheProvider,
+        IErrorReporting errorReporting,
+        IUnclassifiedAction unclassifiedAction,
+        IServiceScopeFactory serviceScopeFactory,
+        BotSettings botSettings)
     {
-        this._logger = _logger;
-        this._database = _database;
-        this._chatService = _chatService;
-        this._customTitle = _customTitle;
-        this._cacheProvider = _cacheProvider;
-        this._errorReporting = _errorReporting;
-        this._unclassifiedAction = _unclassifiedAction;
-        this._serviceScopeFactory = _serviceScopeFactory;
-        this._botSettings = _botSettings;
+        _logger = logger;
+        _database = database;
+        _chatService = chatService;
+        _customTitle = customTitle;
+        _cacheProvider = cacheProvider;
+        _errorReporting = errorReporting;
+        _unclassifiedAction = unclassifiedAction;
+        _serviceScopeFactory = serviceScopeFactory;
+        _botSettings = botSettings;
     }
 
     /// <summary>
@@ -213,7 +213,7 @@ public class UpdateHandler : IUpdateHandler
         // An update that arrives proves polling works again, so the timeout run starts over.
         _consecutiveTimeouts = 0;
 
-        var t = update switch
+        await (update switch
         {
             { Message: { } message }                   => OnMessageAsync(botClient, message, cancellationToken),
             { InlineQuery: { } inlineQuery }           => OnInlineQueryAsync(botClient, inlineQuery, cancellationToken),
@@ -223,8 +223,7 @@ public class UpdateHandler : IUpdateHandler
             { MyChatMember: { } myChatMember }         => OnMyChatMemberAsync(botClient, myChatMember, cancellationToken),
             { ChatMember: { } chatMember }             => ResetPermissionsCache(botClient, chatMember),
             _                                          => UnknownUpdateHandlerAsync(botClient, update, cancellationToken)
-        };
-        await t;
+        });
         
         _logger.LogDebug("Exit - UpdateType: {UpdateType}, UpdateId: {UpdateId}",
             update.Type, update.Id);
@@ -241,8 +240,8 @@ public class UpdateHandler : IUpdateHandler
         if (IsBotJustAdded(update))
         {
             await using var scope = _serviceScopeFactory.CreateAsyncScope();
-            var chatSettingsImpl = scope.ServiceProvider.GetRequiredService<ALDENO.Actions.ChatSettingsAction>();
-            await chatSettingsImpl.OnBotAddedViaMyChatMemberAsync(update, cancellationToken);
+            var chatSettingsAction = scope.ServiceProvider.GetRequiredService<ALDENO.Actions.ChatSettingsAction>();
+            await chatSettingsAction.OnBotAddedViaMyChatMemberAsync(update, cancellationToken);
             return;
         }
 
@@ -321,8 +320,8 @@ public class UpdateHandler : IUpdateHandler
         _logger.LogDebug("Received inline query from: {inlineQuery.From.Id}", inlineQuery.From.Id);
 
         await using var scope = _serviceScopeFactory.CreateAsyncScope();
-        var commandFactory = scope.ServiceProvider.GetRequiredService<ICommandBuilder>();
-        var command = commandFactory.CreateCommand(inlineQuery, _botSettings);
+        var commandBuilder = scope.ServiceProvider.GetRequiredService<ICommandBuilder>();
+        var command = commandBuilder.CreateCommand(inlineQuery, _botSettings);
 
         if (command != null)
             await command.ExecuteAsync(cancellationToken);
@@ -363,8 +362,8 @@ public class UpdateHandler : IUpdateHandler
             cancellationToken);
 
         await using var scope = _serviceScopeFactory.CreateAsyncScope();
-        var commandFactory = scope.ServiceProvider.GetRequiredService<ICommandBuilder>();
-        var command = commandFactory.CreateCommand(callbackQuery, player, _botSettings);
+        var commandBuilder = scope.ServiceProvider.GetRequiredService<ICommandBuilder>();
+        var command = commandBuilder.CreateCommand(callbackQuery, player, _botSettings);
 
         if (command != null)
             await command.ExecuteAsync(cancellationToken);

@@ -2,8 +2,8 @@ namespace ALDENO.PushNotifications;
 
 /// <summary>
 /// Fires a silent FCM data push carrying the tournament's monotonic version to every active
-/// participant plus every active organizer. See <c>TOURNAMENT_MIGRATION.md</c> → "Phase 5+ /
-/// pointer-pushes" for the full contract (bump-before-push, recipient inclusion, debouncing).
+/// participant plus every active organizer. The contract: bump-before-push, recipient inclusion,
+/// debouncing.
 /// </summary>
 public interface ITournamentLiveBroadcaster {
     /// <summary>

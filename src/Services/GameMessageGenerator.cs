@@ -266,14 +266,13 @@ public class GameMessageGenerator : ActionsBase
 			users = users.Where(p => p.Id == recipient.PlayerId).Distinct(new PlayerModelComparer());
 		}
 
-		// True only when every game is already confirmed or discarded. Despite the name, this is
-		// the "nothing left to confirm" case, and the branches below read it that way.
-		var hasUnconfirmedGames = games.All(g => g.IsConfirmed() || g.IsDiscarded());
+		// True only when every game is already confirmed or discarded: nothing is left to confirm.
+		var allGamesSettled = games.All(g => g.IsConfirmed() || g.IsDiscarded());
 		
 		// Culture choice: a named recipient wins; otherwise, while some game still waits, the
 		// players who have yet to confirm decide it; once every game is settled, all players in
 		// the batch decide it.
-		var culture = recipient != null ? CultureInfoHelper.GetCultureInfo(recipient, chatLanguage) : !hasUnconfirmedGames ? CultureInfoHelper.GetCultureInfo(users, chatLanguage) : CultureInfoHelper.GetCultureInfo(allUsers, chatLanguage);
+		var culture = recipient != null ? CultureInfoHelper.GetCultureInfo(recipient, chatLanguage) : !allGamesSettled ? CultureInfoHelper.GetCultureInfo(users, chatLanguage) : CultureInfoHelper.GetCultureInfo(allUsers, chatLanguage);
 		var translation = Translation(culture);
 
 		var message = "";
@@ -282,7 +281,7 @@ public class GameMessageGenerator : ActionsBase
 		{
 			// The confirmed-games header is used once nothing is pending, or as soon as any game
 			// has expired, since expired games can no longer be confirmed.
-			if (hasUnconfirmedGames || games.Any(g => g.IsExpired(_botSettings.Configuration)))
+			if (allGamesSettled || games.Any(g => g.IsExpired(_botSettings.Configuration)))
 			{
 				message = translation.New_confirmed_games_Header;
 			}
@@ -377,7 +376,7 @@ public class GameMessageGenerator : ActionsBase
 				});
 			}
 		}
-		else if (!hasUnconfirmedGames && !anyExpired)
+		else if (!allGamesSettled && !anyExpired)
 		{
 			message += string.Format(translation.New_game_Confirm_request,
 				string.Join(", ", users.Select(user => user.ToUserLink())));

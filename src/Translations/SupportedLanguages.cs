@@ -11,7 +11,7 @@ public static class SupportedLanguages
     {
         // Every LanguageCode needs a case here; one without a case throws, which also breaks
         // GetNames and GetNativeNames.
-        var name = language switch
+        return language switch
         {
             LanguageCode.en => translation.Language_En,
             LanguageCode.ru => translation.Language_Ru,
@@ -21,7 +21,6 @@ public static class SupportedLanguages
 
             _ => throw new NotImplementedException(),
         };
-        return name;
     }
 
     public static Dictionary<LanguageCode, string> GetNames(TranslationBase translation)
