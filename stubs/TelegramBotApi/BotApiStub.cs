@@ -75,7 +75,7 @@ public static class BotApiStub
         app.MapPost("/test/users/{userId}/blocked", (HttpContext ctx, long userId) => Tester(ctx, s, b =>
         {
             var o = Obj(b);
-            if ((bool?)F(o, "blocked") ?? true) s.Blocked[userId] = (string?)F(o, "description") ?? "Forbidden: bot can't initiate conversation with a user";
+            if ((bool?)Field(o, "blocked") ?? true) s.Blocked[userId] = (string?)Field(o, "description") ?? "Forbidden: bot can't initiate conversation with a user";
             else s.Blocked.Remove(userId);
             return new JsonObject { ["userId"] = userId, ["blocked"] = s.Blocked.ContainsKey(userId) };
         }));
@@ -84,8 +84,8 @@ public static class BotApiStub
         app.MapPost("/test/fcm/invalid", (HttpContext ctx) => Tester(ctx, s, b =>
         {
             var o = Obj(b);
-            var token = (string?)F(o, "token") ?? throw new ArgumentException("token is required");
-            if ((bool?)F(o, "invalid") ?? true) s.InvalidFcmTokens.Add(token); else s.InvalidFcmTokens.Remove(token);
+            var token = (string?)Field(o, "token") ?? throw new ArgumentException("token is required");
+            if ((bool?)Field(o, "invalid") ?? true) s.InvalidFcmTokens.Add(token); else s.InvalidFcmTokens.Remove(token);
             return new JsonObject { ["token"] = token, ["invalid"] = s.InvalidFcmTokens.Contains(token) };
         }));
         app.MapGet("/test/fcm", (HttpContext ctx) => Tester(ctx, s, _ => Arr(s.Pushes)));
@@ -100,7 +100,7 @@ public static class BotApiStub
     static JsonArray Arr(IEnumerable<JsonNode> items) => new(items.Select(x => x.DeepClone()).ToArray());
     static JsonObject Obj(JsonNode? n) => n as JsonObject ?? throw new ArgumentException("a JSON object body is required");
     static string Snake(string name) => Regex.Replace(name, "([a-z0-9])([A-Z])", "$1_$2").ToLowerInvariant();
-    static JsonNode? F(JsonObject o, string camel) => o[camel] ?? o[Snake(camel)];
+    static JsonNode? Field(JsonObject o, string camel) => o[camel] ?? o[Snake(camel)];
 
     static Task Write(HttpContext ctx, int status, JsonNode? body)
     {
@@ -888,16 +888,16 @@ public static class BotApiStub
 
     static JsonNode SetMember(StubStore s, JsonObject b)
     {
-        var userId = (long?)F(b, "userId") ?? throw new ArgumentException("userId is required");
+        var userId = (long?)Field(b, "userId") ?? throw new ArgumentException("userId is required");
         if (!s.Users.TryGetValue(userId, out var user))
             user = s.RememberUser(new JsonObject { ["id"] = userId });
         foreach (var (field, key) in new[] { ("firstName", "first_name"), ("lastName", "last_name"), ("username", "username"), ("isBot", "is_bot"), ("languageCode", "language_code") })
-            if (F(b, field) is { } v) user[key] = v.DeepClone();
-        if ((bool?)F(b, "hasAvatar") is bool avatar) { if (avatar) s.Avatars.Add(userId); else s.Avatars.Remove(userId); }
-        if (F(b, "chatId") is not { } chatNode) return user;
+            if (Field(b, field) is { } v) user[key] = v.DeepClone();
+        if ((bool?)Field(b, "hasAvatar") is bool avatar) { if (avatar) s.Avatars.Add(userId); else s.Avatars.Remove(userId); }
+        if (Field(b, "chatId") is not { } chatNode) return user;
         var chatId = (long)chatNode;
         s.EnsureChat(chatId);
-        var status = (string?)F(b, "status") ?? "member";
+        var status = (string?)Field(b, "status") ?? "member";
         if (status is not ("creator" or "administrator" or "member" or "restricted" or "left" or "kicked"))
             throw new ArgumentException($"unknown status '{status}'");
         var extra = new JsonObject();
@@ -911,13 +911,13 @@ public static class BotApiStub
 
     static JsonNode SetFailure(StubStore s, JsonObject b)
     {
-        var method = ((string?)F(b, "method") ?? throw new ArgumentException("method is required")).ToLowerInvariant();
-        if ((int?)F(b, "delayMs") is int delay) { if (delay > 0) s.DelaysMs[method] = delay; else s.DelaysMs.Remove(method); }
-        if ((int?)F(b, "errorCode") is int code)
+        var method = ((string?)Field(b, "method") ?? throw new ArgumentException("method is required")).ToLowerInvariant();
+        if ((int?)Field(b, "delayMs") is int delay) { if (delay > 0) s.DelaysMs[method] = delay; else s.DelaysMs.Remove(method); }
+        if ((int?)Field(b, "errorCode") is int code)
         {
-            var count = (int?)F(b, "count") ?? 1;
-            var retryAfter = (int?)F(b, "retryAfter");
-            var description = (string?)F(b, "description") ?? code switch
+            var count = (int?)Field(b, "count") ?? 1;
+            var retryAfter = (int?)Field(b, "retryAfter");
+            var description = (string?)Field(b, "description") ?? code switch
             {
                 400 => "Bad Request: stub failure", 401 => "Unauthorized", 403 => "Forbidden: bot was blocked by the user",
                 404 => "Not Found", 409 => "Conflict: terminated by other getUpdates request; make sure that only one bot instance is running",

@@ -48,7 +48,7 @@ public static class RttfSiteStub
         }));
         app.MapPost("/test/rttf/down", (HttpContext ctx) => Tester(ctx, site, o =>
         {
-            site.Down = (bool?)F(o, "down") ?? true;
+            site.Down = (bool?)Field(o, "down") ?? true;
             return new JsonObject { ["down"] = site.Down };
         }));
         app.MapPost("/test/rttf/reset", (HttpContext ctx) => Tester(ctx, site, _ =>
@@ -99,7 +99,7 @@ public static class RttfSiteStub
     static string TournamentPage(JsonObject o, long id)
     {
         var name = Required(o, "name");
-        var date = F(o, "date") is { } d ? DateTimeOffset.Parse((string)d!, CultureInfo.InvariantCulture) : DateTimeOffset.UtcNow;
+        var date = Field(o, "date") is { } d ? DateTimeOffset.Parse((string)d!, CultureInfo.InvariantCulture) : DateTimeOffset.UtcNow;
         var status = Choice(o, "status", "completed", "completed", "not-finished");
         var hand = Choice(o, "hand", "strong", "strong", "weak");
 
@@ -128,8 +128,8 @@ public static class RttfSiteStub
             var player2 = Long(g, "player2") ?? throw new ArgumentException("a game has no player2");
             if (!names.ContainsKey(player1) || !names.ContainsKey(player2))
                 throw new ArgumentException($"the game {player1} - {player2} names a player not in players");
-            var score1 = F(g, "score1")?.GetValue<decimal>();
-            var score2 = F(g, "score2")?.GetValue<decimal>();
+            var score1 = Field(g, "score1")?.GetValue<decimal>();
+            var score2 = Field(g, "score2")?.GetValue<decimal>();
             if (score1.HasValue != score2.HasValue) throw new ArgumentException($"the game {player1} - {player2} has only one score");
             var scores = score1 is { } s1 && score2 is { } s2
                 ? $" data-score1=\"{s1.ToString(CultureInfo.InvariantCulture)}\" data-score2=\"{s2.ToString(CultureInfo.InvariantCulture)}\""
@@ -146,7 +146,7 @@ public static class RttfSiteStub
     static string PlayerPage(JsonObject o, long id)
     {
         var name = Required(o, "name");
-        var about = (string?)F(o, "about") ?? "";
+        var about = (string?)Field(o, "about") ?? "";
         var body = new StringBuilder();
         body.Append($"<main class=\"rttf-profile\" data-id=\"{id}\" data-name=\"{A(name)}\" data-about=\"{A(about)}\">\n");
         body.Append($"<h1>{H(name)}</h1>\n<p class=\"about\">{H(about)}</p>\n");
@@ -170,19 +170,19 @@ public static class RttfSiteStub
     static string H(string text) => WebUtility.HtmlEncode(text);
     static string A(string text) => WebUtility.HtmlEncode(text); // encodes " too, so the value stays inside its quotes
 
-    static JsonNode? F(JsonObject o, string camel) => o[camel] ?? o[Regex.Replace(camel, "([a-z0-9])([A-Z])", "$1_$2").ToLowerInvariant()];
-    static long? Long(JsonObject o, string name) => F(o, name)?.GetValue<long>();
-    static int? Int(JsonObject o, string name) => F(o, name)?.GetValue<int>();
+    static JsonNode? Field(JsonObject o, string camel) => o[camel] ?? o[Regex.Replace(camel, "([a-z0-9])([A-Z])", "$1_$2").ToLowerInvariant()];
+    static long? Long(JsonObject o, string name) => Field(o, name)?.GetValue<long>();
+    static int? Int(JsonObject o, string name) => Field(o, name)?.GetValue<int>();
     static long Id(JsonObject o) => Long(o, "id") is { } id and > 0 ? id : throw new ArgumentException("id (a positive number) is required");
     static string Required(JsonObject o, string name) =>
-        (string?)F(o, name) is { Length: > 0 } value ? value : throw new ArgumentException($"{name} is required");
+        (string?)Field(o, name) is { Length: > 0 } value ? value : throw new ArgumentException($"{name} is required");
 
     static string Choice(JsonObject o, string name, string? fallback, params string[] allowed)
     {
-        var value = ((string?)F(o, name))?.ToLowerInvariant() ?? fallback ?? throw new ArgumentException($"{name} is required");
+        var value = ((string?)Field(o, name))?.ToLowerInvariant() ?? fallback ?? throw new ArgumentException($"{name} is required");
         return allowed.Contains(value) ? value : throw new ArgumentException($"{name} must be one of {string.Join(", ", allowed)}");
     }
 
     static IEnumerable<JsonObject> Items(JsonObject o, string name) =>
-        (F(o, name) as JsonArray ?? []).Select(n => n as JsonObject ?? throw new ArgumentException($"{name} must hold objects"));
+        (Field(o, name) as JsonArray ?? []).Select(n => n as JsonObject ?? throw new ArgumentException($"{name} must hold objects"));
 }
